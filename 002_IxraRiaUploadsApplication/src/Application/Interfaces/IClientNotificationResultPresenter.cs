@@ -1,0 +1,8 @@
+namespace IxraRia.Uploads.Application.Interfaces;
+
+public interface IClientNotificationResultPresenter
+{
+    void ShowSent();
+
+    void ShowFailed();
+}

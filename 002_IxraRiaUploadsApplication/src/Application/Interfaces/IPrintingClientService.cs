@@ -1,0 +1,13 @@
+namespace IxraRia.Uploads.Application.Interfaces;
+
+public interface IPrintMonitorManager
+{
+    void EnsureStarted();
+}
+
+public interface IPrintingClientService
+{
+    void RunPrinter();
+
+    void StopPrinter();
+}

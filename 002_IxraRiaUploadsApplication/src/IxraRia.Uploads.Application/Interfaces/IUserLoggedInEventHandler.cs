@@ -1,0 +1,8 @@
+namespace IxraRia.Uploads.Application.Interfaces;
+
+public interface IUserLoggedInEventHandler
+{
+    void Activate();
+
+    void Deactivate();
+}

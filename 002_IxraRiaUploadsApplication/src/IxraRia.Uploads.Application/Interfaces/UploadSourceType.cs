@@ -1,0 +1,8 @@
+namespace IxraRia.Uploads.Application.Interfaces;
+
+public enum UploadSourceType
+{
+    LocalFile,
+    Drive,
+    Printer
+}

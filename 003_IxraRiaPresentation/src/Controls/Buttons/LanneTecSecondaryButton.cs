@@ -1,0 +1,6 @@
+namespace IxraRia.Presentation.Controls.Buttons;
+
+/// <summary>
+/// Not backed by UnitTest as a XAML only control
+/// </summary>
+public class LanneTecSecondaryButton : BaseButton { }

@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace IxraRia.Presentation.Controls.Buttons;
+
+/// <summary>
+/// Not backed by UnitTest as a XAML only control
+/// </summary>
+public class LanneTecToolbarTextButton : Button { }

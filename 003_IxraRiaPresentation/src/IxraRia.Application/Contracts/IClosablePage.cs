@@ -1,0 +1,6 @@
+namespace IxraRia.Presentation.Interfaces;
+
+public interface IClosablePage
+{
+    void Close();
+}

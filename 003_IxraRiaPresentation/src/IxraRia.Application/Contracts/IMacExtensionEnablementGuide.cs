@@ -1,0 +1,6 @@
+namespace IxraRia.Presentation.Interfaces;
+
+public interface IMacExtensionEnablementGuide
+{
+    Task OpenAsync();
+}

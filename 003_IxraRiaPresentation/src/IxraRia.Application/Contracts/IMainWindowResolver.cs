@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace IxraRia.Presentation.Interfaces;
+
+public interface IMainWindowResolver
+{
+    Window? Resolve();
+}

@@ -1,0 +1,6 @@
+namespace IxraRia.Presentation.Interfaces;
+
+public interface IPageView
+{
+    bool ShowBack { get; }
+}

@@ -1,0 +1,8 @@
+using IxraRia.Presentation.Services;
+
+namespace IxraRia.Presentation.Interfaces;
+
+public interface IRenderingEnvironmentProbe
+{
+    RenderingEnvironment Read();
+}

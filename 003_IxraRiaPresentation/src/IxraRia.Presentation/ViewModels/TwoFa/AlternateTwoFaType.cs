@@ -1,0 +1,9 @@
+namespace IxraRia.Presentation.ViewModels.TwoFa;
+
+public enum AlternateTwoFaType
+{
+    None,
+    App,
+    Email,
+    Sms
+}

@@ -1,0 +1,8 @@
+namespace IxraRia.Presentation.ViewModels.TwoFa;
+
+public enum TwoFaViewMode
+{
+    App,
+    Email,
+    Sms
+}

@@ -1,0 +1,21 @@
+#pragma warning disable
+
+namespace IxraRia.Presentation.Views;
+
+public class EditPageView : global::Avalonia.Controls.UserControl
+{
+    public EditPageView()
+    {
+        InitializeComponent();
+    }
+
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.9.0")]
+    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute]
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml)
+        {
+            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System.Diagnostics.CodeAnalysis;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace IxraRia.Presentation.Views.UploadsHistory;
+
+public class UploadsHistoryList : UserControl
+{
+    public UploadsHistoryList()
+    {
+        InitializeComponent();
+    }
+
+    [ExcludeFromCodeCoverage]
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+}

@@ -1,0 +1,303 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using IxraRia.Presentation.Assets.Lang;
+using IxraRia.Presentation.Interfaces;
+using IxraRia.Presentation.Services;
+using IxraRia.Uploads.Application.Interfaces;
+using IxraRia.Uploads.Application.ProcessUnits.UploadJob;
+using IxraRia.Uploads.Application.ProcessUnits.UploadSource;
+using IxraRia.Uploads.Application.UseCases;
+using IxraRia.Common.Extensions;
+using IxraRia.Common.Logging;
+using IxraRia.Drive.Application.Interfaces;
+using ReactiveUI;
+
+namespace IxraRia.Presentation.ViewModels.UploadsHistory;
+
+public class FailedUploadViewModel : UploadViewModel
+{
+    private readonly IUploadHistoryService _uploadHistoryService;
+    private readonly RetryUploadUseCase _retryUploadUseCase;
+    private readonly IUploadJob _uploadJob;
+    private readonly IAppNotificationService _appNotificationService;
+    private readonly IFileTree? _fileTree;
+    private readonly ILogger _logger = LogManager.GetLogger();
+    private CancellationTokenSource? _validationDelayCts;
+    private bool _isValidatingFailure;
+    private bool _disposed;
+
+    public FailedUploadViewModel(
+        IUploadJob uploadJob,
+        IDriveExplorerService driveExplorerService,
+        IAppNotificationService appNotificationService,
+        IUploadHistoryService uploadHistoryService,
+        RetryUploadUseCase retryUploadUseCase,
+        IFileTree? fileTree = null
+    )
+        : base(uploadJob, driveExplorerService, appNotificationService)
+    {
+        _uploadJob = uploadJob;
+        _appNotificationService = appNotificationService;
+        _uploadHistoryService = uploadHistoryService;
+        _retryUploadUseCase = retryUploadUseCase;
+        _fileTree = fileTree;
+        ErrorText = GetLocalizedErrorMessage(uploadJob);
+        IsValidationError = uploadJob.IsValidationError;
+        CanRetry = DetermineCanRetry(uploadJob);
+
+        Date =
+            uploadJob.CompletedAt?.DateTime.ToLocalTime()
+            ?? uploadJob.CreatedAt.DateTime.ToLocalTime();
+
+        if (
+            IsValidationError
+            && uploadJob.ErrorInfo == nameof(UploadValidationCodes.EMPTY_FILE)
+            && uploadJob.Source?.Type == UploadSourceType.DISPLAY
+        )
+        {
+            _isValidatingFailure = true;
+            StartValidationDelayTimer();
+        }
+
+        RetryCommand = ReactiveCommand.Create(Retry);
+        DeleteCommand = ReactiveCommand.Create(Delete);
+    }
+
+    public bool IsValidatingFailure
+    {
+        get => _isValidatingFailure;
+        private set => this.RaiseAndSetIfChanged(ref _isValidatingFailure, value);
+    }
+
+    public System.Windows.Input.ICommand RetryCommand { get; }
+    public System.Windows.Input.ICommand DeleteCommand { get; }
+    public string ErrorText { get; }
+    public bool IsValidationError { get; }
+    public bool CanRetry { get; }
+    public DateTime Date { get; }
+
+    public override void Dispose()
+    {
+        if (_disposed)
+            return;
+
+        _validationDelayCts?.Cancel();
+        _validationDelayCts?.Dispose();
+        _disposed = true;
+
+        base.Dispose();
+    }
+
+    private static string GetLocalizedErrorMessage(IUploadJob uploadJob)
+    {
+        if (uploadJob.IsValidationError && !string.IsNullOrEmpty(uploadJob.ErrorInfo))
+        {
+            return uploadJob.ErrorInfo switch
+            {
+                nameof(UploadValidationCodes.FILE_TOO_LARGE) =>
+                    Resources.UploadsHistoryValidationErrorFileTooLarge,
+                nameof(UploadValidationCodes.EMPTY_FILE) =>
+                    Resources.UploadsHistoryValidationErrorEmptyFile,
+                nameof(UploadValidationCodes.UNSUPPORTED_FORMAT) =>
+                    Resources.UploadsHistoryValidationErrorUnsupportedFormat,
+                _ => uploadJob.ErrorInfo!
+            };
+        }
+
+        if (!string.IsNullOrEmpty(uploadJob.ErrorInfo))
+        {
+            return uploadJob.ErrorInfo switch
+            {
+                nameof(UploadFailureCodes.FILE_NOT_FOUND) =>
+                    Resources.UploadsHistoryFailureErrorFileNotFound,
+                nameof(UploadFailureCodes.UPLOAD_TIMEOUT) =>
+                    Resources.UploadsHistoryFailureErrorUploadTimeout,
+                nameof(UploadFailureCodes.NO_INTERNET_CONNECTION) =>
+                    Resources.UploadsHistoryFailureErrorNoInternetConnection,
+                nameof(UploadFailureCodes.PRINTING_FAILURE) =>
+                    Resources.UploadsHistoryFailureErrorPrintingFailure,
+                nameof(UploadFailureCodes.PRINT_JOB_ABORTED) =>
+                    Resources.UploadsHistoryFailureErrorPrintJobAborted,
+                nameof(UploadFailureCodes.CONVERSION_FAILURE) =>
+                    Resources.UploadsHistoryFailureErrorConversionFailure,
+                nameof(UploadFailureCodes.FILE_DAMAGED) =>
+                    Resources.UploadsHistoryFailureErrorFileDamaged,
+                nameof(UploadFailureCodes.TARGET_DIRECTORY_DELETED) =>
+                    Resources.UploadsHistoryFailureErrorTargetDirectoryDeleted,
+                nameof(UploadFailureCodes.SERVER_ERROR) =>
+                    Resources.UploadsHistoryFailureErrorServerError,
+                nameof(UploadFailureCodes.REJECTED_BY_VIRUS_SCAN) =>
+                    Resources.UploadsHistoryFailureErrorRejectedByVirusScan,
+                nameof(UploadFailureCodes.REJECTED_TOO_LARGE) =>
+                    Resources.UploadsHistoryFailureErrorRejectedTooLarge,
+                nameof(UploadFailureCodes.CONTENT_REJECTED) =>
+                    Resources.UploadsHistoryFailureErrorContentRejected,
+                nameof(UploadFailureCodes.UNKNOWN_UPLOAD_FAILURE) =>
+                    Resources.UploadsHistoryFailureErrorUnknown,
+                nameof(UploadFailureCodes.UNKNOWN_PREPARING_FAILURE) =>
+                    Resources.UploadsHistoryFailureErrorUnknown,
+                _ => uploadJob.ErrorInfo!
+            };
+        }
+
+        return Resources.UploadsHistoryFailedJobErrorOccuredTxt;
+    }
+
+    private static bool DetermineCanRetry(IUploadJob uploadJob)
+    {
+        if (uploadJob.IsValidationError)
+            return false;
+
+        if (uploadJob.Source?.Type == UploadSourceType.DISPLAY)
+            return false;
+
+        if (!string.IsNullOrEmpty(uploadJob.ErrorInfo))
+        {
+            return uploadJob.ErrorInfo switch
+            {
+                nameof(UploadFailureCodes.UPLOAD_TIMEOUT) => true,
+                nameof(UploadFailureCodes.NO_INTERNET_CONNECTION) => true,
+                nameof(UploadFailureCodes.UNKNOWN_UPLOAD_FAILURE) => true,
+                nameof(UploadFailureCodes.SERVER_ERROR) => true,
+                nameof(UploadFailureCodes.REJECTED_BY_VIRUS_SCAN) => false,
+                nameof(UploadFailureCodes.REJECTED_TOO_LARGE) => false,
+                nameof(UploadFailureCodes.PRINTING_FAILURE) => false,
+                nameof(UploadFailureCodes.PRINT_JOB_ABORTED) => false,
+                nameof(UploadFailureCodes.CONVERSION_FAILURE) => false,
+                nameof(UploadFailureCodes.FILE_DAMAGED) => false,
+                nameof(UploadFailureCodes.FILE_NOT_FOUND) => false,
+                nameof(UploadFailureCodes.TARGET_DIRECTORY_DELETED) => false,
+                nameof(UploadFailureCodes.CONTENT_REJECTED) => false,
+                nameof(UploadFailureCodes.UNKNOWN_PREPARING_FAILURE) =>
+                    uploadJob.Source?.Type != UploadSourceType.PRINT,
+                _ => true
+            };
+        }
+
+        return true;
+    }
+
+    private void Retry()
+    {
+        try
+        {
+            var uploadJob = _uploadHistoryService.GetJob(UploadJobId);
+            uploadJob.ThrowIfNull(nameof(uploadJob));
+
+            Delete();
+
+            _retryUploadUseCase.Run(uploadJob);
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, "Failed to retry upload");
+            _appNotificationService.ShowErrorNotification(Resources.OperationFailedMessage);
+        }
+    }
+
+    private void Delete()
+    {
+        try
+        {
+            _uploadHistoryService.RemoveJob(UploadJobId);
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, "Failed to delete upload");
+            _appNotificationService.ShowErrorNotification(Resources.OperationFailedMessage);
+        }
+
+        if (IsValidationError && _uploadJob.Source is DriveUpload driveUpload)
+        {
+            try
+            {
+                _logger.Info("Attempting to delete validation failed file from Drive", driveUpload.OriginalPath);
+
+                if (_fileTree == null)
+                {
+                    _logger.Warn("FileTree not available, cannot delete file from Drive", driveUpload.OriginalPath);
+                    return;
+                }
+
+                if (_fileTree.TryGetDocument(driveUpload.OriginalPath, out _))
+                {
+                    _logger.Info("Removing document from FileTree (Drive will handle physical deletion)", driveUpload.OriginalPath);
+                    _fileTree.RemoveDocument(driveUpload.OriginalPath);
+                    _logger.Info("Document removed from FileTree successfully", driveUpload.OriginalPath);
+                }
+                else
+                {
+                    _logger.Warn("Document not found in FileTree, already deleted or not tracked", driveUpload.OriginalPath);
+                }
+            }
+            catch (IOException ex)
+            {
+                _logger.Error(ex, "Failed to delete file from Drive", driveUpload.OriginalPath);
+                _appNotificationService.ShowErrorNotification(
+                    Resources.UploadsHistoryFileDeleteErrorNotificationTxt
+                );
+            }
+            catch (UnauthorizedAccessException ex)
+            {
+                _logger.Error(ex, "Access denied when deleting file from Drive", driveUpload.OriginalPath);
+                _appNotificationService.ShowErrorNotification(
+                    Resources.UploadsHistoryFileDeleteErrorNotificationTxt
+                );
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Unexpected error deleting file from Drive", driveUpload.OriginalPath);
+                _appNotificationService.ShowErrorNotification(
+                    Resources.UploadsHistoryFileDeleteErrorNotificationTxt
+                );
+            }
+        }
+    }
+
+    private void StartValidationDelayTimer()
+    {
+        _validationDelayCts = new CancellationTokenSource();
+        var jobId = UploadJobId;
+
+        _ = Task.Run(
+            async () =>
+            {
+                try
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(2), _validationDelayCts.Token);
+                    var currentJob = _uploadHistoryService.GetJob(jobId);
+                    if (currentJob == null)
+                    {
+                        _logger.Debug("Validation delay timer: Job was removed", jobId);
+                        return;
+                    }
+
+                    if (currentJob.Status != UploadJobStatus.FAILED)
+                    {
+                        _logger.Debug("Validation delay timer: Job is no longer failed", jobId, currentJob.Status);
+                        return;
+                    }
+
+                    if (!currentJob.IsValidationError
+                        || currentJob.ErrorInfo != nameof(UploadValidationCodes.EMPTY_FILE))
+                    {
+                        _logger.Debug("Validation delay timer: Error changed", jobId, currentJob.ErrorInfo);
+                        return;
+                    }
+
+                    _logger.Debug("Validation delay timer: Showing validation error", jobId);
+                    IsValidatingFailure = false;
+                }
+                catch (OperationCanceledException) { _logger.Debug("Validation delay timer cancelled", jobId); }
+                catch (Exception ex)
+                {
+                    _logger.Error(ex, "Error in validation delay timer", jobId);
+                    IsValidatingFailure = false;
+                }
+            },
+            _validationDelayCts.Token
+        );
+    }
+}

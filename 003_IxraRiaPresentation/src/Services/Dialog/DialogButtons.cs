@@ -1,0 +1,8 @@
+namespace IxraRia.Presentation.Services.Dialog;
+
+public enum DialogButtons
+{
+    Ok,
+    OkCancel,
+    None
+}

@@ -1,0 +1,6 @@
+namespace IxraRia.Presentation.Services;
+
+internal interface IShellNavigator
+{
+    bool TryOpenHttpUrl(string url);
+}

@@ -1,0 +1,8 @@
+namespace IxraRia.Presentation.ViewModels.UploadsHistory;
+
+public enum SyncUploadHistoryState
+{
+    Idle,
+    InProgress,
+    Failed
+}

@@ -1,0 +1,9 @@
+namespace IxraRia.Presentation.Views.UploadsHistory;
+
+public partial class UploadInProgressRow : UploadRowControl
+{
+    public UploadInProgressRow()
+    {
+        InitializeComponent(true);
+    }
+}

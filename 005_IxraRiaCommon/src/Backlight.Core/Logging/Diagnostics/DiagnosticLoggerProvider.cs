@@ -1,0 +1,11 @@
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+
+namespace IxraRia.Common.Logging.Diagnostics;
+
+public class DiagnosticLoggerProvider(IOptions<DiagnosticLoggingOptions> options, IDiagnosticLoggingStore store) : ILoggerProvider
+{
+    public ILogger CreateLogger(string categoryName) => new DiagnosticLogger(categoryName, options.Value, store);
+
+    public void Dispose() {}
+}

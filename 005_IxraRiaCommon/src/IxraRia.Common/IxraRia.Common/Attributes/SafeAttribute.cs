@@ -1,0 +1,6 @@
+namespace IxraRia.Common.Attributes;
+
+[AttributeUsage(AttributeTargets.Method, Inherited = false)]
+public sealed class SafeAttribute : Attribute
+{
+}

@@ -1,0 +1,6 @@
+namespace IxraRia.Common.Diagnostics;
+
+public interface IProcessInfoResolver
+{
+    string GetProcessName(int processId);
+}

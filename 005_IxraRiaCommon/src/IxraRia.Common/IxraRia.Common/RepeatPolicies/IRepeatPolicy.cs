@@ -1,0 +1,6 @@
+namespace IxraRia.Common.RepeatPolicies;
+
+public interface IRepeatPolicy
+{
+    RepeatPolicyResult Evaluate(int attempt);
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace IxraRia.Common.Threading
+{
+    public interface IPriorityTask
+    {
+        int Priority { get; set; }
+        DateTime CreatedAt { get; }
+    }
+}

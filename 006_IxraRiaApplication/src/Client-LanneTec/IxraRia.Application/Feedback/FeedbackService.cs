@@ -1,0 +1,8 @@
+namespace IxraRia.Application.Feedback;
+
+public enum FeedbackType
+{
+    Feedback,
+    BugReport,
+    AutoReport
+}

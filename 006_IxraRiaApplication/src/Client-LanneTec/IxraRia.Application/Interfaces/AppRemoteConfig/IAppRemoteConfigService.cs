@@ -1,0 +1,7 @@
+namespace IxraRia.Application.Interfaces;
+
+public interface IAppRemoteConfigService
+{
+        Task StartAsync();
+        Task StopAsync();
+}

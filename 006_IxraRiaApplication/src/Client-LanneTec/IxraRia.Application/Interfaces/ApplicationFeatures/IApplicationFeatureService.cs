@@ -1,0 +1,7 @@
+namespace IxraRia.Application.Interfaces;
+
+public interface IApplicationFeatureService
+{
+    Task EnsureInitialized();
+    bool IsFeatureEnabled(string featureName);
+}

@@ -1,0 +1,6 @@
+namespace IxraRia.Application.Interfaces;
+
+public interface IGracefulShutdown
+{
+    Task ShutdownAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,6 @@
+namespace IxraRia.Application.Interfaces;
+
+public interface ILegacyStorageMigrationService
+{
+    void RunIfNeeded();
+}

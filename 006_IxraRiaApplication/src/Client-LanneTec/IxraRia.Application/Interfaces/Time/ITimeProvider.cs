@@ -1,0 +1,7 @@
+namespace IxraRia.Application.Interfaces;
+
+public interface ITimeProvider
+{
+    DateTime UtcNow { get; }
+    TimeZoneInfo LocalTimeZone { get; }
+}

@@ -1,0 +1,6 @@
+namespace IxraRia.Application.Services;
+
+public interface INetworkStatusNotifier
+{
+    event Action<bool> Changed;
+}

@@ -1,0 +1,6 @@
+namespace IxraRia.Application.Interfaces;
+
+public interface IUploadHistoryPre4_10MigrationService
+{
+    void RunIfNeeded();
+}

@@ -1,0 +1,11 @@
+namespace IxraRia.Application.Interfaces;
+
+public class NetworkStatusEventArgs : EventArgs
+{
+    public NetworkStatusEventArgs(bool isConnected)
+    {
+        IsConnected = isConnected;
+    }
+
+    public bool IsConnected { get; }
+}

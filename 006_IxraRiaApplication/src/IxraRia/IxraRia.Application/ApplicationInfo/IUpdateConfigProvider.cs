@@ -1,0 +1,6 @@
+namespace IxraRia.Application.ApplicationInfo;
+
+public interface IUpdateConfigProvider
+{
+    UpdateConfig GetConfig();
+}

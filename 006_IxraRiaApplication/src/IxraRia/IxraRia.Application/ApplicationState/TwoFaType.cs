@@ -1,0 +1,9 @@
+namespace IxraRia.Application.ApplicationState;
+
+public enum TwoFaType
+{
+    App,
+    Email,
+    AllExhausted,
+    EmailExhausted
+}

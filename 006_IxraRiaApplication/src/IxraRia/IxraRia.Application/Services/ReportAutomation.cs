@@ -1,0 +1,61 @@
+using System.Diagnostics;
+using System.IO;
+using IxraRia.Application.Feedback;
+using IxraRia.Application.Interfaces;
+using IxraRia.Common.Logging;
+
+namespace IxraRia.Application.Services;
+
+public class ReportAutomation
+{
+	private readonly INetworkStatusService _networkStatusService;
+
+	private readonly IFeedbackService _reportService;
+
+	private readonly ILogger _logger = LogManager.GetLogger();
+
+	private readonly Timer _timer;
+
+	private static readonly TimeSpan DelayAfterStart = TimeSpan.FromMinutes(5.0);
+
+	private static readonly TimeSpan Period = TimeSpan.FromHours(0.5);
+
+	private static readonly TimeSpan OnErrorDelay = TimeSpan.FromMinutes(0.5);
+
+	public ReportAutomation(INetworkStatusService networkStatusService, IFeedbackService reportService)
+	{
+		_networkStatusService = networkStatusService;
+		_reportService = reportService;
+		_timer = new Timer(TimerCallback);
+	}
+
+	public void Start()
+	{
+		_timer.Change(DelayAfterStart, Period);
+		_logger.Info("ReportAutomation started");
+	}
+
+	private void TimerCallback(object state)
+	{
+		try
+		{
+			_networkStatusService.WaitConnection(Timeout.InfiniteTimeSpan);
+			string text = "Diagnostic report";
+			using Process process = Process.GetCurrentProcess();
+			TimeSpan lifeTime = DateTime.Now - process.StartTime;
+			_logger.Info("Sending diagnostics report...", lifeTime);
+			_reportService.SendFeedback(text, FeedbackType.AutoReport);
+		}
+		catch (IOException ex)
+		{
+			TimeSpan val2 = TimeSpan.FromMinutes(1.0);
+			_logger.Error(ex);
+			_timer.Change(val2, Period);
+		}
+		catch (Exception ex2)
+		{
+			_logger.Error(ex2);
+			_timer.Change(OnErrorDelay, Period);
+		}
+	}
+}

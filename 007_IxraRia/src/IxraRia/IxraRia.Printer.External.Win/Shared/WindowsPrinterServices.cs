@@ -1,0 +1,21 @@
+using Microsoft.Extensions.DependencyInjection;
+using IxraRia.Printer.External.Shared.Interfaces;
+using IxraRia.Printer.External.Win.Services;
+
+namespace IxraRia.Printer.External.Win;
+
+/// <summary>
+/// Registration for the Windows print pipeline.
+/// </summary>
+public static class WinPrinterServices
+{
+    public static void AddWinPrinter(this IServiceCollection services)
+    {
+        services.AddScoped<PrintingConfiguration>();
+        services.AddScoped<IPrintJobManager, PrintJobManager>();
+        services.AddScoped<IXpsToPdfConverter, XpsToPdfConverter>();
+        services.AddSingleton<ICommandLineService, CommandLineService>();
+        services.AddSingleton<IPrintingService, PrintingService>();
+        services.AddSingleton<IPrinterStatusProvider, WindowsPrinterStatusProvider>();
+    }
+}

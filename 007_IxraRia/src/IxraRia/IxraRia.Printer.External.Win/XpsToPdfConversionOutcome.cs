@@ -1,0 +1,8 @@
+namespace IxraRia.Printer.External.Win;
+
+public enum XpsToPdfConversionOutcome
+{
+    Converted,
+    Failed,
+    TimedOut
+}

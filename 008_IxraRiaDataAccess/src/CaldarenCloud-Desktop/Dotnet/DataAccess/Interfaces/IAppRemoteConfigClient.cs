@@ -1,0 +1,6 @@
+namespace IxraRia.DataAccess.Interfaces;
+
+public interface IAppRemoteConfigClient
+{
+    Task<string> DownloadAsync(CancellationToken cancellationToken);
+}

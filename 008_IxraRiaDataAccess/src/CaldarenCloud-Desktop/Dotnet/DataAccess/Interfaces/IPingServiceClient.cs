@@ -1,0 +1,6 @@
+namespace IxraRia.DataAccess.Interfaces;
+
+public interface IPingServiceClient
+{
+    Task Ping();
+}

@@ -1,0 +1,7 @@
+namespace IxraRia.DataAccess.Interfaces;
+
+public interface IServerReachabilityReporter
+{
+    void ReportResponseReceived();
+    void ReportNoResponse(Exception exception);
+}

@@ -1,0 +1,7 @@
+namespace IxraRia.DataAccess.Interfaces;
+
+public interface ISessionPauseResumeClient
+{
+    Task CheckSessionPauseStatus();
+    Task ResumeSession();
+}

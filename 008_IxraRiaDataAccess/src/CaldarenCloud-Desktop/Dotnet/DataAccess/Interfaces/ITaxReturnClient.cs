@@ -1,0 +1,6 @@
+namespace IxraRia.DataAccess.Interfaces;
+
+public interface ITaxReturnClient
+{
+    Task<long> CreateTaxReturn(long accountId, long documentId);
+}

@@ -1,0 +1,23 @@
+using Newtonsoft.Json;
+using IxraRia.Domain;
+using IxraRia.Domain.Entities;
+
+namespace IxraRia.DataAccess.Api.TaxReturns
+{
+    public class TaxReturnCreateResponse : APIBase.BaseJsonServerObject<TaxReturnCreateResponse>
+    {
+        [JsonProperty("tax_return")]
+        public required TaxReturnObject TaxReturn { get; init; }
+        
+
+        #region Nested and Inner Classes Definitions
+
+        public class TaxReturnObject
+        {
+            [JsonProperty("id")]
+            public required long Id { get; init; }
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,5 @@
+namespace IxraRia.DataAccess.Api.Accounts;
+
+internal class AccountsGetRequest
+{
+}

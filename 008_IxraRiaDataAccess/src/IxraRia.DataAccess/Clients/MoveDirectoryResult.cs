@@ -1,0 +1,7 @@
+namespace IxraRia.DataAccess.Clients
+{
+    public record MoveDirectoryResult(
+        long[]? MovedDocumentIds,
+        long[]? NotMovedDocumentIds
+    );
+}

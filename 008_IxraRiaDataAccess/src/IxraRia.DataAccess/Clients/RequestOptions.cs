@@ -1,0 +1,9 @@
+namespace IxraRia.DataAccess.Clients;
+
+public enum RequestOptions
+{
+	Auto,
+	Cache,
+	ForceUpdate,
+	Cloud
+}

@@ -1,0 +1,33 @@
+using Newtonsoft.Json;
+using IxraRia.DataAccess.Api.APIBase;
+using IxraRia.DataAccess.ErrorResponses.BaseData;
+
+namespace IxraRia.DataAccess.ErrorResponses;
+
+internal static class ChecksumValidationError
+{
+	internal class Response : BaseJsonServerObject<Response>
+	{
+		[JsonProperty("errors")]
+		public ChecksumValidationErrorData ErrorData { get; init; }
+
+		public bool IsCorrect => ErrorData?.IsCorrect ?? false;
+	}
+
+	internal class ChecksumValidationErrorData
+	{
+		[JsonProperty("general")]
+		public ResponseGeneralError General { get; init; }
+
+		[JsonProperty("validation")]
+		public ValidationData Validation { get; init; }
+
+		public bool IsCorrect => !string.IsNullOrEmpty(Validation?.ChecksumMismatch);
+	}
+
+	internal class ValidationData
+	{
+		[JsonProperty("checksum_mismatch")]
+		public string ChecksumMismatch { get; init; }
+	}
+}

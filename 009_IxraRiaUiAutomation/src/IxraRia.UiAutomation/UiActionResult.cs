@@ -1,0 +1,11 @@
+namespace IxraRia.UiAutomation;
+
+public enum UiActionResult
+{
+    Ok,
+    NotFound,
+    NotVisible,
+    NotEnabled,
+    NotInteractable,
+    AppNotReady,
+}

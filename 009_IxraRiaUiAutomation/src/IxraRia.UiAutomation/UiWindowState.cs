@@ -1,0 +1,9 @@
+namespace IxraRia.UiAutomation;
+
+public enum UiWindowState
+{
+    Normal,
+    Minimized,
+    Maximized,
+    FullScreen,
+}

@@ -1,0 +1,6 @@
+namespace IxraRia.Domain.WebActions;
+
+public class GetRedirectUrlResult(string redirectUrl)
+{
+    public string RedirectUrl { get; set; } = redirectUrl;
+}

@@ -1,0 +1,7 @@
+namespace IxraRia.Core.Domain.Entities;
+
+public enum SignatureStatus
+{
+	Unknown = 0,
+	Created, Signed, PartiallySigned, OptedOut, KbaFailed, Requested, Voided,
+}

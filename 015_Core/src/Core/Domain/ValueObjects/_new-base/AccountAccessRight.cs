@@ -1,0 +1,8 @@
+namespace IxraRia.Core.Domain.ValueObjects.New;
+
+public enum AccountAccessRight
+{
+	Forbidden,
+	Read,
+	ReadWrite
+}

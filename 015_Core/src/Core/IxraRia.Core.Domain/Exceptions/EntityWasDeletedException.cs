@@ -1,0 +1,9 @@
+namespace IxraRia.Core.Domain.Exceptions;
+
+[Serializable]
+public class EntityWasDeletedException : Exception
+{
+    public EntityWasDeletedException(string message)
+        : base(message)
+    { }
+}

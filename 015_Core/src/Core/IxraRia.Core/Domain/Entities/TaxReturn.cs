@@ -1,0 +1,7 @@
+namespace IxraRia.Core.Domain.Entities;
+
+public class TaxReturn
+{
+    public required long Id { get; init; }
+    public required string PreparationState { get; init; }
+}

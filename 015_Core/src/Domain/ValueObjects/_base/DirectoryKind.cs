@@ -1,0 +1,9 @@
+namespace IxraRia.Core.Domain.ValueObjects;
+
+public enum DirectoryKind
+{
+	Default,
+	ClientDefault,
+	AccountRoot,
+	Root,
+}

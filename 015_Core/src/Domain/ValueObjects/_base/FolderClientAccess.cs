@@ -1,0 +1,8 @@
+namespace IxraRia.Core.Domain.ValueObjects;
+
+public enum FolderClientAccess
+{
+	Read,
+	ReadWrite,
+	NoAccess
+}

@@ -1,0 +1,8 @@
+using IxraRia.Application.Initialization;
+
+namespace IxraRia.External.RpcServer.RpcHandlers;
+
+public sealed class GetInitializationStateRpcHandler(IApplicationInitializer initializer) : IRpcHandler
+{
+    public bool IsInitialized() => initializer.IsInitialized;
+}

@@ -1,0 +1,25 @@
+using System.Diagnostics;
+using IxraRia.Drive.Application.FileSystem.FileTree;
+using IxraRia.Drive.Application.Interfaces;
+
+namespace IxraRia.Drive.Application.FileSystem;
+
+/// <summary>
+/// The abstract account directory. This might be local action directory or cloud account directory. 
+/// </summary>
+public abstract class AccountNode : DirectoryNode
+{
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    private IAccountRootProvider _accountRootProvider;
+
+    /// <summary>
+    /// Root should not be empty for persistent accounts, it's synchronized from cloud.
+    /// Local root should be empty during sync session, actions would be added to root by file system watchers and search.
+    /// </summary>
+    public async Task EnsureNodeLoadedAsync(IFileTree fileTree)
+    {
+        var directory = await _accountRootProvider.GetAsync(AccountId);
+        if (!CloudId.HasValue && directory != null) fileTree.SetCloudId(this, directory.Id);
+        DirectoryClientAccess = directory?.DirectoryClientAccess;
+    }
+}

@@ -1,0 +1,8 @@
+namespace IxraRia.Drive.Application.Interfaces;
+
+public enum SyncServiceStatus
+{
+    Idle,
+    InProgress,
+    Paused
+}

@@ -1,0 +1,7 @@
+namespace IxraRia.Drive.Application.Services.Drive;
+
+public enum DriveConnectionState
+{
+    Connected,
+    Disconnected
+}

@@ -1,0 +1,9 @@
+namespace IxraRia.Drive.Application.Services.Drive;
+
+public enum DriveDriverError
+{
+    StartFailed,
+    NotInstalled,
+    VersionMismatch,
+    Unknown
+}

@@ -1,0 +1,8 @@
+namespace IxraRia.Drive.Application.Services.Drive;
+
+public enum DriveSyncState
+{
+    SyncInProgress,
+    Synced,
+    SyncIssues
+}

@@ -1,0 +1,12 @@
+namespace IxraRia.Drive.Application.Services.Drive;
+
+public enum MacDriveError
+{
+    GrpcStartFailed,
+    PortInUse,
+    ExtensionNotApproved,
+    ProviderNotFound,
+    DomainRegistrationFailed,
+    ConnectTimeout,
+    Unknown
+}

@@ -1,0 +1,6 @@
+namespace IxraRia.Drive.Application.Services.Sync.Outcome.PushHandlers;
+
+public interface IPushHandler
+{
+    Task<PushResult> Process(LocalChange change, CancellationToken cancellationToken = default);
+}

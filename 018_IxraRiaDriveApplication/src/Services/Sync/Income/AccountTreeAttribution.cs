@@ -1,0 +1,125 @@
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+using IxraRia.Application.Exceptions;
+using IxraRia.Common.Logging;
+
+namespace IxraRia.Drive.Application.Services.Sync.Income;
+
+public sealed class AccountTreeAttribution : IAccountTreeAttribution
+{
+    private readonly DirectoryResyncSettings _settings;
+    private readonly SyncSuspensionState _suspension;
+    private readonly ILogger _logger = LogManager.GetLogger();
+
+    private readonly Dictionary<long, AccountLedger> _ledgers = new();
+    private readonly object _ledgersLock = new();
+
+    public AccountTreeAttribution(DirectoryResyncSettings settings, SyncSuspensionState suspension)
+    {
+        _settings = settings;
+        _suspension = suspension;
+    }
+
+    public void RecordOwnChange(long accountId, long directoryCloudId)
+    {
+        lock (_ledgersLock)
+        {
+            LedgerFor(accountId).Claimed[directoryCloudId] = Stopwatch.GetTimestamp();
+        }
+    }
+
+    public void RecordForeignChange(long accountId)
+    {
+        lock (_ledgersLock)
+        {
+            var ledger = LedgerFor(accountId);
+            ledger.Claimed.Clear();
+            ledger.ForeignChangeSeenAtTimestamp = Stopwatch.GetTimestamp();
+        }
+    }
+
+    public bool IsExplainedWithout(long accountId, long directoryCloudId, DateTime knownWatermark,
+        DateTime currentWatermark)
+    {
+        if (knownWatermark == currentWatermark) return true;
+
+        lock (_ledgersLock)
+        {
+            if (!_ledgers.TryGetValue(accountId, out var ledger)) return false;
+
+            ledger.Forget(_settings.AttributionLifetime);
+            if (ledger.IsEmpty)
+            {
+                _ledgers.Remove(accountId);
+                return false;
+            }
+
+            var moveAt = ledger.Moves.FindIndex(move => move.Watermark == knownWatermark);
+            if (moveAt < 0) return false;
+
+            // Every move after the known one must be explained, and none of
+            // them by the directory being asked about, up to the move that
+            // reached the current watermark.
+            var moveExplained = false;
+            for (var i = moveAt + 1; i < ledger.Moves.Count; i++)
+            {
+                var later = ledger.Moves[i];
+                if (later.ExplainedBy is null || later.ExplainedBy.Contains(directoryCloudId)) return false;
+                if (later.Watermark == currentWatermark)
+                {
+                    moveExplained = true;
+                    break;
+                }
+            }
+
+            return moveExplained;
+        }
+    }
+
+    private AccountLedger LedgerFor(long accountId)
+    {
+        if (!_ledgers.TryGetValue(accountId, out var ledger))
+        {
+            ledger = new AccountLedger();
+            _ledgers[accountId] = ledger;
+        }
+
+        return ledger;
+    }
+
+    private sealed record TreeMove(DateTime Watermark, HashSet<long>? ExplainedBy, long ObservedAtTimestamp);
+
+    private sealed class AccountLedger
+    {
+        private const int MaxRecordedMoves = 64;
+
+        public List<TreeMove> Moves { get; } = [];
+        public Dictionary<long, long> Claimed { get; } = [];
+        public long? ForeignChangeSeenAtTimestamp { get; set; }
+        public int ObservedAtStandDownCount { get; set; }
+
+        public bool IsEmpty => Moves.Count == 0 && Claimed.Count == 0 && ForeignChangeSeenAtTimestamp is null;
+
+        public void Forget(TimeSpan lifetime)
+        {
+            Moves.RemoveAll(move => Stopwatch.GetElapsedTime(move.ObservedAtTimestamp) > lifetime);
+
+            var expiredClaims = Claimed
+                .Where(claim => Stopwatch.GetElapsedTime(claim.Value) > lifetime)
+                .Select(claim => claim.Key)
+                .ToList();
+            foreach (var claim in expiredClaims) Claimed.Remove(claim);
+
+            if (ForeignChangeSeenAtTimestamp is { } foreignChangeSeenAtTimestamp &&
+                Stopwatch.GetElapsedTime(foreignChangeSeenAtTimestamp) > lifetime)
+            {
+                ForeignChangeSeenAtTimestamp = null;
+            }
+        }
+
+        public void Trim()
+        {
+            if (Moves.Count > MaxRecordedMoves) Moves.RemoveRange(0, Moves.Count - MaxRecordedMoves);
+        }
+    }
+}

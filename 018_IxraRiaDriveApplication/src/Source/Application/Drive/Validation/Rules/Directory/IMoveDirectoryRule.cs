@@ -1,0 +1,6 @@
+namespace IxraRia.Drive.Application.Services.Validation;
+
+public interface IMoveDirectoryRule
+{
+    ValidateResult Validate(MetaDirectory directory, MetaDirectory targetDirectory);
+}

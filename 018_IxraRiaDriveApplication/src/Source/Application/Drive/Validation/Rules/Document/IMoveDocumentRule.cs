@@ -1,0 +1,6 @@
+namespace IxraRia.Drive.Application.Services.Validation;
+
+public interface IMoveDocumentRule
+{
+    ValidateResult Validate(MetaDocument document, MetaDirectory targetDirectory);
+}

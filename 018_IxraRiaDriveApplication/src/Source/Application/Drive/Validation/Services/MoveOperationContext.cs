@@ -1,0 +1,3 @@
+namespace IxraRia.Drive.Application.Services.Validation;
+
+public class MoveOperationContext;
