@@ -60,7 +60,8 @@ namespace IxraRia.XpsToPdf.External.Win.XpsUtils
                         pdfPage.Width = XUnit.FromPoint(logicalWidth * PdfPointsPerInch / WpfLogicalDpi);
                         pdfPage.Height = XUnit.FromPoint(logicalHeight * PdfPointsPerInch / WpfLogicalDpi);
 
-                        using (var xImage = XImage.FromBitmapSource(bitmap))
+                        using (var pngStream = EncodeAsPng(bitmap))
+                        using (var xImage = XImage.FromStream(pngStream))
                         using (var graphics = XGraphics.FromPdfPage(pdfPage))
                         {
                             // The image is stretched over the whole page from the top-left corner.
@@ -71,6 +72,17 @@ namespace IxraRia.XpsToPdf.External.Win.XpsUtils
                     pdfDocument.Save(pdfPath);
                 }
             }
+        }
+
+        // The served PDFsharp (Core build) has no XImage.FromBitmapSource; the page bitmap is handed over as PNG.
+        private static MemoryStream EncodeAsPng(BitmapSource bitmap)
+        {
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(bitmap));
+            var stream = new MemoryStream();
+            encoder.Save(stream);
+            stream.Position = 0;
+            return stream;
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Runtime.CompilerServices;
 using IxraRia.Common.IO;
+using IxraRia.Common.Logging.Diagnostics;
 using IxraRia.Common.Telemetry;
 
 namespace IxraRia.Common.Logging;
@@ -184,10 +185,18 @@ public static class LogManager
 	{
 		return LoggerFactory.Create(builder =>
 		{
-			builder.AddSerilog(SerilogConfigurator.BuildFileLogger(logFolder, logOptions.ArchiveName, hasSync: true), dispose: true);
+			builder.AddSerilog(SerilogConfigurator.BuildFileLogger(logFolder, logOptions.EnableTracing), dispose: true);
 
-			builder.AddSentry(options => new SentryConfiguration().Apply(options, logOptions.ExceptionFilter,
-				sentryRateLimit!.Throttle, logOptions.Vendor, logOptions.ManagedInstall));
+			if (sentryRateLimit != null)
+			{
+				builder.AddSentry(options => new SentryConfiguration().Apply(options, logOptions.ExceptionFilter,
+					sentryRateLimit.Throttle, logOptions.Vendor, logOptions.ManagedInstall));
+			}
+
+			if (logOptions.EnableDiagnosticLogging)
+			{
+				builder.AddDiagnostics();
+			}
 
 			if (logOptions.Observer != null)
 			{

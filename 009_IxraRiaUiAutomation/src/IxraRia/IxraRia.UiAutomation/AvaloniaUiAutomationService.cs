@@ -25,6 +25,7 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using IxraRia.Common.Logging;
+using Pointer = Avalonia.Input.Pointer;
 
 namespace IxraRia.UiAutomation;
 

@@ -2,7 +2,11 @@ using IxraRia.Configuration.Deployment;
 using IxraRia.Configuration.Instance;
 using IxraRia.Configuration.Utils;
 
-namespace IxraRia.Configuration.ApplicationInfo;
+namespace IxraRia.Configuration;
+
+// Reached as ApplicationInfo.IxraRiaData / ApplicationInfo.StaticAppInfo after using IxraRia.Configuration.
+public static partial class ApplicationInfo
+{
 
 /// <summary>
 /// Resolves user-level (<see cref="AppDataDir"/>) and system-level (<see cref="CommonAppDataDir"/>) folders.
@@ -104,4 +108,5 @@ public static class IxraRiaData
         OperatingSystem.IsWindows()
             ? Path.Combine(UserProfile.ResolveCurrentUserProfilePath(), "AppData", "Roaming")
             : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+}
 }

@@ -3,7 +3,11 @@ using System.Reflection;
 
 using IxraRia.Common.ApplicationInfo;
 
-namespace IxraRia.Configuration.ApplicationInfo;
+namespace IxraRia.Configuration;
+
+// Reached as ApplicationInfo.IxraRiaData / ApplicationInfo.StaticAppInfo after using IxraRia.Configuration.
+public static partial class ApplicationInfo
+{
 
 /// <summary>
 /// Static metadata about the current application.
@@ -65,4 +69,5 @@ public static class StaticAppInfo
     public static bool IsMacApp => OperatingSystem.IsMacOS();
 
     public static string OsType => IsWindowsApp ? "Windows" : IsMacApp ? "MacOS" : "Unknown";
+}
 }

@@ -3,6 +3,8 @@ using Microsoft.Extensions.Logging;
 
 namespace IxraRia.Common.Logging.Diagnostics;
 
+using ILogger = Microsoft.Extensions.Logging.ILogger;
+
 /// <summary>
 /// Captures exceptions that are logged to be displayed in the application
 /// </summary>

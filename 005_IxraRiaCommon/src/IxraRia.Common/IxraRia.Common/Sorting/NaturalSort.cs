@@ -41,7 +41,7 @@ public static partial class NaturalSort
             var tokenIndex = 0;
             while (tokenIndex < tokensCommonCount)
             {
-                if (xTokens[tokenIndex] == yTokens[tokenIndex])
+                if (_keyComparer.Equals(xTokens[tokenIndex], yTokens[tokenIndex]))
                 {
                     // same token, nothing to compare, continue iteration
                 }

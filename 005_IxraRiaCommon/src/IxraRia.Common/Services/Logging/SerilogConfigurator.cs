@@ -29,7 +29,7 @@ internal static class SerilogConfigurator
 
     private static string ProcessName => Process.GetCurrentProcess().ProcessName;
 
-    public static ILogger BuildConsoleLogger()
+    public static Serilog.ILogger BuildConsoleLogger()
     {
         return new LoggerConfiguration()
             .MinimumLevel.Verbose()
@@ -40,7 +40,7 @@ internal static class SerilogConfigurator
             .CreateLogger();
     }
 
-    public static ILogger BuildFileLogger(string logFolder, bool enableTracing)
+    public static Serilog.ILogger BuildFileLogger(string logFolder, bool enableTracing)
     {
         var routedLoggerNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {

@@ -88,7 +88,7 @@ public static class CommandLineUtils
                 process.WaitForExit();
             }
 
-            Logger.Info($"Process '{commandLine}' completed. Exit code: {process.ExitCode}. Elapsed: {stopwatch.Elapsed}.", measure: true);
+            Logger.Info($"Process '{commandLine}' completed. Exit code: {process.ExitCode}. Elapsed: {stopwatch.Elapsed}.");
             LogProcessOutput(processPath, stdOutBuffer, stdErrorBuffer);
             cancellationToken.ThrowIfCancellationRequested();
 

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using System.ComponentModel;
-using IxraRia.Common.Serializers;
 using IxraRia.Core.Domain.Entities.Base;
 using IxraRia.Core.Domain.ValueObjects;
 
