@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Collections;
 using System.Globalization;
 
@@ -53,5 +54,11 @@ public static class ObjectLoggingExtensions
             IFormattable formattable => formattable.ToString(null, CultureInfo.InvariantCulture),
             _ => value.ToString() ?? string.Empty
         };
+    }
+
+    /// <summary>The value with its name, as a log line writes a variable: <c>Name: Value</c>.</summary>
+    public static string ToLoggedVar(this object? value, [CallerArgumentExpression(nameof(value))] string? name = null)
+    {
+        return $"{name}: {value.ToLogString(true)}";
     }
 }

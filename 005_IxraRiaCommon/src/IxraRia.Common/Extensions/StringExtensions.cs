@@ -15,4 +15,11 @@ public static class StringExtensions
     {
         return string.IsNullOrEmpty(text) ? string.Empty : " " + text;
     }
+
+    /// <summary>The URL with the query parameter added (its value escaped).</summary>
+    public static string AddUrlParameter(this string url, string name, string value)
+    {
+        var separator = url.Contains('?') ? "&" : "?";
+        return $"{url}{separator}{Uri.EscapeDataString(name)}={Uri.EscapeDataString(value)}";
+    }
 }

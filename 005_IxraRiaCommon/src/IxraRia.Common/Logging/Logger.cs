@@ -64,7 +64,11 @@ internal class Logger : ILogger
 	/// <summary>
 	/// Writes an information-level message with named up to 4 arguments.
 	/// </summary>
-	public void Info(string message, object? var1 = null, object? var2 = null, object? var3 = null, object? var4 = null, [CallerArgumentExpression(nameof(var1))] string? var1Name = null, [CallerArgumentExpression(nameof(var2))] string? var2Name = null, [CallerArgumentExpression(nameof(var3))] string? var3Name = null, [CallerArgumentExpression(nameof(var4))] string? var4Name = null, [CallerMemberName] string callerName = "", bool limitCollections = true)
+	/// <param name="flush">
+	/// The line must be in the log file when the call returns. The file sinks of <see cref="SerilogConfigurator"/>
+	/// are unbuffered and write every line through as it is logged, so a flushed line needs no further step.
+	/// </param>
+	public void Info(string message, object? var1 = null, object? var2 = null, object? var3 = null, object? var4 = null, [CallerArgumentExpression(nameof(var1))] string? var1Name = null, [CallerArgumentExpression(nameof(var2))] string? var2Name = null, [CallerArgumentExpression(nameof(var3))] string? var3Name = null, [CallerArgumentExpression(nameof(var4))] string? var4Name = null, [CallerMemberName] string callerName = "", bool limitCollections = true, bool flush = false)
 	{
 		Log(LogLevel.Information, message, var1, var2, var3, var4, var1Name, var2Name, var3Name, var4Name, callerName: callerName, limitCollections: limitCollections);
 	}

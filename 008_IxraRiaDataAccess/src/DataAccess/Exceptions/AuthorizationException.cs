@@ -35,7 +35,7 @@ public class AuthorizationException : Exception
     // The reason is shown only when no error code is set; the HTTP status is appended when known.
     private static string BuildMessage(AuthorizationErrorCodes authErrorCode, string? reason, AuthorizationFailureContext? failureContext)
     {
-        var code = authErrorCode is AuthorizationErrorCodes.NotSet && reason is not null
+        var code = authErrorCode is AuthorizationErrorCodes.Unknown && reason is not null
             ? $"'{reason}'"
             : authErrorCode.ToString();
 

@@ -10,4 +10,6 @@ public static class HttpStatusCodeExtensions
     }
 
     public static bool IsServerError(this HttpStatusCode statusCode) => IsInRange(statusCode, 500, 599);
+
+    public static bool IsUnprocessableEntity(this HttpStatusCode statusCode) => statusCode == HttpStatusCode.UnprocessableEntity;
 }

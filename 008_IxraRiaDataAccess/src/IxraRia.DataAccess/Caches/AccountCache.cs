@@ -17,9 +17,9 @@ namespace IxraRia.DataAccess.Caches
                 targetFolderPath,                                
                 firmName,
                 userId,
-                fileName: "Account",
-                cacheDataSchemeVersion: CacheDataSchemeVersion,
-                cacheExpiryTime: TimeSpan.FromSeconds(5));
+                CacheName: "Account",
+                CurrentVersion: CacheDataSchemeVersion,
+                SaveDelay: TimeSpan.FromSeconds(5));
 
             _cache = new Cache<Account>(cacheConfig);
 

@@ -4,6 +4,7 @@ using IxraRia.Common.Logging;
 using IxraRia.Core.Domain.Entities;
 using IxraRia.Core.Domain.Entities.Base;
 using IxraRia.DataAccess.Interfaces;
+using Directory = IxraRia.Core.Domain.Entities.Directory;
 
 namespace IxraRia.DataAccess.Caches;
 

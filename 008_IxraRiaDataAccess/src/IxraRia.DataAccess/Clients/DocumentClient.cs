@@ -2,14 +2,13 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
 using System.Net;
 using Polly.Retry;
-using IxraRia.Common.Exceptions;
 using IxraRia.Common.Extensions;
 using IxraRia.Common.Logging;
 using IxraRia.Core.Domain;
 using IxraRia.Core.Domain.Entities;
 using IxraRia.Core.Domain.Exceptions;
 using IxraRia.DataAccess.Api.APIBase;
-using IxraRia.DataAccess.Api.Directories.MoveNodeRequest;
+using static IxraRia.DataAccess.Api.Directories.MoveNodeRequest;
 using IxraRia.DataAccess.Api.Documents;
 using IxraRia.DataAccess.Caches;
 using IxraRia.DataAccess.Exceptions;
@@ -41,7 +40,7 @@ internal class DocumentClient : ClientBase, IDocumentClient
             var createRequest = GetCreateDocumentsRequest(notifyClient, args.DtoList.ToArray());
             var response = await ApiCallWrapper.ExecuteApiCall(x =>
                 x.CreateDocument(args.AccountId, createRequest));
-            var createdDocuments = response.ConvertDocumentsResponse();
+            var createdDocuments = DocumentConverters.ConvertDocumentsResponse(response);
             if (createdDocuments.Count == 0)
                 return [];
 
@@ -290,7 +289,7 @@ internal class DocumentClient : ClientBase, IDocumentClient
     public async Task<List<Document>> GetDocumentsByIds(IEnumerable<long> documentIds)
     {
         var response = await ApiCallWrapper.ExecuteApiCall(x => x.GetDocumentsByIds(documentIds));
-        var documents = response.ConvertV3ResponseToList();
+        var documents = DocumentConverters.ConvertV3ResponseToList(response);
 
         using (await Locker.WriteLockAsync())
         {
@@ -340,7 +339,7 @@ internal class DocumentClient : ClientBase, IDocumentClient
                                     + $"GetDocuments(accountId: {accountId}, parentId: {parentId}, pageSize: {pageSize},  pageNum: {pageNum}).");
             }
 
-            var documents = response.ConvertV3ResponseToList();
+            var documents = DocumentConverters.ConvertV3ResponseToList(response);
             foreach (var doc in documents)
                 result[doc.Id] = doc;
 

@@ -16,13 +16,13 @@ namespace IxraRia.DataAccess.Clients
 
         public async Task<AuthenticationResult> LogIn(LoginArgs loginArgs)
         {
-            var loginResponse = await ApiCallWrapper.ExecuteApiCall(x => x.SignIn(loginArgs), isUserConnected: true);
+            var loginResponse = await ApiCallWrapper.ExecuteApiCall(x => x.SignIn(loginArgs), authRequired: true);
             return LoginDataConverters.ConvertLoginResponse(loginResponse);
         }
 
         public Task DeleteCurrentAuthToken()
         {
-            return ApiCallWrapper.ExecuteApiCall(api => api.DeleteCurrentAuthToken(), isUserConnected: true);
+            return ApiCallWrapper.ExecuteApiCall(api => api.DeleteCurrentAuthToken(), authRequired: true);
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace IxraRia.DataAccess.Clients
         /// </summary>
         public Task DeleteAuthToken(RevokeAuthTokenArgs args)
         {
-            return ApiCallWrapper.ExecuteApiCall(api => DeleteAuthTokenRenewingIfExpired(api, args), isUserConnected: false);
+            return ApiCallWrapper.ExecuteApiCall(api => DeleteAuthTokenRenewingIfExpired(api, args), authRequired: false);
         }
 
         private static async Task DeleteAuthTokenRenewingIfExpired(IApi api, RevokeAuthTokenArgs args)
@@ -48,14 +48,14 @@ namespace IxraRia.DataAccess.Clients
 
         public async Task<License> GetCurrentLicense()
         {
-            var licenseResponse = await ApiCallWrapper.ExecuteApiCall(x => x.GetLicense(), isUserConnected: true);
+            var licenseResponse = await ApiCallWrapper.ExecuteApiCall(x => x.GetLicense(), authRequired: true);
 
             return LoginDataConverters.ConvertCurrentActorResponse(licenseResponse);
         }
 
         public async Task<CurrentActor> GetCurrentActor()
         {
-            var response = await ApiCallWrapper.ExecuteApiCall(x => x.GetCurrentActor(), isUserConnected: true);
+            var response = await ApiCallWrapper.ExecuteApiCall(x => x.GetCurrentActor(), authRequired: true);
 
             var currentActor = LoginDataConverters.ConvertCurrentActorResponse(response);
 
@@ -64,14 +64,14 @@ namespace IxraRia.DataAccess.Clients
 
         public async Task<TwoFaCodeRequestResult> RequestSmsCode(LoginArgs loginArgs)
         {
-            var response = await ApiCallWrapper.ExecuteApiCall(x => x.RequestSmsCode(loginArgs), isUserConnected: true);
+            var response = await ApiCallWrapper.ExecuteApiCall(x => x.RequestSmsCode(loginArgs), authRequired: true);
 
             return LoginDataConverters.ConvertRequestCodeResponse(response);
         }
 
         public async Task<TwoFaCodeRequestResult> RequestEmailCode(LoginArgs loginArgs)
         {
-            var response = await ApiCallWrapper.ExecuteApiCall(x => x.RequestEmailCode(loginArgs), isUserConnected: true);
+            var response = await ApiCallWrapper.ExecuteApiCall(x => x.RequestEmailCode(loginArgs), authRequired: true);
 
             return LoginDataConverters.ConvertRequestCodeResponse(response);
         }

@@ -13,7 +13,7 @@ namespace IxraRia.DataAccess.Clients
 
         public Task<Uri> GenerateWebActionUrl(IWebAction webAction)
         {
-            return ApiCallWrapper.ExecuteApiCall(x => x.GetPreAuthenticatedWebActionUrl(webAction), isUserConnected: true);
+            return ApiCallWrapper.ExecuteApiCall(x => x.GetPreAuthenticatedWebActionUrl(webAction), authRequired: true);
         }
     }
 }

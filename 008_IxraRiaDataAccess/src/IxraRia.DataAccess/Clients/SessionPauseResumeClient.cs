@@ -11,12 +11,12 @@ namespace IxraRia.DataAccess.Clients
 
         public async Task CheckSessionPauseStatus()
         {
-            await ApiCallWrapper.ExecuteApiCall(x => x.CheckSessionPauseStatus(), isUserConnected: true);
+            await ApiCallWrapper.ExecuteApiCall(x => x.CheckSessionPauseStatus(), authRequired: true);
         }
 
         public async Task ResumeSession()
         {
-            await ApiCallWrapper.ExecuteApiCall(x => x.ResumeSession(), isUserConnected: true);
+            await ApiCallWrapper.ExecuteApiCall(x => x.ResumeSession(), authRequired: true);
         }
     }
 }

@@ -20,7 +20,7 @@ namespace IxraRia.DataAccess.Clients
         {
             downloadPath.ThrowIfArgumentNull(nameof(downloadPath));
             return await ApiCallWrapper.ExecuteApiCall(
-                x => x.ResolveStorageUrl(downloadPath, cancellationToken), isUserConnected: true);
+                x => x.ResolveStorageUrl(downloadPath, cancellationToken), authRequired: true);
         }
 
         public async Task<byte[]> DownloadRange(
@@ -31,7 +31,7 @@ namespace IxraRia.DataAccess.Clients
         {
             storageUrl.ThrowIfArgumentNull(nameof(storageUrl));
             return await ApiCallWrapper.ExecuteApiCall(
-                x => x.DownloadStorageRange(storageUrl, rangeFrom, rangeTo, cancellationToken), isUserConnected: true);
+                x => x.DownloadStorageRange(storageUrl, rangeFrom, rangeTo, cancellationToken), authRequired: true);
         }
 
         public async Task DownloadContent(
@@ -42,7 +42,7 @@ namespace IxraRia.DataAccess.Clients
             storageUrl.ThrowIfArgumentNull(nameof(storageUrl));
             destinationPath.ThrowIfArgumentNull(nameof(destinationPath));
             await ApiCallWrapper.ExecuteApiCall(
-                x => x.DownloadStorageContent(storageUrl, destinationPath, cancellationToken), isUserConnected: true);
+                x => x.DownloadStorageContent(storageUrl, destinationPath, cancellationToken), authRequired: true);
         }
     }
 }

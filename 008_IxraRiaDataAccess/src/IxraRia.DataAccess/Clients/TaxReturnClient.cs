@@ -14,7 +14,7 @@ namespace IxraRia.DataAccess.Clients
         public async Task<long> CreateTaxReturn(long accountId, long documentId)
         {
             var response = await ApiCallWrapper.ExecuteApiCall(
-                x => x.CreateTaxReturn(accountId, documentId), isUserConnected: true);
+                x => x.CreateTaxReturn(accountId, documentId), authRequired: true);
             return response.TaxReturn.Id;
         }
     }

@@ -30,7 +30,7 @@ namespace IxraRia.DataAccess.Clients
 
         public async Task<ReleaseInfo> GetReleaseInfo(CancellationToken cancellationToken = default)
         {
-            using var httpClient = new HttpClient(LanneTecHttpHandler.Create(ignoreSslErrors: false, useProxy: false));
+            using var httpClient = new HttpClient(LanneTecHttpHandler.Create());
             httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(_userAgent);
 
             var response = await httpClient.GetAsync(_releaseInfoUri, cancellationToken)
@@ -63,7 +63,7 @@ namespace IxraRia.DataAccess.Clients
         {
             var tempDestination = destination + ".tmp";
 
-            using var httpClient = new HttpClient(LanneTecHttpHandler.Create(ignoreSslErrors: false, useProxy: false));
+            using var httpClient = new HttpClient(LanneTecHttpHandler.Create());
             httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(_userAgent);
 
             await using (var stream = await httpClient.GetStreamAsync(uri))

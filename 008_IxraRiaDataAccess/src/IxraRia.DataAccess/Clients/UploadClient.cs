@@ -23,7 +23,7 @@ namespace IxraRia.DataAccess.Clients
             blobContentPath.ThrowIfArgumentNull(nameof(blobContentPath));
             fileName.ThrowIfArgumentNull(nameof(fileName));
             var response = await ApiCallWrapper.ExecuteApiCall(
-                x => x.UploadBlob(blobContentPath, fileName, null, progress, cancellationToken), isUserConnected: true);
+                x => x.UploadBlob(blobContentPath, fileName, null, progress, cancellationToken), authRequired: true);
 
             return new UploadBlobResult(
                 response.Blob!.SignedId,
@@ -33,7 +33,7 @@ namespace IxraRia.DataAccess.Clients
         public async Task DeleteBlob(string blobId, CancellationToken cancellationToken = default)
         {
             await ApiCallWrapper.ExecuteApiCall(
-                x => x.DeleteBlob(blobId, cancellationToken), isUserConnected: true);
+                x => x.DeleteBlob(blobId, cancellationToken), authRequired: true);
         }
 
         public async Task<PresignedBlob> CreatePresignedBlob(string blobContentPath, string fileName, CancellationToken cancellationToken = default)
@@ -46,7 +46,7 @@ namespace IxraRia.DataAccess.Clients
             var checksumBase64 = await ComputeMd5Base64(blobContentPath, cancellationToken);
 
             var response = await ApiCallWrapper.ExecuteApiCall(
-                x => x.CreateBlobV3(fileName, contentType, checksumBase64, byteSize, cancellationToken), isUserConnected: true);
+                x => x.CreateBlobV3(fileName, contentType, checksumBase64, byteSize, cancellationToken), authRequired: true);
 
             return new PresignedBlob
             {
@@ -63,7 +63,7 @@ namespace IxraRia.DataAccess.Clients
             blobContentPath.ThrowIfArgumentNull(nameof(blobContentPath));
 
             await ApiCallWrapper.ExecuteApiCall(
-                x => x.UploadBlobDirect(presignedBlob.DirectUploadUrl, presignedBlob.DirectUploadHeaders, blobContentPath, progress, cancellationToken), isUserConnected: true);
+                x => x.UploadBlobDirect(presignedBlob.DirectUploadUrl, presignedBlob.DirectUploadHeaders, blobContentPath, progress, cancellationToken), authRequired: true);
         }
 
         public async Task<BlobStatusInfo> GetBlobStatus(string blobId, CancellationToken cancellationToken = default)
@@ -71,7 +71,7 @@ namespace IxraRia.DataAccess.Clients
             blobId.ThrowIfArgumentNull(nameof(blobId));
 
             var response = await ApiCallWrapper.ExecuteApiCall(
-                x => x.GetBlobV3(blobId, cancellationToken), isUserConnected: true);
+                x => x.GetBlobV3(blobId, cancellationToken), authRequired: true);
 
             return new BlobStatusInfo
             {

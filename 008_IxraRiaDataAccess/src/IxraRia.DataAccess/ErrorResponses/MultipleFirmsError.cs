@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using IxraRia.DataAccess.Api.APIBase;
 
 namespace IxraRia.DataAccess.ErrorResponses;

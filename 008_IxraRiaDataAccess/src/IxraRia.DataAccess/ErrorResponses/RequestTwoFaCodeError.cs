@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using System.Diagnostics.CodeAnalysis;
 using IxraRia.DataAccess.Api.APIBase;
 using IxraRia.DataAccess.Exceptions;

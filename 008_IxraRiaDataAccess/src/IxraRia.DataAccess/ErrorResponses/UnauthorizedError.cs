@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using IxraRia.DataAccess.Api.APIBase;
 using IxraRia.DataAccess.ErrorResponses.BaseData;
 using IxraRia.DataAccess.Exceptions;

@@ -1,3 +1,4 @@
+using System.Net;
 namespace IxraRia.DataAccess.Exceptions;
 
 [Serializable]

@@ -23,7 +23,6 @@ using IxraRia.Core.Domain.Exceptions;
 using IxraRia.DataAccess.Api;
 using IxraRia.DataAccess.Api.Accounts;
 using IxraRia.DataAccess.Api.APIBase;
-using IxraRia.DataAccess.Api.Blob;
 using IxraRia.DataAccess.Api.Contacts;
 using IxraRia.DataAccess.Api.Countries;
 using IxraRia.DataAccess.Api.Directories;
@@ -480,7 +479,7 @@ namespace IxraRia.DataAccess.Api
                                     {
                                         case AuthorizationErrorCodes.TwoFaNeedCode:
                                         case AuthorizationErrorCodes.TwoFaNeedEmailCode:
-                                            var type = errorCode == AuthorizationErrorCodes.TwoFaNeedCode ? TwoFaType.Sms : TwoFaType.Email;
+                                            var type = errorCode == AuthorizationErrorCodes.TwoFaNeedCode ? TwoFaType.App : TwoFaType.Email;
                                             throw new TwoFaRequiredException(type, errorResponse.IsSms2FAEnabled, errorResponse.FirmId, errorResponse.FirmMail);
                                         case AuthorizationErrorCodes.ExternalAuthMultipleFirms:
                                             if (BaseJsonServerObject<MultipleFirmsError>.TryParse(response, out var multipleFirmsResponse) &&
@@ -780,7 +779,7 @@ namespace IxraRia.DataAccess.Api
 
             try
             {
-                using var client = new HttpClient(LanneTecHttpHandler.Create(compressed: true));
+                using var client = new HttpClient(LanneTecHttpHandler.Create(decompress: true));
                 client.Timeout = _connectionInfo.UploadTimeout;
                 AddAuthorizationToken(client);
                 client.DefaultRequestHeaders.UserAgent.ParseAdd(_userAgent);
@@ -877,7 +876,7 @@ namespace IxraRia.DataAccess.Api
 
             try
             {
-                using var client = new HttpClient(LanneTecHttpHandler.Create(compressed: true));
+                using var client = new HttpClient(LanneTecHttpHandler.Create(decompress: true));
                 client.Timeout = _connectionInfo.UploadTimeout;
                 client.DefaultRequestHeaders.UserAgent.ParseAdd(_userAgent);
 
@@ -1205,7 +1204,7 @@ namespace IxraRia.DataAccess.Api
 
             try
             {
-                using var client = new HttpClient(LanneTecHttpHandler.Create(compressed: true));
+                using var client = new HttpClient(LanneTecHttpHandler.Create(decompress: true));
                 client.Timeout = _connectionInfo.DownloadTimeout;
                 AddAuthorizationToken(client);
                 client.DefaultRequestHeaders.UserAgent.ParseAdd(_userAgent);
@@ -1224,7 +1223,7 @@ namespace IxraRia.DataAccess.Api
                 await using var fs = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None);
                 await response.Content.CopyToAsync(fs, cancellationToken);
 
-                _logger.Info($"File downloaded successfully. Path: '{destinationPath}'.", verify: true);
+                _logger.Info($"File downloaded successfully. Path: '{destinationPath}'.");
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
@@ -1275,7 +1274,7 @@ namespace IxraRia.DataAccess.Api
 
             try
             {
-                using var client = new HttpClient(LanneTecHttpHandler.Create(compressed: false));
+                using var client = new HttpClient(LanneTecHttpHandler.Create(allowAutoRedirect: false));
                 client.Timeout = _connectionInfo.RequestTimeout;
                 AddAuthorizationToken(client);
                 client.DefaultRequestHeaders.UserAgent.ParseAdd(_userAgent);
@@ -1369,7 +1368,7 @@ namespace IxraRia.DataAccess.Api
 
             try
             {
-                using var client = new HttpClient(LanneTecHttpHandler.Create(compressed: true));
+                using var client = new HttpClient(LanneTecHttpHandler.Create(decompress: true));
                 client.Timeout = _connectionInfo.DownloadTimeout;
                 client.DefaultRequestHeaders.UserAgent.ParseAdd(_userAgent);
 
@@ -1478,7 +1477,7 @@ namespace IxraRia.DataAccess.Api
             _logger.Trace("Request started", requestId, "POST", requestUrl);
             var stopwatch = Stopwatch.StartNew();
 
-            using var client = new HttpClient(LanneTecHttpHandler.Create(compressed: true));
+            using var client = new HttpClient(LanneTecHttpHandler.Create(decompress: true));
             client.Timeout = _connectionInfo.UploadTimeout;
             client.DefaultRequestHeaders.UserAgent.ParseAdd(_userAgent);
             client.DefaultRequestHeaders.Add("X-RequestId", requestId);
@@ -1662,7 +1661,7 @@ namespace IxraRia.DataAccess.Api
         {
             return codeType switch
             {
-                TwoFaCodeType.AuthApp => "auth_app",
+                TwoFaCodeType.App => "auth_app",
                 TwoFaCodeType.Sms => "sms",
                 TwoFaCodeType.Email => "email",
                 _ => null

@@ -96,8 +96,8 @@ namespace IxraRia.DataAccess.Api.Documents
         private static FilePolicy CreateFilePolicyForDocument(DocumentV3 document)
         {
             var filePermissions = FilePermissions.None;
-            if (document.Policy.CanUpdate) filePermissions |= FilePermissions.CanRename;
-            if (document.Policy.CanDestroy) filePermissions |= FilePermissions.CanDelete;
+            if (document.Policy.CanUpdate) filePermissions |= FilePermissions.CanUpdate;
+            if (document.Policy.CanDestroy) filePermissions |= FilePermissions.CanDestroy;
             if (document.Policy.CanCancelSignatureRequest) filePermissions |= FilePermissions.CanCancelSignatureRequest;
             if (document.Policy.CanCreateSignatureRequest) filePermissions |= FilePermissions.CanCreateSignatureRequest;
             if (document.Policy.CanDownload) filePermissions |= FilePermissions.CanDownload;

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using IxraRia.Domain;
-using IxraRia.Domain.Entities;
 
 namespace IxraRia.DataAccess.Api.TaxReturns
 {

@@ -22,7 +22,7 @@ internal class GetDocumentRequest
     public async Task<Response> Run()
     {
         var url = api.BaseUrl + string.Format(Path, account_id, id);
-        var result = await api.Get(url);
+        var result = await api.Get(url, authRequired: true);
         return (Response)Response.FromJson(result.Response);
     }
 

@@ -22,7 +22,7 @@ internal class UpdateDocumentRequest : BaseJsonServerObject<DocumentDtoV1>
     public async Task<DocumentDtoV1> Run()
     {
         var url = api.BaseUrl + $"/v1/clients/{account_id}/documents/{id}";
-        var result = await api.Patch(url, args.ToJson());
+        var result = await api.Patch(url, args.ToJson(), authRequired: true);
         return (DocumentDtoV1)FromJson(result.Response);
     }
 

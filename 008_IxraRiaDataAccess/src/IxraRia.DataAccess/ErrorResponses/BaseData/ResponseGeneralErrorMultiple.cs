@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 namespace IxraRia.DataAccess.ErrorResponses.BaseData;
 
 internal class ResponseGeneralErrorMultiple : ResponseGeneralErrorAbstract {

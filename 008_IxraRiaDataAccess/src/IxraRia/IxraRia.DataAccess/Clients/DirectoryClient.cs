@@ -13,6 +13,7 @@ using IxraRia.DataAccess.Caches;
 using IxraRia.DataAccess.Exceptions;
 using IxraRia.DataAccess.Interfaces;
 using IxraRia.DataAccess.Tools;
+using Directory = IxraRia.Core.Domain.Entities.Directory;
 
 namespace IxraRia.DataAccess.Clients
 {
@@ -154,10 +155,10 @@ namespace IxraRia.DataAccess.Clients
                     api.GetDirectoriesByIds(accountToRefreshAfterMove, new[] { id }));
 
                 if (directoriesResponse?.Directories is null || directoriesResponse.Directories.Count == 0)
-                    return new MoveDirectoryResult { Status = moveResponse.Status };
+                    return new MoveDirectoryResult(moveResponse.MovedDocumentIds, moveResponse.NotMovedDocumentIds) { Status = moveResponse.Status };
 
                 var directories = DirectoryConverters.ConvertGetDirectoryResponse(directoriesResponse);
-                return new MoveDirectoryResult
+                return new MoveDirectoryResult(moveResponse.MovedDocumentIds, moveResponse.NotMovedDocumentIds)
                 {
                     Status = moveResponse.Status,
                     Directory = directories.FirstOrDefault(d => d.Id == id && d.AccountId == accountToRefreshAfterMove)

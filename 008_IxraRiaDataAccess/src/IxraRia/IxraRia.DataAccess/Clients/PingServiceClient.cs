@@ -12,7 +12,7 @@ namespace IxraRia.DataAccess.Clients
 
         public async Task Ping()
         {
-            var apiResponse = await ApiCallWrapper.ExecuteApiCall(api => api.Get($"{api.BaseUrl}/ping"), isUserConnected: false);
+            var apiResponse = await ApiCallWrapper.ExecuteApiCall(api => api.Get($"{api.BaseUrl}/ping"), authRequired: false);
             apiResponse.EnsureSuccessStatusCode();
 
             if (apiResponse.Response != "\"pong\"")

@@ -1,6 +1,7 @@
 using IxraRia.Core.Domain.Entities;
 using IxraRia.Domain.ApiArgs;
 using IxraRia.DataAccess.Clients;
+using Directory = IxraRia.Core.Domain.Entities.Directory;
 
 namespace IxraRia.DataAccess.Interfaces;
 

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using IxraRia.Domain;
-using IxraRia.Domain.Entities;
 
 namespace IxraRia.DataAccess.Api
 {

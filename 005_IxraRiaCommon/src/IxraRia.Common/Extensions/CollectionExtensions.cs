@@ -1,0 +1,10 @@
+namespace IxraRia.Common.Extensions;
+
+public static class CollectionExtensions
+{
+    /// <summary>The items in natural order of their keys ("File 2" before "File 10"), ignoring case.</summary>
+    public static List<T> NaturalSort<T>(this IEnumerable<T> items, Func<T, string> keySelector)
+    {
+        return items.OrderBy(item => item, new IxraRia.Common.NaturalSort.Comparer<T>(keySelector, StringComparer.OrdinalIgnoreCase)).ToList();
+    }
+}
