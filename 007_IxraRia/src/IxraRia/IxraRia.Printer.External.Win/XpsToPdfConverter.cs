@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text;
 using Newtonsoft.Json;
 using IxraRia.Analytics;
+using IxraRia.Common.Extensions;
 using IxraRia.Common.IO;
 using IxraRia.Common.Logging;
 using IxraRia.Printer.External.Win.Models;
@@ -29,7 +30,7 @@ internal sealed class XpsToPdfConverter(ICommandLineService commandLineService) 
         }
 
         var sourceSize = new FileInfo(sourcePath).Length;
-        _logger.Info($"Converting XPS to PDF: '{sourcePath}' (Size: {FileUtils.FormatFileSize(sourceSize)}) -> '{targetPath}'.");
+        _logger.Info($"Converting XPS to PDF: '{sourcePath}' (Size: {sourceSize.FormatFileSize()}) -> '{targetPath}'.");
 
         var converterBaseDir = Path.GetDirectoryName(GetType().Assembly.Location);
         if (converterBaseDir is null)

@@ -11,9 +11,10 @@ public static class WinPrinterServices
 {
     public static void AddWinPrinter(this IServiceCollection services)
     {
-        services.AddScoped<PrintingConfiguration>();
-        services.AddScoped<IPrintJobManager, PrintJobManager>();
-        services.AddScoped<IXpsToPdfConverter, XpsToPdfConverter>();
+        // Singletons: the singleton PrintingService holds them for the life of the application.
+        services.AddSingleton<PrintingConfiguration>();
+        services.AddSingleton<IPrintJobManager, PrintJobManager>();
+        services.AddSingleton<IXpsToPdfConverter, XpsToPdfConverter>();
         services.AddSingleton<ICommandLineService, CommandLineService>();
         services.AddSingleton<IPrintingService, PrintingService>();
         services.AddSingleton<IPrinterStatusProvider, WindowsPrinterStatusProvider>();
