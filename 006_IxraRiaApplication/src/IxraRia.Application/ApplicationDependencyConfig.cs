@@ -141,7 +141,7 @@ namespace IxraRia.Application
                     IxraRia.Configuration.ApplicationInfo.StaticAppInfo.OsType,
                     provider.GetRequiredService<IConnectionInfo>().UserAgent,
                     DeploymentConfig.Vendor,
-                    isManaged: DeploymentConfig.IsManaged))
+                    managedInstall: DeploymentConfig.IsManaged))
                 .AddSingleton<IAutostartService>(_ => AutostartServiceFactory.Create())
                 .AddSingleton<ISystemDiagnosticsCollector, SystemDiagnosticsCollector>()
 

@@ -1,5 +1,4 @@
 using IxraRia.Application.Interfaces;
-using IxraRia.Configuration.Interfaces;
 using IxraRia.DataAccess;
 using IxraRia.DataAccess.Caches;
 using IxraRia.DataAccess.Http;

@@ -19,4 +19,18 @@ public static class FileSizeExtensions
 
         return $"{size.ToString("0.#", CultureInfo.CurrentCulture)} {Units[unit]}";
     }
+
+    /// <summary>The size as <see cref="FormatFileSize"/> writes it, culture-invariant, for a log line.</summary>
+    public static string FormatFileSizeForLog(this long bytes)
+    {
+        double size = bytes;
+        var unit = 0;
+        while (Math.Abs(size) >= 1024 && unit < Units.Length - 1)
+        {
+            size /= 1024;
+            unit++;
+        }
+
+        return $"{size.ToString("0.#", CultureInfo.InvariantCulture)} {Units[unit]}";
+    }
 }

@@ -61,4 +61,31 @@ public static class ObjectLoggingExtensions
     {
         return $"{name}: {value.ToLogString(true)}";
     }
+
+    /// <summary>The value with every public property, for a detailed log line: <c>Type { Name: Value, ... }</c>.</summary>
+    public static string ToDetailedLog(this object? value)
+    {
+        if (value is null or string or IFormattable or IEnumerable)
+            return value.ToLogString(false);
+
+        var properties = value.GetType()
+            .GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)
+            .Where(property => property.GetIndexParameters().Length == 0)
+            .Select(property =>
+            {
+                object? propertyValue;
+                try
+                {
+                    propertyValue = property.GetValue(value);
+                }
+                catch (Exception exception)
+                {
+                    propertyValue = exception.GetType().Name;
+                }
+
+                return $"{property.Name}: {propertyValue.ToLogString(true)}";
+            });
+
+        return $"{value.GetType().Name} {{ {string.Join(", ", properties)} }}";
+    }
 }

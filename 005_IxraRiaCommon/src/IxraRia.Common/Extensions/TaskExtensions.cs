@@ -16,4 +16,16 @@ public static class TaskExtensions
             spinWait.SpinOnce();
         }
     }
+
+    /// <summary>Waits for the task and returns its result, rethrowing its exception as it is.</summary>
+    public static T RunSync<T>(this Task<T> task)
+    {
+        return task.ConfigureAwait(false).GetAwaiter().GetResult();
+    }
+
+    /// <summary>Waits for the task, rethrowing its exception as it is.</summary>
+    public static void RunSync(this Task task)
+    {
+        task.ConfigureAwait(false).GetAwaiter().GetResult();
+    }
 }

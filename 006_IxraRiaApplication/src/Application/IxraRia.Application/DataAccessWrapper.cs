@@ -4,8 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using System.Threading.Tasks;
 using IxraRia.Application.ApplicationState;
-using IxraRia.Application.Auth;
-using IxraRia.Application.EventBus.Events;
 using IxraRia.Application.Exceptions;
 using IxraRia.Application.Interfaces;
 using IxraRia.Common.EventBus;
@@ -22,6 +20,7 @@ using IxraRia.Domain.ApiArgs;
 using IxraRia.Domain.Login;
 using IxraRia.Domain.Update;
 using IxraRia.Domain.WebActions;
+using Directory = IxraRia.Core.Domain.Entities.Directory;
 
 namespace IxraRia.Application
 {
@@ -896,24 +895,25 @@ namespace IxraRia.Application
             if (ex is AuthorizationException authException)
             {
                 if (
-                    authException.AuthErrorCode == AuthorizationErrorCodes.InvalidCredentials
-                    || authException.AuthErrorCode == AuthorizationErrorCodes.TokenIssues
-                    || authException.AuthErrorCode == AuthorizationErrorCodes.TokenExpired
+                    authException.AuthErrorCode == AuthorizationErrorCodes.WrongUserNameOrPassword
+                    || authException.AuthErrorCode == AuthorizationErrorCodes.InvalidToken
+                    || authException.AuthErrorCode == AuthorizationErrorCodes.TokenNotFound
+                    || authException.AuthErrorCode == AuthorizationErrorCodes.AccessTokenExpired
                     || authException.AuthErrorCode == AuthorizationErrorCodes.UserDeactivated
                 )
                 {
                     var reason = authException.AuthErrorCode switch
                     {
-                        AuthorizationErrorCodes.InvalidCredentials =>
+                        AuthorizationErrorCodes.WrongUserNameOrPassword =>
                             RequestCancellationReason.InvalidCredentials,
 
                         AuthorizationErrorCodes.UserDeactivated =>
                             RequestCancellationReason.UserDeactivated,
 
-                        AuthorizationErrorCodes.TokenIssues =>
+                        AuthorizationErrorCodes.InvalidToken or AuthorizationErrorCodes.TokenNotFound =>
                             RequestCancellationReason.TokenIssues,
 
-                        AuthorizationErrorCodes.TokenExpired =>
+                        AuthorizationErrorCodes.AccessTokenExpired =>
                             RequestCancellationReason.TokenIssues,
 
                         _ => RequestCancellationReason.Unknown

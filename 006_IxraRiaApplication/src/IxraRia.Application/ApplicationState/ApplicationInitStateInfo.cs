@@ -1,5 +1,3 @@
-using IxraRia.Domain.Interfaces;
-
 namespace IxraRia.Application.ApplicationState
 {
     /// <summary>

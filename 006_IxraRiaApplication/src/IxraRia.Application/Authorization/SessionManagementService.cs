@@ -1,4 +1,4 @@
-using IxraRia.Application.ApplicationContext;
+using static IxraRia.Application.ApplicationContext;
 using IxraRia.Application.Interfaces;
 using IxraRia.DataAccess.Api;
 using IxraRia.DataAccess.Interfaces;
@@ -22,7 +22,7 @@ internal sealed class SessionManagementService(IBootSessionService bootSessionSe
     {
         lock (_sessionLock)
         {
-            _lastUsedSession ??= ApplicationContext.ApplicationContext.GetCurrentSession();
+            _lastUsedSession ??= ApplicationContext.GetCurrentSession();
             return _lastUsedSession;
         }
     }
@@ -31,7 +31,7 @@ internal sealed class SessionManagementService(IBootSessionService bootSessionSe
     {
         lock (_sessionLock)
         {
-            return ApplicationContext.ApplicationContext.TakeLegacySession();
+            return ApplicationContext.TakeLegacySession();
         }
     }
 
@@ -39,7 +39,7 @@ internal sealed class SessionManagementService(IBootSessionService bootSessionSe
     {
         lock (_sessionLock)
         {
-            ApplicationContext.ApplicationContext.DeleteLegacySessionFile();
+            ApplicationContext.DeleteLegacySessionFile();
         }
     }
 
@@ -94,9 +94,9 @@ internal sealed class SessionManagementService(IBootSessionService bootSessionSe
 
             _accessToken = new AccessToken(session.AccessToken);
 
-            ApplicationContext.ApplicationContext.ClearSessions();
-            ApplicationContext.ApplicationContext.UpdateSession(session);
-            ApplicationContext.ApplicationContext.Save();
+            ApplicationContext.ClearSessions();
+            ApplicationContext.UpdateSession(session);
+            ApplicationContext.Save();
         }
     }
 
@@ -104,8 +104,8 @@ internal sealed class SessionManagementService(IBootSessionService bootSessionSe
     {
         lock (_sessionLock)
         {
-            ApplicationContext.ApplicationContext.ClearSessions();
-            ApplicationContext.ApplicationContext.Save();
+            ApplicationContext.ClearSessions();
+            ApplicationContext.Save();
 
             _lastUsedSession = null;
             _accessToken = null;
@@ -123,8 +123,8 @@ internal sealed class SessionManagementService(IBootSessionService bootSessionSe
             session.IsSessionPaused = true;
             session.SessionPauseExpiresAt = expiresAtUtc.ToString(SessionDateFormat);
 
-            ApplicationContext.ApplicationContext.UpdateSession(session);
-            ApplicationContext.ApplicationContext.Save();
+            ApplicationContext.UpdateSession(session);
+            ApplicationContext.Save();
         }
     }
 
@@ -139,8 +139,8 @@ internal sealed class SessionManagementService(IBootSessionService bootSessionSe
             session.IsSessionPaused = false;
             session.SessionPauseExpiresAt = null;
 
-            ApplicationContext.ApplicationContext.UpdateSession(session);
-            ApplicationContext.ApplicationContext.Save();
+            ApplicationContext.UpdateSession(session);
+            ApplicationContext.Save();
         }
     }
 
@@ -182,7 +182,7 @@ internal sealed class SessionManagementService(IBootSessionService bootSessionSe
 
     private CurrentSession? GetLastUsedSessionUnsafe()
     {
-        _lastUsedSession ??= ApplicationContext.ApplicationContext.GetCurrentSession();
+        _lastUsedSession ??= ApplicationContext.GetCurrentSession();
         return _lastUsedSession;
     }
 }

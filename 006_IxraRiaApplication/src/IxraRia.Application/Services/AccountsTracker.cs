@@ -3,9 +3,7 @@ using System.Diagnostics;
 using System.Net.WebSockets;
 using IxraRia.Analytics;
 using IxraRia.Application.Exceptions;
-using IxraRia.Application.Extensions;
 using IxraRia.Application.Interfaces;
-using IxraRia.Application.LoggerApi;
 using IxraRia.Common.Logging;
 using IxraRia.Core.Domain.Entities;
 using IxraRia.DataAccess.Caches;
@@ -15,7 +13,7 @@ using IxraRia.Domain.ApiArgs;
 
 namespace IxraRia.Application.Services;
 
-internal class AccountsTracker : IAccountsTracker
+internal class AccountsTracker : IAccountsTracker, IDisposable
 {
     // Channel name that we subscribe to when connect CableClient
     internal const string ClientsChannelName = "ClientsChannel";

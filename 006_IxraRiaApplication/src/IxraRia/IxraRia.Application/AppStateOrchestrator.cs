@@ -11,7 +11,6 @@ using IxraRia.Common.DependencyInjection;
 using IxraRia.Common.EventBus;
 using IxraRia.Common.Logging;
 using IxraRia.DataAccess.Interfaces;
-using IxraRia.DataAccess.Static;
 
 namespace IxraRia.Application;
 

@@ -1,4 +1,4 @@
-using IxraRia.Application.ApplicationContext;
+using static IxraRia.Application.ApplicationContext;
 using IxraRia.Common.Logging;
 using ILogger = IxraRia.Common.Logging.ILogger;
 

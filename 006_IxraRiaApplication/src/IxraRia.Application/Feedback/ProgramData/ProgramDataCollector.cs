@@ -13,6 +13,6 @@ public class ProgramDataCollector : IProgramDataCollector
 
     public Task<LogsZipResult> GetZippedProgramData()
     {
-        return LogsZipper.ZipFolder(ApplicationInfo.IxraRiaData.CommonAppDataDir, TotalSizeLimit, _logger);
+        return LogsZipper.ZipFolder(IxraRia.Configuration.ApplicationInfo.IxraRiaData.CommonAppDataDir, TotalSizeLimit, _logger);
     }
 }

@@ -21,6 +21,6 @@ internal static class SetupInstallerFactory
             return new MacSetupInstaller();
         }
 
-        throw new PlatformNotSupportedException($"No setup installer for {Environment.OSVersion.Platform}.");
+        return new UnsupportedSetupInstaller();
     }
 }

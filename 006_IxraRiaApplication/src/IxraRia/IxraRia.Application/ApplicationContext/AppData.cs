@@ -1,7 +1,9 @@
-using IxraRia.Configuration.ApplicationInfo;
+using static IxraRia.Configuration.ApplicationInfo;
 
-namespace IxraRia.Application.ApplicationContext;
+namespace IxraRia.Application;
 
+public static partial class ApplicationContext
+{
 /// <summary>
 /// Provides static properties for application folder management, including paths for application, update, log, and
 /// temporary directories.
@@ -36,4 +38,5 @@ public static class AppData
     public static string LogFolder { get; set; }
     public static string InstallLogsFolder { get; }
     public static string TempDirectory { get; set; }
+}
 }

@@ -7,11 +7,11 @@ using IxraRia.Common.Extensions;
 using IxraRia.Common.IO;
 using IxraRia.Common.Logging;
 
-namespace IxraRia.Application.ApplicationContext;
+namespace IxraRia.Application;
 
-internal static class ApplicationContext
+public static partial class ApplicationContext
 {
-    private const string SettingsFilePwd = "<settings-file-password>";
+    internal const string SettingsFilePwd = "<settings-file-password>";
 
     private static readonly string SettingsFileName;
     private static readonly string SessionsFileName;
@@ -252,6 +252,8 @@ internal static class ApplicationContext
     }
 }
 
+public static partial class ApplicationContext
+{
 public class CurrentSession(string firm, string host, string login)
 {
     [JsonProperty("session_id")] public long Id { get; set; }
@@ -338,4 +340,5 @@ internal class SessionUser
     [JsonProperty("email")] public required string Email { get; set; }
 
     [JsonProperty("user_id")] public long Id { get; set; }
+}
 }

@@ -1,5 +1,5 @@
 using IxraRia.Application.Interfaces;
-using ApplicationConfiguration = IxraRia.Configuration.Configuration;
+using IxraRia.Configuration.Instance;
 using ApplicationContext = IxraRia.Application.ApplicationContext;
 
 namespace IxraRia.Application.ApplicationInfo;
@@ -11,9 +11,9 @@ internal class DefaultApplicationSetup(
 {
     private readonly IUpdateConfigProvider _updateConfigProvider = updateConfigProvider;
 
-    private readonly Uri? _baseApplicationUrl = TryParseUri(ApplicationConfiguration.Instance.ApplicationInstanceContext.Options.BaseApplicationUrl);
-    private readonly Uri? _baseAuthUrl = TryParseUri(ApplicationConfiguration.Instance.ApplicationInstanceContext.Options.BaseAuthUrl);
-    private readonly Uri? _baseCableUrl = TryParseUri(ApplicationConfiguration.Instance.ApplicationInstanceContext.Options.BaseCableUrl);
+    private readonly Uri? _baseApplicationUrl = TryParseUri(ApplicationInstanceContext.Options.BaseApplicationUrl);
+    private readonly Uri? _baseAuthUrl = TryParseUri(ApplicationInstanceContext.Options.BaseAuthUrl);
+    private readonly Uri? _baseCableUrl = TryParseUri(ApplicationInstanceContext.Options.BaseCableUrl);
 
     public string ApplicationFolder => ApplicationContext.AppData.AppFolder;
 

@@ -1,4 +1,4 @@
-using IxraRia.Configuration.ApplicationInfo;
+using static IxraRia.Configuration.ApplicationInfo;
 
 namespace IxraRia.Application.ApplicationInfo;
 

@@ -1,4 +1,4 @@
-using IxraRia.Configuration.ApplicationInfo;
+using static IxraRia.Configuration.ApplicationInfo;
 using IxraRia.Configuration.Deployment;
 
 namespace IxraRia.Application.ApplicationInfo;

@@ -11,7 +11,7 @@ using IxraRia.Domain.ApiArgs;
 
 namespace IxraRia.Application.Services;
 
-internal sealed class AccountsService : IAccountsService
+internal sealed class AccountsService : IAccountsService, IDisposable
 {
     private static readonly TimeSpan DefaultStopTimeout = TimeSpan.FromSeconds(10);
 
@@ -115,7 +115,7 @@ internal sealed class AccountsService : IAccountsService
     {
         var showArchived = _userSettingsService.GetUserPreferences().ShowArchivedAccounts;
 
-        var account = await _accountClient.GetAccount(new GetSingleAccountArgs(accountId));
+        var account = await _accountClient.GetAccount(new GetSingleAccountArgs(accountId, false));
         if (account == null)
         {
             return null;

@@ -2,7 +2,7 @@ using System.Buffers.Text;
 using System.Globalization;
 using System.IdentityModel.Tokens.Jwt;
 using IxraRia.Analytics;
-using IxraRia.Application.ApplicationContext;
+using static IxraRia.Application.ApplicationContext;
 using IxraRia.Application.ApplicationState;
 using IxraRia.Application.Events;
 using IxraRia.Application.Exceptions;
@@ -17,7 +17,7 @@ using IxraRia.DataAccess.Exceptions;
 using IxraRia.DataAccess.Interfaces;
 using IxraRia.Domain.ApiArgs;
 using IxraRia.Domain.Login;
-using IxraRia.Domain.UI;
+using TwoFaType = IxraRia.Application.ApplicationState.TwoFaType;
 
 namespace IxraRia.Application.Services;
 
@@ -164,7 +164,7 @@ internal partial class LoginService : ILoginService, IUserInfo
         }
         catch (AuthorizationException exception)
         {
-            if (exception.AuthErrorCode == AuthorizationErrorCodes.SMSCodeRequestLimitExceed)
+            if (exception.AuthErrorCode == AuthorizationErrorCodes.TwoFaSmsCodeRequestLimitReached)
             {
                 ErrorOccurred?.Invoke(LoginErrors.TwoFaSmsCodeRequestLimitReached, exception.Message);
             }
@@ -194,7 +194,7 @@ internal partial class LoginService : ILoginService, IUserInfo
         }
         catch (AuthorizationException exception)
         {
-            if (exception.AuthErrorCode == AuthorizationErrorCodes.EmailCodeRequestLimitExceed)
+            if (exception.AuthErrorCode == AuthorizationErrorCodes.TwoFaEmailCodeRequestLimitReached)
             {
                 ErrorOccurred?.Invoke(LoginErrors.TwoFaEmailCodeRequestLimitReached, exception.Message);
             }

@@ -1,4 +1,4 @@
-using IxraRia.Application.ApplicationContext;
+using static IxraRia.Application.ApplicationContext;
 using IxraRia.DataAccess.Interfaces;
 
 namespace IxraRia.Application.Interfaces;

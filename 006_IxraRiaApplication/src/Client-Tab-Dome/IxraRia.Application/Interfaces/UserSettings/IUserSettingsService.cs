@@ -1,4 +1,4 @@
-using IxraRia.Application.ApplicationContext;
+using static IxraRia.Application.ApplicationContext;
 
 namespace IxraRia.Application.Interfaces;
 

@@ -1,0 +1,33 @@
+using System.Globalization;
+using Sentry;
+
+namespace IxraRia.Common.Logging;
+
+/// <summary>
+/// Tags the Sentry scope with the signed-in user, so the events of a session can be told apart.
+/// </summary>
+public static class SentryConfigurationExtension
+{
+    private const string FirmIdTag = "firm_id";
+    private const string DomainTag = "domain";
+
+    public static void UpdateScopeInfo(long? userId, long? firmId, string? domain)
+    {
+        SentrySdk.ConfigureScope(scope =>
+        {
+            scope.User = new SentryUser { Id = userId?.ToString(CultureInfo.InvariantCulture) };
+            scope.SetTag(FirmIdTag, firmId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty);
+            scope.SetTag(DomainTag, domain ?? string.Empty);
+        });
+    }
+
+    public static void ClearScopeInfo()
+    {
+        SentrySdk.ConfigureScope(scope =>
+        {
+            scope.User = new SentryUser();
+            scope.UnsetTag(FirmIdTag);
+            scope.UnsetTag(DomainTag);
+        });
+    }
+}

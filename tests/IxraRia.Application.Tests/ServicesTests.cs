@@ -1,0 +1,87 @@
+using System.IO.Compression;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using IxraRia.Application.ApplicationState;
+using IxraRia.Application.Feedback;
+using IxraRia.Application.Interfaces;
+using IxraRia.Application.Services.Update;
+using IxraRia.Common.DependencyInjection;
+using IxraRia.Domain.ApiArgs;
+using static IxraRia.Application.Tests.ApplicationFixture;
+
+namespace IxraRia.Application.Tests;
+
+[Collection(ApplicationCollection.Name)]
+public class ServicesTests(ApplicationFixture fixture) : IAsyncLifetime
+{
+    public Task InitializeAsync() => SignOutAsync();
+
+    public Task DisposeAsync() => SignOutAsync();
+
+    [Fact]
+    public async Task Every_registered_service_resolves_in_a_signed_in_session()
+    {
+        Assert.True(await Get<ILoginService>().LogIn(new LoginArgs(Email, Password, 3600, null!)));
+
+        var scope = ServiceContainer.Scope.ServiceProvider;
+        foreach (var serviceType in new ApplicationDependencyConfig().Dependencies.Select(d => d.ServiceType).Distinct())
+        {
+            Assert.NotNull(scope.GetRequiredService(serviceType));
+        }
+    }
+
+    [Fact]
+    public async Task The_update_finds_the_newer_release_and_downloads_its_installer()
+    {
+        var update = Get<IUpdateService>();
+
+        var found = await update.CheckForNewVersion();
+        var result = await update.RestartAndUpdate();
+
+        Assert.Equal("5.1.0", found.Version);
+        var installer = Path.Combine(ApplicationContext.AppData.UpdateFolder, Path.GetFileName(new Uri(found.DownloadLink).LocalPath));
+        Assert.Equal(fixture.Server.State.Release.InstallerText, File.ReadAllText(installer));
+        if (OperatingSystem.IsLinux())
+        {
+            // No installer on Linux: the update is found and downloaded, its installation refused.
+            Assert.Equal(SetupInstallOutcome.Failed, result.Outcome);
+        }
+    }
+
+    [Fact]
+    public async Task A_build_below_the_minimal_supported_version_asks_for_the_update()
+    {
+        var update = Get<IUpdateService>();
+        try
+        {
+            await fixture.PostAdmin("release?minimal_supported_version=99.0");
+            Assert.True(await update.CheckForUpdates());
+
+            Assert.True(update.HasCriticalUpdate);
+            Assert.Equal(LoggedOutStatus.UpdateRequired, Assert.IsType<LoggedOutAuthInfo>(State.AuthInfo).Status);
+        }
+        finally
+        {
+            await fixture.PostAdmin("release?minimal_supported_version=");
+            await update.CheckForUpdates();
+        }
+
+        Assert.False(update.HasCriticalUpdate);
+    }
+
+    [Fact]
+    public async Task A_problem_report_is_collected_zipped_and_received()
+    {
+        var sent = await Get<IFeedbackService>().SendFeedback("The upload button does nothing.", FeedbackType.BugReport);
+
+        Assert.True(sent);
+        var report = Directory.GetDirectories(Path.Combine(fixture.Server.State.StateDir, "error_reports")).Single();
+        var fields = JObject.Parse(File.ReadAllText(Path.Combine(report, "fields.json")));
+        Assert.Contains("The upload button does nothing.", (string)fields["error_report[body]"]!);
+        using var logs = ZipFile.OpenRead(Path.Combine(report, "Logs.zip"));
+        Assert.Contains(logs.Entries, e => e.Name.EndsWith(".log"));
+        var reportInfo = JObject.Parse(File.ReadAllText(Path.Combine(report, "ReportInfo.txt")));
+        Assert.True((int)reportInfo["SystemDiagnosticsInfo"]!["ProcessorCount"]! > 0);
+        Assert.True((int)reportInfo["LogsSummary"]!["FilesAdded"]! > 0);
+    }
+}
