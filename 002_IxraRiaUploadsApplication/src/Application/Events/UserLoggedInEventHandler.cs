@@ -47,7 +47,7 @@ public class UserLoggedInEventHandler : IUserLoggedInEventHandler, IDisposable
             return;
         }
 
-        if (newAuthState == AuthState.Authenticated)
+        if (newAuthState == AuthState.LoggedIn)
         {
             _ = ServiceContainer.Get<DriveUploadTracker>();
 
@@ -55,7 +55,7 @@ public class UserLoggedInEventHandler : IUserLoggedInEventHandler, IDisposable
             _printingClientService.RunPrinter();
             StartClientNotificationQueue();
         }
-        else if (newAuthState == AuthState.Guest)
+        else if (newAuthState == AuthState.LoggedOut)
         {
             _printingClientService.StopPrinter();
         }

@@ -1,6 +1,5 @@
 using IxraRia.Application;
 using IxraRia.Application.Interfaces;
-using IxraRia.Application.Services.FirmUserStorages;
 using IxraRia.Common.Extensions;
 using IxraRia.DataAccess.Interfaces;
 
@@ -32,6 +31,11 @@ public static class UploadsHistoryStorageFactory
 
 		return Create(HistoryFilePath(ApplicationContext.FirmUserStorage.RootFolder, profileKey));
 	}
+
+	/// <summary>The history file of the signed-in user's profile.</summary>
+	public static string HistoryFilePath(IUserInfo userInfo) =>
+		HistoryFilePath(ApplicationContext.FirmUserStorage.RootFolder,
+			ApplicationContext.FirmUserStorage.ProfileKey(userInfo.Firm, userInfo.UserId.Value.ToString()));
 
 	/// <summary>
 	/// The history file of the user profile under <paramref name="firmUserRootFolder"/> — the

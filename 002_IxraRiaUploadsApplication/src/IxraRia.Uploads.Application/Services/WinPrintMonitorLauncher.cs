@@ -36,7 +36,7 @@ public sealed class WinPrintMonitorLauncher
 				Arguments = RegisterAutoRunArgument
 			};
 			Process.Start(startInfo);
-			_logger.Info("Print monitor launched.", data: exePath);
+			_logger.Info("Print monitor launched.", exePath);
 		}
 		catch (Exception e)
 		{

@@ -7,4 +7,10 @@ public static class CollectionExtensions
     {
         return items.OrderBy(item => item, new IxraRia.Common.NaturalSort.Comparer<T>(keySelector, StringComparer.OrdinalIgnoreCase)).ToList();
     }
+
+    /// <summary>The texts joined, one per line.</summary>
+    public static string JoinNewline(this IEnumerable<string> items)
+    {
+        return string.Join(Environment.NewLine, items);
+    }
 }

@@ -11,6 +11,12 @@ public static class StringPathExtensions
         return Path.GetExtension(path);
     }
 
+    /// <summary>The name the path ends with, without its extension (<see cref="Path.GetFileNameWithoutExtension(string)"/>).</summary>
+    public static string GetFileNameNoExt(this string path)
+    {
+        return Path.GetFileNameWithoutExtension(path);
+    }
+
     /// <summary>The path joined with the parts (<see cref="Path.Combine(string[])"/>).</summary>
     public static string Combine(this string path, params string[] parts)
     {

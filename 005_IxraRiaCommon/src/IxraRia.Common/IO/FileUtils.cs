@@ -28,4 +28,26 @@ public static class FileUtils
         var stem = valid.Split('.')[0];
         return ReservedDeviceNames.Contains(stem) ? "_" + valid : valid;
     }
+
+    /// <summary>
+    /// The files the paths name: a file as itself, a folder as every file under it (its subfolders too). Paths that
+    /// name nothing are left out.
+    /// </summary>
+    public static List<string> ExpandToFiles(IEnumerable<string> paths)
+    {
+        var files = new List<string>();
+        foreach (var path in paths)
+        {
+            if (File.Exists(path))
+            {
+                files.Add(path);
+            }
+            else if (Directory.Exists(path))
+            {
+                files.AddRange(Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories));
+            }
+        }
+
+        return files;
+    }
 }

@@ -163,6 +163,12 @@ internal sealed class ApplicationStartup : IApplicationInitializer, IStartedServ
                 break;
 
             case ApplicationInitState.RestoreSession:
+                // The modules listen for the sign-in (the uploads restart theirs on it), so they start before a stored
+                // session is restored.
+                var moduleManager = Get<IApplicationModuleManager>();
+                await moduleManager.InitializeAsync(cancellationToken).ConfigureAwait(false);
+                Started("modules", moduleManager.ShutdownAsync);
+
                 await RestoreSessionAsync().ConfigureAwait(false);
                 break;
 
@@ -177,10 +183,6 @@ internal sealed class ApplicationStartup : IApplicationInitializer, IStartedServ
                 break;
 
             case ApplicationInitState.InitFinalizing:
-                var moduleManager = Get<IApplicationModuleManager>();
-                await moduleManager.InitializeAsync(cancellationToken).ConfigureAwait(false);
-                Started("modules", moduleManager.ShutdownAsync);
-
                 if (_appStateController.CurrentState.Lifecycle == AppLifecycleState.StartingUp)
                 {
                     _appStateController.SetLifecycle(AppLifecycleState.Running);

@@ -9,7 +9,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using IxraRia.Application;
 using IxraRia.Application.Interfaces;
-using IxraRia.Common.ArgumentValidation;
 using IxraRia.Common.Logging;
 using IxraRia.Configuration.Testing;
 using IxraRia.External.RpcServer.RpcHandlers;

@@ -163,11 +163,12 @@ internal sealed class DriveApplicationGrpcService : DriveApplicationService.Driv
     {
         return status switch
         {
-            SyncStatus.Duplicated => NodeSyncStatus.NotSynced,
+            SyncStatus.Error => NodeSyncStatus.NotSynced,
+            SyncStatus.Syncing => NodeSyncStatus.NotSynced,
             SyncStatus.Unknown => NodeSyncStatus.Unknown,
             SyncStatus.Synced => NodeSyncStatus.Synced,
             SyncStatus.NotSynced => NodeSyncStatus.NotSynced,
-            SyncStatus.UploadingInProgress => NodeSyncStatus.Uploading,
+            SyncStatus.Uploading => NodeSyncStatus.Uploading,
             _ => throw new ArgumentOutOfRangeException(nameof(status), status, null),
         };
     }

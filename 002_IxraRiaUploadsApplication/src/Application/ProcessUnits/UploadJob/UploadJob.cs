@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using IxraRia.Core.Domain.Entities;
+using Directory = IxraRia.Core.Domain.Entities.Directory;
 using IxraRia.Uploads.Application.Interfaces;
 using IxraRia.Uploads.Application.ProcessUnits.UploadSource;
 

@@ -1,4 +1,5 @@
 using IxraRia.Core.Domain.Entities;
+using Directory = IxraRia.Core.Domain.Entities.Directory;
 using IxraRia.Uploads.Application.Interfaces;
 
 namespace IxraRia.Uploads.Application.ProcessUnits.UploadJob;

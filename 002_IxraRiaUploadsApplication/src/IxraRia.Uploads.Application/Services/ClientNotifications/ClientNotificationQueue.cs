@@ -16,7 +16,7 @@ namespace IxraRia.Uploads.Application.Services.ClientNotifications;
 /// window, so the client case shows one updated document per window instead
 /// of a replay of every toast.
 /// </summary>
-public sealed class ClientNotificationQueue : IClientNotificationQueue
+public sealed class ClientNotificationQueue : IClientNotificationQueue, IDisposable
 {
 	private readonly IUploadHistoryService _history;
 	private readonly IAccountClient _accountClient;

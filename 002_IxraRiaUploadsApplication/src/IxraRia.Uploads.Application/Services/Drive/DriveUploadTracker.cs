@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using IxraRia.Common.EventBus;
 using IxraRia.Common.Logging;
 using IxraRia.Core.Domain.Entities;
+using Directory = IxraRia.Core.Domain.Entities.Directory;
 using IxraRia.Core.Domain.Events.Drive;
 using IxraRia.Uploads.Application.Interfaces;
 using IxraRia.Uploads.Application.ProcessUnits.UploadJob;
@@ -95,7 +96,7 @@ public sealed class DriveUploadTracker : IDisposable
 
         if (!string.IsNullOrWhiteSpace(e.BlobPath))
         {
-            existingJob.UpdateSource(new(e.NodePath, e.BlobPath));
+            existingJob.UpdateSource(new DriveUpload(e.NodePath, e.BlobPath));
         }
 
         existingJob.UpdateChangeId(e.ChangeId);
@@ -154,7 +155,7 @@ public sealed class DriveUploadTracker : IDisposable
                     return;
                 }
 
-                if ((matchedJob.Status == UploadJobStatus.Pending) && e.Percent > 0)
+                if ((matchedJob.Status == UploadJobStatus.New) && e.Percent > 0)
                 {
                     matchedJob.SetStatus(UploadJobStatus.UploadingBlob);
                 }
@@ -225,7 +226,7 @@ public sealed class DriveUploadTracker : IDisposable
             {
                 if (job.Source?.Type != UploadSourceType.Drive)
                     continue;
-                if (job.Status is (UploadJobStatus.Success or UploadJobStatus.CompletedSuccessfully))
+                if (job.Status is UploadJobStatus.Finished)
                     continue;
 
                 // An upload still settling through the live event stream is not yet resolved;
@@ -274,7 +275,7 @@ public sealed class DriveUploadTracker : IDisposable
                     return;
                 }
 
-                matchedJob.CompleteWithError(e.ErrorMessage, withWarning: false);
+                matchedJob.CompleteWithError(e.ErrorMessage, isValidationError: false);
                 _historyService.UpdateJob(matchedJob);
             }
         }
@@ -294,7 +295,7 @@ public sealed class DriveUploadTracker : IDisposable
                 if (matchedJob != null)
                 {
                     _logger.Trace("Update existing upload job with validation error", e.NodePath);
-                    matchedJob.CompleteWithError(e.RestrictionType, withWarning: true);
+                    matchedJob.CompleteWithError(e.RestrictionType, isValidationError: true);
                     _historyService.UpdateJob(matchedJob);
                 }
                 else
@@ -319,7 +320,7 @@ public sealed class DriveUploadTracker : IDisposable
                         PathIds = e.PathIds,
                     };
                     var newJob = new UploadJob(args);
-                    newJob.CompleteWithError(e.RestrictionType, withWarning: true);
+                    newJob.CompleteWithError(e.RestrictionType, isValidationError: true);
                     _historyService.RegisterUpload(newJob);
                 }
             }

@@ -1,5 +1,4 @@
 using IxraRia.Application.Interfaces;
-using IxraRia.Application.Services.FirmUserStorages;
 using IxraRia.Common.Logging;
 
 namespace IxraRia.Uploads.Application.Services.Migration;
@@ -33,7 +32,7 @@ public sealed class UploadHistoryPre4_10MigrationService : IUploadHistoryPre4_10
 		catch (Exception e)
 		{
 			_logger.Error(e, "Failed to look for pre-4.10 upload history files",
-				data: _roots.LegacyFolder);
+				_roots.LegacyFolder);
 			return;
 		}
 
@@ -46,7 +45,7 @@ public sealed class UploadHistoryPre4_10MigrationService : IUploadHistoryPre4_10
 			catch (Exception e)
 			{
 				_logger.Error(e, "Failed to migrate a pre-4.10 upload history",
-					data: profile.Key);
+					profile.Key);
 			}
 		}
 	}
@@ -83,8 +82,8 @@ public sealed class UploadHistoryPre4_10MigrationService : IUploadHistoryPre4_10
 		}
 
 		if (moved > 0)
-			_logger.Info("Migrated a pre-4.10 upload history", data: profileKey, argument1: moved,
-				argument2: historyFilePath);
+			_logger.Info("Migrated a pre-4.10 upload history", profileKey, moved,
+				historyFilePath);
 	}
 
 	/// <summary>

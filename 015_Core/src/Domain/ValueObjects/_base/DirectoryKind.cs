@@ -6,4 +6,6 @@ public enum DirectoryKind
 	ClientDefault,
 	AccountRoot,
 	Root,
+	Empty,
+	Year,
 }

@@ -10,8 +10,8 @@ public sealed class GetAccountTreeVersionsRpcHandler(IAccountsService accountsSe
         var result = accounts
             .Select(account => new AccountTreeVersion(
                 AccountId: account.Id,
-                AccountFullName: account.FullName,
-                NodesUpdatedAtTicksUtc: account.TreeNodesUpdatedAt.ToUniversalTime().Ticks))
+                AccountName: account.FullName,
+                TreeNodesUpdatedAtUtcTicks: account.TreeNodesUpdatedAt.ToUniversalTime().Ticks))
             .ToList();
 
         return result;

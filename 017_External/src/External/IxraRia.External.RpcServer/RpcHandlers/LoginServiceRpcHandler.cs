@@ -24,13 +24,14 @@ public class LoginServiceRpcHandler: IRpcHandler
     
     public async Task<bool> Login(string? userName, string? password, string? totpCode, string? firmName)
     {
-        var loginArgs = new LoginArgs(userName!, password!, SessionDuration);
+        var loginArgs = new LoginArgs(userName!, password!, SessionDuration, null!);
         var loginSucceed = await _loginService.LogIn(loginArgs).ConfigureAwait(false);
 
-        if (loginSucceed)
+        // LogIn answers true as well when it stops at the second factor; that one goes on below.
+        if (loginSucceed && _appStateController.CurrentState.AuthInfo is not TwoFaRequiredAuthInfo)
             return loginSucceed;
 
-        if (_appStateController.CurrentState.AuthInfo is LoggedOutAuthInfo { Status: LoggedOutStatus.ChooseFirm } && !string.IsNullOrEmpty(firmName))
+        if (_appStateController.CurrentState.AuthInfo is LoggedOutAuthInfo { Status: LoggedOutStatus.FirmNameRequired } && !string.IsNullOrEmpty(firmName))
         {
             var firm = _firmInfoService.PossibleFirms?.FirstOrDefault(x => x.Name == firmName);
             if (firm is not null)
@@ -41,13 +42,13 @@ public class LoginServiceRpcHandler: IRpcHandler
         
         if (_appStateController.CurrentState.AuthInfo is TwoFaRequiredAuthInfo twoFaInfo)
         {
-            if (twoFaInfo.TwoFaType == TwoFaType.OtpCode && !string.IsNullOrEmpty(totpCode))
+            if (twoFaInfo.TwoFaType == TwoFaType.App && !string.IsNullOrEmpty(totpCode))
             {
-                loginSucceed = await _loginService.ContinueLoginWith2FaCode(new TwoFaCode(totpCode)).ConfigureAwait(false);
+                loginSucceed = await _loginService.ContinueLoginWith2FaCode(new TwoFaCode(totpCode, TwoFaCodeType.App)).ConfigureAwait(false);
             }
         }
 
-        return loginSucceed;
+        return loginSucceed && _appStateController.CurrentState.AuthInfo is not TwoFaRequiredAuthInfo;
     }
 
     public Task Logout()

@@ -142,7 +142,7 @@ internal sealed class UiAutomationGrpcService :
                 request.AutomationId, Normalise(request.WindowId), context.CancellationToken).ConfigureAwait(false);
             var response = new GetListItemsResponse { Result = MapResult(r.Outcome), Detail = r.Detail ?? string.Empty };
             if (r.Value is not null)
-                response.Items.AddRange(r.Value.Select(i => new UiListItem { Text = i.Text, IsSelected = i.IsSelected }));
+                response.Items.AddRange(r.Value.Select(i => new UiListItem { Text = i.Text ?? string.Empty, IsSelected = i.IsSelected }));
             return response;
         }).ConfigureAwait(false);
 

@@ -49,8 +49,8 @@ public sealed class MacExtensionEnablementTracker
 
 			_isDisabled = !enabled;
 			return _isDisabled
-				? MacExtensionEnablementTransition.Disabled
-				: MacExtensionEnablementTransition.Reenabled;
+				? MacExtensionEnablementTransition.BecameDisabled
+				: MacExtensionEnablementTransition.BecameEnabled;
 		}
 	}
 

@@ -44,6 +44,9 @@ public class DocumentContentStore
 
 	public bool HasUnsavedContent => _hasUnsavedContent;
 
+	/// <summary>Whether a staging file is attached: content is being written.</summary>
+	public bool HasStaging => _staging != null;
+
 	public bool HasStagedDiff => _writtenRanges != null;
 
 	/// <summary>

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using IxraRia.Common;
 using IxraRia.Common.Extensions;
-using IxraRia.Common.Helpers;
 using IxraRia.Common.Logging;
 using IxraRia.Common.Threading;
 using IxraRia.Core.Domain.Entities.Base;
@@ -212,7 +211,7 @@ public class FileTree : IFileTree, IDisposable
     public bool DirectoryExists(string path)
     {
         using var _ = _locker.ReadLock();
-        return TryGetDirectory(path, out _);
+        return TryGetDirectory(path, out var _);
     }
 
     /// <summary>
@@ -223,7 +222,7 @@ public class FileTree : IFileTree, IDisposable
     public bool DocumentExists(string path)
     {
         using var _ = _locker.ReadLock();
-        return TryGetDocument(path, out _);
+        return TryGetDocument(path, out var _);
     }
 
     /// <summary>
@@ -774,7 +773,7 @@ public class FileTree : IFileTree, IDisposable
             case IDocumentNode document:
                 if (!document.IsNewLocal) document.CloudParentId.ThrowIfNull();
                 break;
-            case DirectoryNode { Kind: not (DirectoryKind.PersonalRoot or DirectoryKind.SharedWithMeRoot) } directory:
+            case DirectoryNode { Kind: not (DirectoryKind.AccountRoot or DirectoryKind.Root) } directory:
                 if (!directory.IsNewLocal) file.CloudParentId.ThrowIfNull();
                 break;
         }
@@ -974,7 +973,7 @@ public class FileTree : IFileTree, IDisposable
     // True for a node other than a root directory that has local changes or already has a pending
     // record in the journal. Called under _locker.
     private bool NeedsJournalUpsert(IFileNode node) =>
-        node is not IDirectoryNode { Kind: DirectoryKind.PersonalRoot or DirectoryKind.SharedWithMeRoot } &&
+        node is not IDirectoryNode { Kind: DirectoryKind.AccountRoot or DirectoryKind.Root } &&
         (IsLocalOnly(node) || _journal.HasPendingRecordFor(node.LocalId));
 
     private void JournalRemoval(IReadOnlyList<string> paths)

@@ -232,6 +232,14 @@ public sealed class DocumentVersionStore : IDocumentVersionStore
         }
     }
 
+    public bool HasPendingSeal(Guid localId)
+    {
+        lock (GetDocumentLock(localId))
+        {
+            return FindPendingSeal(localId) is not null;
+        }
+    }
+
     public PendingSealOutcome? RedeemPendingSeal(Guid localId)
     {
         lock (GetDocumentLock(localId))

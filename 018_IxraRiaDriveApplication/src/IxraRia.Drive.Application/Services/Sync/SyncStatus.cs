@@ -6,5 +6,6 @@ public enum SyncStatus
     Synced,
     NotSynced,
     Uploading,
-    Error
+    Error,
+    Syncing
 }

@@ -38,6 +38,31 @@ public sealed class AccountTreeAttribution : IAccountTreeAttribution
         }
     }
 
+    public void ObserveWatermark(long accountId, DateTime watermark)
+    {
+        lock (_ledgersLock)
+        {
+            var ledger = LedgerFor(accountId);
+            ledger.Forget(_settings.AttributionLifetime);
+            if (ledger.Moves.Count > 0 && ledger.Moves[^1].Watermark == watermark) return;
+
+            // A first sighting has nothing to explain it against; a foreign change or a stand-down since the last
+            // sighting leaves the move unexplained; otherwise the directories this device changed explain it.
+            var isExplainable = ledger.Moves.Count > 0
+                                && ledger.ForeignChangeSeenAtTimestamp is null
+                                && ledger.ObservedAtStandDownCount == _suspension.StandDownCount;
+            var explainedBy = isExplainable ? ledger.Claimed.Keys.ToHashSet() : null;
+
+            ledger.Moves.Add(new TreeMove(watermark, explainedBy, Stopwatch.GetTimestamp()));
+            ledger.Claimed.Clear();
+            ledger.ForeignChangeSeenAtTimestamp = null;
+            ledger.ObservedAtStandDownCount = _suspension.StandDownCount;
+            ledger.Trim();
+
+            _logger.Trace("Account tree watermark observed", accountId, watermark, explainedBy?.Count);
+        }
+    }
+
     public bool IsExplainedWithout(long accountId, long directoryCloudId, DateTime knownWatermark,
         DateTime currentWatermark)
     {

@@ -1,5 +1,3 @@
-using IxraRia.Core.Domain.Entities.Drive.Sync;
-
 namespace IxraRia.Drive.Application.Services.Sync.Outcome;
 
 /// <summary>

@@ -572,7 +572,7 @@ public class IncomeSyncService : SyncWorkerBase, IIncomeSyncService
 
                 if (cloudDirectories == null || cloudDocuments == null)
                 {
-                    _logger.Trace("Cloud nodes were not retrieved", NetworkStatus.IsConnected, directory.Path);
+                    _logger.Trace("Cloud nodes were not retrieved", _appState.CurrentState.NetworkState, directory.Path);
                     return;
                 }
 

@@ -1,4 +1,5 @@
 using System.IO;
+using IxraRia.Common;
 using IxraRia.Common.EventBus;
 using IxraRia.Common.Extensions;
 using IxraRia.Common.Logging;
@@ -18,7 +19,6 @@ using IxraRia.Core.Domain.Events;
 using IxraRia.Core.Domain.Events.Drive;
 using IxraRia.Core.Domain.Services.Uploads;
 using IxraRia.Core.Domain.ValueObjects;
-using NonRetriableFailureBudget = IxraRia.Drive.Application.Services.Sync.Outcome.ErrorProcessing.NonRetriableFailureBudget;
 
 namespace IxraRia.Drive.Application.Services.Sync.Outcome;
 
@@ -130,7 +130,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
         _logger.Debug("Pausing outcome sync...");
         IsPaused = true;
         await _outcomeSyncWorker.PauseAsync(cancellationToken);
-        _logger.Info("Outcome sync paused", isImportant: true);
+        _logger.Info("Outcome sync paused", flush: true);
     }
 
     public async Task ResumeAsync(CancellationToken cancellationToken = default)
@@ -138,7 +138,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
         _logger.Debug("Resuming outcome sync...");
         IsPaused = false;
         await _outcomeSyncWorker.ResumeAsync(cancellationToken);
-        _logger.Info("Outcome sync resumed", isImportant: true);
+        _logger.Info("Outcome sync resumed", flush: true);
     }
 
     public SyncServiceStatus GetSyncStatus()
@@ -174,7 +174,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
              && !_fileTree.Exists(node.LocalId))
         {
             _logger.Info("Sync skipped: a document re-created under this one's name has taken its identity over.",
-                         changeType, node.Path, node.LocalId, isImportant: true);
+                         changeType, node.Path, node.LocalId, flush: true);
             return null;
         }
 
@@ -344,7 +344,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
             if (_sameNameDeletionHold.TryHold(change))
             {
                 _logger.Info("Sync held: a document of the same name is still being deleted on the server.",
-                             node.Path, node.LocalId, isImportant: true);
+                             node.Path, node.LocalId, flush: true);
                 return change.ChangeId;
             }
 
@@ -505,7 +505,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
         if (serverDocument is null)
             return;
 
-        IReadOnlySet<LocalChange> changes = _localChangeRepository.GetChanges(serverDocument.Id);
+        IReadOnlySet<LocalChange> changes = _localChangeRepository.GetChanges(serverDocument.Id, isDirectory: false);
 
         bool hasDeletionChange = changes.Any(x => x.Type == ChangeTypes.Deleted);
 
@@ -564,7 +564,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
             return false;
 
         _logger.Info("A new version replaces the one the server refused.", document.Path, document.LocalId,
-                     isImportant: true);
+                     flush: true);
         document.RejectedContentVersionId = null;
         return true;
     }
@@ -592,7 +592,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
     private void OnWorkerIsSyncingChanged(object? sender, EventArgs e)
     {
         IsSyncing = _outcomeSyncWorker.IsSyncing;
-        _logger.InfoCallerName(IsSyncing, isImportant: true);
+        _logger.InfoCallerName(IsSyncing);
     }
 
     private void OnWorkerLocalChangeSyncCompleted(object? sender, LocalChangeSyncCompletedEventArgs e)
@@ -670,7 +670,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
         {
             (LocalChange? originChange, LocalChange? processedChange, PushResult? result) = args;
             _logger.Info("Change synced.", originChange.Type, processedChange.Type, originChange.NodePath,
-                         originChange.LocalId, isImportant: true);
+                         originChange.LocalId, flush: true);
 
             ClaimTheTreeMoveThisPushCauses(processedChange, result);
 
@@ -905,7 +905,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
                     // and a renamed-away version's own identity — answered for the node
                     // settling the deleted original, so none of it is this node's to record.
                     _logger.Info("Upload finished for a node that no longer stands for the uploaded document; its identity is left off the node",
-                                 localDocument.Path, localChange.NodePath, result.CloudId, isImportant: true);
+                                 localDocument.Path, localChange.NodePath, result.CloudId, flush: true);
                 }
                 else
                 {
@@ -929,7 +929,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
     {
         try
         {
-            _logger.Info("Change processed as outdated.", change.Type, change.NodePath, change.LocalId, isImportant: true);
+            _logger.Info("Change processed as outdated.", change.Type, change.NodePath, change.LocalId, flush: true);
 
             using (_fileLocker.WriteLock(change.LocalId))
             {
@@ -1115,7 +1115,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
         foreach (LocalChange heldChange in unreleasable)
         {
             _logger.Info("Dropping held change: its document's upload was refused and nothing else will assign a CloudId.",
-                         heldChange.Type, heldChange.NodePath, heldChange.LocalId, isImportant: true);
+                         heldChange.Type, heldChange.NodePath, heldChange.LocalId, flush: true);
 
             RemoveFromJournal(heldChange.ChangeId);
         }
@@ -1283,7 +1283,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
                     }
 
                     _logger.Info("File now passes validation, clearing error flag and allowing sync",
-                        document.Path, isImportant: true);
+                        document.Path, flush: true);
                     document.ContentState &= ~ContentSyncStates.ValidationError;
                     document.Error = null;
 
@@ -1409,7 +1409,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
     {
         foreach (LocalChange upload in withdrawn)
         {
-            _logger.Info(reason, upload.NodePath, upload.LocalId, isImportant: true);
+            _logger.Info(reason, upload.NodePath, upload.LocalId, flush: true);
 
             try
             {
@@ -1441,7 +1441,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
             foreach (LocalChange upload in settled.Released)
             {
                 _logger.Info("Releasing an upload held for the deletion of a document of the same name",
-                             upload.NodePath, upload.LocalId, isImportant: true);
+                             upload.NodePath, upload.LocalId, flush: true);
 
                 if (TryReleaseHeldUpload(upload)) pushed++;
             }
@@ -1489,7 +1489,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
             return false;
 
         _logger.Info("Document re-created under the name of one that left the drive: taking over its identity instead of deleting it",
-                     document.Path, document.LocalId, identity.CloudId, isImportant: true);
+                     document.Path, document.LocalId, identity.CloudId, flush: true);
 
         _fileTree.SetCloudId(document, identity.CloudId);
         document.BlobId = identity.BlobId;
@@ -1544,7 +1544,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
             foreach (LocalChange deletion in deletions)
             {
                 _logger.Info("Retiring a deletion: the document it would delete has been given new content by another node.",
-                             deletion.NodePath, cloudId, isImportant: true);
+                             deletion.NodePath, cloudId, flush: true);
 
                 _changeClaims.Retire(deletion.ChangeId);
                 RemoveFromJournal(deletion.ChangeId);
@@ -1577,7 +1577,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
             foreach (LocalChange change in released)
             {
                 _logger.Info("Releasing a directory deletion held for its descendants",
-                             change.NodePath, change.LocalId, isImportant: true);
+                             change.NodePath, change.LocalId, flush: true);
 
                 _outcomeSyncWorker.Enqueue(change);
             }
@@ -1600,7 +1600,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
         if (node is not DocumentNode document || !HasUnpublishedContentChange(document)) return;
 
         _logger.Info("Releasing a content change deferred for a missing cloud parent",
-                     triggeringChange, document.Path, document.LocalId, isImportant: true);
+                     triggeringChange, document.Path, document.LocalId, flush: true);
 
         SendToSync(document, ChangeTypes.Content);
     }
@@ -1705,7 +1705,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
                 if (_sameNameDeletionHold.TryHoldBehindUploadsOfItsName(change))
                 {
                     _logger.Info("Holding a deletion: an upload of the document's name is on its way and may attach to the document.",
-                                 change.NodePath, cloudId, isImportant: true);
+                                 change.NodePath, cloudId, flush: true);
                     continue;
                 }
 
@@ -1734,7 +1734,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
             foreach (LocalChange change in released)
             {
                 _logger.Info("Releasing a deletion held behind an upload of the document's name",
-                             change.NodePath, change.CloudId, isImportant: true);
+                             change.NodePath, change.CloudId, flush: true);
 
                 _outcomeSyncWorker.Enqueue(change);
             }
@@ -1776,7 +1776,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
         foreach (LocalChange heldChange in unreleasable)
         {
             _logger.Info("Dropping held change: the node is deleted and no pending upload will assign a CloudId.",
-                         heldChange.Type, heldChange.NodePath, heldChange.LocalId, isImportant: true);
+                         heldChange.Type, heldChange.NodePath, heldChange.LocalId, flush: true);
 
             RemoveFromJournal(heldChange.ChangeId);
         }
@@ -1984,11 +1984,11 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
                                          $"{notCommittedReadyToSync.Count.ToLoggedVar()}\n" +
                                          $"{notCommittedSkipped.Count.ToLoggedVar()}";
 
-            _logger.Info("Not synced statistics", notSyncedStatistics, isImportant: true);
+            _logger.Info("Not synced statistics", notSyncedStatistics, flush: true);
         }
 
-        notCommittedSkipped.ForEach(node => _logger.Info("Skipped, not ready to sync", node, isImportant: true));
-        notCommittedReadyToSync.ForEach(x => _logger.Info("Ready to sync", x.ChangeType, x.Node, isImportant: true));
+        notCommittedSkipped.ForEach(node => _logger.Info("Skipped, not ready to sync", node, flush: true));
+        notCommittedReadyToSync.ForEach(x => _logger.Info("Ready to sync", x.ChangeType, x.Node, flush: true));
         notCommittedReadyToSync.ForEach(x =>
         {
             using (_fileLocker.WriteLock(x.Node))
@@ -2069,7 +2069,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
                 .ToList();
 
             if (committedChanges.Count > 0)
-                _logger.Info($"Found {committedChanges.Count} committed changes", committedChanges, isImportant: true);
+                _logger.Info($"Found {committedChanges.Count} committed changes", committedChanges, flush: true);
 
             foreach (LocalChange expiredChange in committedChanges.Where(c => NonRetriableFailureBudget.IsSpent(c) &&
                                                                               _fileTree.TryGetNode(c.LocalId, out _)))
@@ -2080,12 +2080,12 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
 
             if (replayableChanges.Count > 0)
             {
-                _logger.Info($"Found {replayableChanges.Count} changes to replay", committedChanges, isImportant: true);
+                _logger.Info($"Found {replayableChanges.Count} changes to replay", committedChanges, flush: true);
 
                 foreach (var change in replayableChanges)
                 {
                     _logger.Info("Found not synced localChange", change.Change.Tag, change.Change.NodePath, change.Node,
-                                 isImportant: true);
+                                 flush: true);
 
                     if (IsAwaitingCloudId(change.Change))
                     {
@@ -2226,7 +2226,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
         }
 
         _logger.Info("Revived the node of a committed change the tree had lost", latest.NodePath, latest.LocalId,
-                     node.LocalChanges, isImportant: true);
+                     node.LocalChanges, flush: true);
     }
 
     private LocalChange? FindContentChange(IReadOnlyList<LocalChange> changes)
@@ -2283,7 +2283,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
                     else
                     {
                         _logger.Info("Enqueueing deletion of a node missing from the tree.", deletion.NodePath, cloudId,
-                                     isImportant: true);
+                                     flush: true);
 
                         _syncHistory.AddRecord(new SyncHistoryItem
                         {
@@ -2299,7 +2299,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
                 else
                 {
                     _logger.Info("Dropping change of a deleted node on startup.", change.Type, change.NodePath,
-                                 change.LocalId, isImportant: true);
+                                 change.LocalId, flush: true);
 
                     RemoveFromJournal(change.ChangeId);
                     DeleteOutcomeChangeBlobIfExist(change);
@@ -2336,7 +2336,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
 
             _logger.Info(
                 $"Change sync processed as error. Type: {errorSolution?.ErrorType}. Action: {errorSolution?.Action}",
-                localChange.Type, localChange.NodePath, localChange.LocalId, isImportant: true);
+                localChange.Type, localChange.NodePath, localChange.LocalId, flush: true);
 
             LocalChange? refusedChange =
                 errorSolution?.ErrorType == ErrorProcessing.ErrorType.ContentRejected
@@ -2497,7 +2497,7 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
         if (placeTypesTakenOver != ChangeTypes.None)
         {
             _logger.Info("Document takes over the rename or move the original renamed aside had not pushed yet",
-                         documentNode.Path, placeTypesTakenOver, isImportant: true);
+                         documentNode.Path, placeTypesTakenOver, flush: true);
 
             foreach (ChangeTypes placeType in new[] { ChangeTypes.Moved, ChangeTypes.Renamed })
             {
@@ -2546,19 +2546,19 @@ public sealed class OutcomeSyncService : IOutcomeSyncService
                 !ReferenceEquals(current, renamedAside))
             {
                 _logger.Info("Identity takeover skipped: the original renamed aside left the tree or lost its cloud identity",
-                             documentNode.Path, renamedAside.Path, isImportant: true);
+                             documentNode.Path, renamedAside.Path, flush: true);
                 return null;
             }
 
             if (renamedAside.NeedsRetrieveContent())
             {
                 _logger.Info("Identity takeover skipped: the content of the original renamed aside is not all local",
-                             documentNode.Path, renamedAside.Path, renamedAside.ContentState, isImportant: true);
+                             documentNode.Path, renamedAside.Path, renamedAside.ContentState, flush: true);
                 return null;
             }
 
             _logger.Info("Document took the name of the original renamed aside; taking over its cloud identity",
-                         documentNode.Path, renamedAside.Path, renamedAside.CloudId, isImportant: true);
+                         documentNode.Path, renamedAside.Path, renamedAside.CloudId, flush: true);
 
             // The blob reference and the cloud timestamp move with the identity.
             _fileTree.TransferCloudId(renamedAside, documentNode);

@@ -293,7 +293,7 @@ internal sealed class SameNameDeletionHold(ILocalChangeRepository journal,
                 return false;
             }
 
-            if (namesakeChangeIds.Any(changeId => !_journal.TryGetById(changeId, out _)))
+            if (namesakeChangeIds.Any(changeId => !_journal.TryGetById(changeId, out var _)))
             {
                 changeClaims.CancelWithdrawal(namesakeChangeIds);
                 LogTurnedAway(upload, namesakeLocalId, "a change of the namesake settled while it was being withdrawn");

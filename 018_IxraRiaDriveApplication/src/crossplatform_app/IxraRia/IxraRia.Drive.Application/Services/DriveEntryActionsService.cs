@@ -106,6 +106,12 @@ public sealed class DriveEntryActionsService : IDriveEntryActionsService
             _logger.Warn(ex, "Delete refused: document is protected", accountId, documentId);
             return DriveEntryDeleteResult.Protected;
         }
+        catch (ServerRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
+        {
+            _logger.Info("Delete: the document was already deleted", accountId, documentId);
+            RemoveFromTreeIfHeld(document, TrashReason.DeletedLocally);
+            return DriveEntryDeleteResult.NotFound;
+        }
         catch (ServerRequestException ex) when (IsMalformedRequest(ex))
         {
             // 400 — the delete is missing/invalid arguments, so it must not be reported as a protection.

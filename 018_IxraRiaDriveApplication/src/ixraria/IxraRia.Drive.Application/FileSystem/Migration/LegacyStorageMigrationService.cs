@@ -6,14 +6,10 @@ using IxraRia.Common.IO;
 using IxraRia.Common.Logging;
 using IxraRia.Core.Domain;
 using IxraRia.Core.Domain.ValueObjects;
-using IxraRia.Core.Domain.ValueObjects.ChangeContext;
 using IxraRia.Drive.Application.FileSystem.FileTree;
 using IxraRia.Drive.Application.FileSystem.FileTree.Rebuild;
-using IxraRia.Drive.Application.FileSystem.FileTree.Storage;
 using IxraRia.Drive.Application.FileSystem.Versions;
-using IxraRia.Drive.Application.Models.FileSystem.FileTree;
 using IxraRia.Drive.Application.Services.Sync.Outcome;
-using IxraRia.Uploads.Domain;
 
 namespace IxraRia.Drive.Application.FileSystem.Migration;
 
@@ -116,7 +112,7 @@ public sealed class LegacyStorageMigrationService : ILegacyStorageMigrationServi
         if (rawTreeJson is null)
             return new TreeIdentitySnapshot { SourceDataSchemeVersion = null, Nodes = Array.Empty<NodeIdentity>() };
 
-        var snapshot = TreeRebuildIdentityCapture.BuildSnapshot(rawTreeJson, sourceDataSchemeVersion: null);
+        var snapshot = TreeRebuildIdentityCapture.BuildSnapshot(rawTreeJson, dataSchemeVersion: null);
         if (snapshot.Nodes.Count > 0)
             snapshotStore.Save(snapshot);
 

@@ -13,6 +13,7 @@ using IxraRia.Drive.Application.Interfaces;
 using IxraRia.Drive.Application.Services.Sync.Outcome.Naming;
 using IxraRia.Drive.Application.Services.Sync.Outcome.Storages;
 using IxraRia.Common.EventBus;
+using Directory = IxraRia.Core.Domain.Entities.Directory;
 
 namespace IxraRia.Drive.Application.Services.Sync.Outcome.ErrorProcessing;
 
@@ -82,7 +83,7 @@ public class ErrorProcessor : IErrorProcessor
                     return ErrorType.InternalServerError;
 
                 break;
-            case RequestCancelledException { Reason: RequestCancellationReason.ConnectionLost }:
+            case RequestCancelledException { Reason: RequestCancellationReason.ServerOffline }:
                 return ErrorType.ConnectionLost;
             case FolderAlreadyExistException:
                 return ErrorType.AlreadyExists;
@@ -266,7 +267,7 @@ public class ErrorProcessor : IErrorProcessor
         var directoriesOnEnd = await _remoteStorage.GetDirectories(
             errorData.Change.AccountId,
             errorData.Change.CloudParentId,
-            withDeleted: true
+            ignoreCache: true
         );
 
         var existingNames = directoriesOnEnd?.Select(d => d.Name)
@@ -391,7 +392,7 @@ public class ErrorProcessor : IErrorProcessor
 
             if (ancestor.CloudId is not null)
             {
-                var cloudDir = await _remoteStorage.FindDirectory(accountId, ancestor.CloudId.Value, withDeleted: true);
+                var cloudDir = await _remoteStorage.FindDirectory(accountId, ancestor.CloudId.Value, ignoreCache: true);
                 if (cloudDir is not null)
                     return (ancestor, deadChain);
             }

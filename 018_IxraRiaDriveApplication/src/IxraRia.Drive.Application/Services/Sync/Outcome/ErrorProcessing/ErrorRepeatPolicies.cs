@@ -29,9 +29,9 @@ public static class ErrorRepeatPolicies
     /// Policy for ConnectionLost represents exponential repeats with initial delay of 2 seconds, multiplier of 2 and max delay of 12 minutes.
     /// </summary>
     public static IRepeatPolicy ConnectionLostPolicy { get; } = new ExponentialDelayRepeatPolicy(
-        maxAttempts: 10,
+        maxRepeatCount: 10,
         initialDelay: TimeSpan.FromSeconds(2),
-        delayMultiplier: 2,
+        factor: 2,
         maxDelay: TimeSpan.FromMinutes(12)
     );
 
@@ -40,10 +40,10 @@ public static class ErrorRepeatPolicies
     /// 5 first-stage attempts per sequence, multiplier of 2, max delay of 15 minutes and 39 attempts in total.
     /// </summary>
     public static IRepeatPolicy InternalServerErrorPolicy { get; } = new SteppedExponentialRepeatPolicy(
-        maxAttempts: 39,
+        maxRepeatCount: 39,
         initialDelay: TimeSpan.FromSeconds(2),
-        firstStageAttemptsPerSequence: 5,
-        delayMultiplier: 2,
+        stepSize: 5,
+        factor: 2,
         maxDelay: TimeSpan.FromMinutes(15)
     );
 }

@@ -251,7 +251,7 @@ internal sealed class SignatureLockedErrorHandler(
             var pathIds = PathIdHelper.GetPathIds(fileTree, parentDirectory);
             var accountName = originalChange.NodePath.GetRootDirectory().RemoveFirstSlash();
             var directoryAccess = parentDirectory.DirectoryClientAccess
-                ?? FolderClientAccess.BaseOwnerAccess;
+                ?? FolderClientAccess.NoAccess;
 
             eventBus.Publish(new DriveUploadReverted(
                 originalChange.ChangeId,

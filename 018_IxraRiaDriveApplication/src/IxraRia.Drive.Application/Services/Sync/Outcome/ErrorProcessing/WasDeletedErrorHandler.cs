@@ -142,7 +142,7 @@ internal sealed partial class WasDeletedErrorHandler {
         Directory? newParent;
         try {
             newParent = await _remoteStorage.FindDirectory(
-                data.Change.AccountId, data.Change.CloudParentId, includeFiles: true).ConfigureAwait(false);
+                data.Change.AccountId, data.Change.CloudParentId, ignoreCache: true).ConfigureAwait(false);
         } catch (Exception ex) {
             DeferRescueOnTransientFailure(solution, data, ex,
                 "WasDeleted/Moved: new-parent probe failed; deferring rescue.",
@@ -211,7 +211,7 @@ internal sealed partial class WasDeletedErrorHandler {
     private void DeferRescueOnTransientFailure(ErrorSolution solution, ErrorData data,
         Exception probeException, string logMessage, params object?[] logArgs) {
         IRepeatPolicy policy = probeException switch {
-            RequestCancelledException { Reason: RequestCancellationReason.Server }
+            RequestCancelledException { Reason: RequestCancellationReason.ServerOffline }
                 => ErrorRepeatPolicies.ConnectionLostPolicy,
             ServerRequestException sreEx when sreEx.StatusCode.IsServerError()
                 => ErrorRepeatPolicies.InternalServerErrorPolicy,
@@ -230,7 +230,7 @@ internal sealed partial class WasDeletedErrorHandler {
     private async Task<bool> IsOldParentAliveOnServer(ErrorData data) {
         long oldParentAccountId = data.Change.OldAccountId ?? data.Change.AccountId;
         Directory? oldParent = await _remoteStorage.FindDirectory(
-            oldParentAccountId, data.Change.OldParentId!.Value, includeFiles: true).ConfigureAwait(false);
+            oldParentAccountId, data.Change.OldParentId!.Value, ignoreCache: true).ConfigureAwait(false);
         return oldParent != null;
     }
 

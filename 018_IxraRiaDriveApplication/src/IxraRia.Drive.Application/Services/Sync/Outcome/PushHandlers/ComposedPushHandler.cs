@@ -144,8 +144,8 @@ namespace IxraRia.Drive.Application.Services.Sync.Outcome.PushHandlers
                     }
 
                     var type = change.IsNewLocal
-                        ? DriveSyncAction.Added
-                        : DriveSyncAction.Modified;
+                        ? DriveSyncAction.NewFile
+                        : DriveSyncAction.EditFile;
 
                     if (change.Size is not { } size)
                     {

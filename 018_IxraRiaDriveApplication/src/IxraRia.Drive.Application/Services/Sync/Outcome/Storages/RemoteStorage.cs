@@ -80,7 +80,7 @@ namespace IxraRia.Drive.Application.Services.Sync.Outcome.Storages
             }
             catch (RequestCancelledException e)
             {
-                if (e.Reason == RequestCancellationReason.AuthenticationTokenIsNull)
+                if (e.Reason == RequestCancellationReason.ExpiredRequest)
                 {
                     _logger.Trace("Ping service is not responding.");
                     return false;
@@ -158,8 +158,8 @@ namespace IxraRia.Drive.Application.Services.Sync.Outcome.Storages
         {
             return _documentClient.GetDocument
                 (accountId, parentDirectoryId, documentId, ignoreCache
-                    ? RequestOptions.IgnoreCache
-                    : RequestOptions.None);
+                    ? RequestOptions.ForceUpdate
+                    : RequestOptions.Auto);
         }
 
         public async Task<Document> FindDocument(long accountId, long parentDirectoryId, string documentName,
@@ -269,7 +269,7 @@ namespace IxraRia.Drive.Application.Services.Sync.Outcome.Storages
                     true,
                 ServerRequestException { StatusCode: >= System.Net.HttpStatusCode.InternalServerError or System.Net.HttpStatusCode.RequestTimeout } =>
                     true,
-                RequestCancelledException { Reason: RequestCancellationReason.AuthenticationTokenIsNull } =>
+                RequestCancelledException { Reason: RequestCancellationReason.ExpiredRequest } =>
                     true,
                 _ =>
                     false
@@ -279,11 +279,11 @@ namespace IxraRia.Drive.Application.Services.Sync.Outcome.Storages
             exception is OperationCanceledException
                 or RequestCancelledException
                 {
-                    Reason: RequestCancellationReason.OperationCanceled
-                        or RequestCancellationReason.DeviceWasRemoved
-                        or RequestCancellationReason.AccountWasRemoved
-                        or RequestCancellationReason.ConnectionSwitched
-                        or RequestCancellationReason.InputStreamWasClosed
+                    Reason: RequestCancellationReason.SessionPaused
+                        or RequestCancellationReason.TokenIssues
+                        or RequestCancellationReason.InvalidCredentials
+                        or RequestCancellationReason.UserDeactivated
+                        or RequestCancellationReason.ExpiredRequest
                 };
 
         private async Task<UploadBlobResult> UploadBlobPreferringDirectUploadAsync(
@@ -361,7 +361,7 @@ namespace IxraRia.Drive.Application.Services.Sync.Outcome.Storages
                     }
                 }
 
-                if (lastStatus.Status is BlobUploadStatus.Ready or BlobUploadStatus.Rejected or BlobUploadStatus.Failed)
+                if (lastStatus.Status is BlobUploadStatus.Completed or BlobUploadStatus.Failed)
                 {
                     return lastStatus;
                 }

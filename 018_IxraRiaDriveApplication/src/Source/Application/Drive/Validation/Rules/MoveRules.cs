@@ -15,13 +15,13 @@ public sealed class ValidatePermissionsMoveDirectoryRule : IMoveDirectoryRule
         }
 
         if (directory.CloudDirectory.Policy is not null
-            && !directory.CloudDirectory.Policy.Permissions.HasFlag(FilePermissions.Delete))
+            && !directory.CloudDirectory.Policy.Permissions.HasFlag(FilePermissions.CanDestroy))
         {
             return ValidateResult.Deny("Directory policy permissions forbid to move directory.");
         }
 
         if (targetDirectory.CloudDirectory.Policy is not null
-            && !targetDirectory.CloudDirectory.Policy.Permissions.HasFlag(FilePermissions.Update))
+            && !targetDirectory.CloudDirectory.Policy.Permissions.HasFlag(FilePermissions.CanUpdate))
         {
             return ValidateResult.Deny("Target directory policy permissions forbid to update directory.");
         }
@@ -36,7 +36,7 @@ public sealed class RestrictedSourceDirectoriesMoveDirectoryRule : IMoveDirector
         => directory.LocalDirectory.Kind switch
         {
             DirectoryKind.Root => ValidateResult.Deny("Cannot move Root directory."),
-            DirectoryKind.DocumentsRoot => ValidateResult.Deny("Cannot move documents_root directory."),
+            DirectoryKind.AccountRoot => ValidateResult.Deny("Cannot move documents_root directory."),
             DirectoryKind.ClientDefault => ValidateResult.Deny("Cannot move move client_default directory."),
             _ => ValidateResult.Allow()
         };
@@ -48,7 +48,7 @@ public sealed class RestrictedTargetDirectoriesMoveDirectoryRule : IMoveDirector
         => targetDirectory.LocalDirectory.Kind switch
         {
             DirectoryKind.Root => ValidateResult.Deny("Cannot move directory to root directory."),
-            DirectoryKind.DocumentsRoot => ValidateResult.Deny("Cannot move directory to documents_root directory."),
+            DirectoryKind.AccountRoot => ValidateResult.Deny("Cannot move directory to documents_root directory."),
             _ => ValidateResult.Allow()
         };
 }
@@ -88,7 +88,7 @@ public sealed class ValidatePermissionsMoveDocumentRule : IMoveDocumentRule
         }
 
         if (document.CloudDocument.Policy is not null
-            && !document.CloudDocument.Policy.Permissions.HasFlag(FilePermissions.Delete))
+            && !document.CloudDocument.Policy.Permissions.HasFlag(FilePermissions.CanDestroy))
         {
             return ValidateResult.Deny("Document policy permissions forbid to move document.");
         }
@@ -103,7 +103,7 @@ public sealed class RestrictedTargetDirectoriesMoveDocumentRule : IMoveDocumentR
         => targetDirectory.LocalDirectory.Kind switch
         {
             DirectoryKind.Root => ValidateResult.Deny("Cannot move document to root directory."),
-            DirectoryKind.DocumentsRoot => ValidateResult.Deny("Cannot move document to documents_root directory."),
+            DirectoryKind.AccountRoot => ValidateResult.Deny("Cannot move document to documents_root directory."),
             _ => ValidateResult.Allow()
         };
 }
@@ -137,8 +137,8 @@ public sealed partial class RestrictedDocumentStatesMoveDocumentRule : IMoveDocu
         }
 
         if (directoryClientAccess
-            is not (FolderClientAccess.Portal or
-            FolderClientAccess.PortalWriteOnly))
+            is not (FolderClientAccess.Read or
+            FolderClientAccess.ReadWrite))
         {
             return ValidateResult.Allow();
         }

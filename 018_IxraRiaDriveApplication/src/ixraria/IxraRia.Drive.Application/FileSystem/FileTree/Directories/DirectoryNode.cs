@@ -5,6 +5,12 @@ namespace IxraRia.Drive.Application.FileSystem.FileTree;
 
 public abstract class DirectoryNode : FileNode, IDirectoryNode {
 
+	protected DirectoryNode(string path, DirectoryKind kind = DirectoryKind.Default, FolderClientAccess? clientAccess = null)
+		: base(path, isDocument: false) {
+		Kind = kind;
+		DirectoryClientAccess = clientAccess;
+	}
+
 	public DateTime CloudTreeUpdatedAt { get; set; }
 
 	public virtual bool IsRoot { get; set; }
@@ -20,4 +26,10 @@ public abstract class DirectoryNode : FileNode, IDirectoryNode {
 	public bool DeletedOnServer { get; set; }
 
 	public DateTime LastSyncTime { get; set; }
+
+	/// <summary>
+	/// Loads what the directory needs from the server before its children are synced; only an account's root has
+	/// anything to load (<see cref="AccountNode"/>).
+	/// </summary>
+	public virtual Task EnsureNodeLoadedAsync(Interfaces.IFileTree fileTree) => Task.CompletedTask;
 }

@@ -15,7 +15,7 @@ namespace IxraRia.Drive.Application.Services.Sync.Income.Hydration;
 /// them into the staging file, and releases readers waiting for a range or for the end of the job.
 /// </summary>
 [Localizable(false)]
-public sealed class DocumentHydrationJob : IDisposable
+public sealed partial class DocumentHydrationJob : IDisposable
 {
     private readonly ILogger _logger = LogManager.GetLogger();
     private readonly IStorageDownloadClient _storageDownloadClient;

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using IxraRia.Drive.Application.FileSystem.FileTree;
 
 namespace IxraRia.Drive.Application.Services.Sync.Outcome.History;
 

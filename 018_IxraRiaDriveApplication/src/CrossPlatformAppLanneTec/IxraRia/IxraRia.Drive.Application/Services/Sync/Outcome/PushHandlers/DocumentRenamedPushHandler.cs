@@ -42,7 +42,7 @@ public sealed class DocumentRenamedPushHandler(ILocalStorage localStorage, IRemo
         change.CloudParentId.ThrowIfArgumentNull();
         change.CloudId.ThrowIfArgumentNull();
 
-        var updatedDocument = await _remoteStorage.UpdateDocument(change.AccountId, change.CloudParentId, change.CloudId.Value, name: change.Name)
+        var updatedDocument = await _remoteStorage.UpdateDocument(change.AccountId, change.CloudParentId, change.CloudId.Value, newDocumentName: change.Name)
             .ConfigureAwait(false);
 
         _logger.Info("Document rename pushed.", change.NodePath, updatedDocument.Id);
