@@ -166,7 +166,7 @@ public class WinFileSystem(
             var caller = Caller(info);
             _logger.Error(ex, "Error in Cleanup", fileName,
                 new { info.IsDirectory, info.DeletePending }, caller,
-                callContext: nameof(Cleanup));
+                callerName: nameof(Cleanup));
             info.Context = null;
         }
     }
@@ -288,7 +288,7 @@ public class WinFileSystem(
         catch (Exception ex)
         {
             var caller = Caller(info);
-            _logger.LogGenericException(ex, "Error in FindFilesWithPattern", fileName, searchPattern, caller);
+            _logger.LogGenericException(ex, "Error in FindFilesWithPattern", fileName, new { searchPattern, caller });
             return CompleteOperation(operation, WrapResult(ex.Convert(), info, fileName, new { searchPattern }));
         }
     }
@@ -810,7 +810,7 @@ public class WinFileSystem(
             // Seal everything durable before the sync services run.
             VersionStoreMaintenance.SweepInterruptedWrites();
             VersionStoreMaintenance.CompletePendingSeals();
-            _ = IncomeSync.Run();
+            IncomeSync.Run();
             DirectoryResync.Start();
             _ = OutcomeSync.Run().ContinueWith(_ => VersionStoreMaintenance.RunStartupPass(), TaskScheduler.Default);
             VersionStoreMaintenance.StartPeriodic();

@@ -195,10 +195,10 @@ public sealed partial class WinDriveService : IDriveService, IDisposable
     {
         var driverError = status switch
         {
-            DokanStatus.VersionError => DriveDriverError.RuntimeUnavailable,
-            DokanStatus.StartError => DriveDriverError.InternalError,
-            DokanStatus.DriverInstallError => DriveDriverError.LibraryMissing,
-            _ => DriveDriverError.MountFailed
+            DokanStatus.VersionError => DriveDriverError.VersionMismatch,
+            DokanStatus.StartError => DriveDriverError.StartFailed,
+            DokanStatus.DriverInstallError => DriveDriverError.NotInstalled,
+            _ => DriveDriverError.Unknown
         };
 
         return driverError;
@@ -226,13 +226,13 @@ public sealed partial class WinDriveService : IDriveService, IDisposable
 
         if (oldAuthState != newAuthState)
         {
-            if (newAuthState is AuthState.Unauthenticated)
+            if (newAuthState is AuthState.LoggedOut)
             {
                 EnsureUnmounted();
                 return;
             }
 
-            if (newAuthState is AuthState.Authenticated)
+            if (newAuthState is AuthState.LoggedIn)
             {
                 EnsureMounted(newAuthState, newLifecycle);
                 return;
@@ -241,13 +241,13 @@ public sealed partial class WinDriveService : IDriveService, IDisposable
 
         if (oldLifecycle != newLifecycle)
         {
-            if (newLifecycle is AppLifecycleState.Stopped)
+            if (newLifecycle is AppLifecycleState.Paused)
             {
                 _logger.Debug("Session paused. Unmounting drive.");
                 EnsureUnmounted();
             }
-            else if (oldLifecycle is AppLifecycleState.Stopped &&
-                     newLifecycle is AppLifecycleState.Active)
+            else if (oldLifecycle is AppLifecycleState.Paused &&
+                     newLifecycle is AppLifecycleState.Running)
             {
                 _logger.Debug("Session resumed. Remounting drive.");
                 EnsureMounted(newAuthState, newLifecycle);
@@ -298,13 +298,13 @@ public sealed partial class WinDriveService : IDriveService, IDisposable
     private DriveConnectedState ComposeConnectedState()
     {
         return new DriveConnectedState(_syncActivityMonitor.IsSyncing
-            ? DriveSyncState.Syncing
-            : DriveSyncState.Normal);
+            ? DriveSyncState.SyncInProgress
+            : DriveSyncState.Synced);
     }
 
     private void EnsureMounted(AuthState authState, AppLifecycleState lifecycle)
     {
-        if (authState != AuthState.Authenticated || lifecycle == AppLifecycleState.Stopped || IsMounted)
+        if (authState != AuthState.LoggedIn || lifecycle == AppLifecycleState.Paused || IsMounted)
             return;
 
         // A verified DllNotFoundException is authoritative.

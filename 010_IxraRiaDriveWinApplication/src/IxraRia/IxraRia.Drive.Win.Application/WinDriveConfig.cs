@@ -22,7 +22,7 @@ namespace IxraRia.Drive.Win.Application
         /// <summary> Default timeout to wait drive to finish mounting. </summary>
         private static readonly TimeSpan MountTimeoutHeadroom = TimeSpan.FromSeconds(10);
 
-        private static readonly ILogger _logger = LogManager.GetLogger(sourceFilePath: "IxraRia/IxraRia.Drive.Win.Application/WinDriveConfig.cs");
+        private static readonly ILogger _logger = LogManager.GetLogger(callerFilePath: "IxraRia/IxraRia.Drive.Win.Application/WinDriveConfig.cs");
         private static readonly string SettingsFileName = "mount-settings";
         private static readonly string SettingsFileExtension = ".json";
 

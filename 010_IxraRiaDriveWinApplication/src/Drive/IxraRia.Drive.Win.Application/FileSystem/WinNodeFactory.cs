@@ -49,11 +49,11 @@ public class WinNodeFactory(
         {
             documentNode.LocalId = recoveredIdentity.LocalId;
 
-            if (recoveredIdentity.ContentSyncState == ContentSyncStates.Local.GetHashCode() &&
+            if (recoveredIdentity.ContentSyncState == ContentSyncStates.Synced.GetHashCode() &&
                 recoveredIdentity.CloudUpdatedAt == cloudNode.UpdatedAt &&
                 _versionStore.GetCurrentVersionId(recoveredIdentity.LocalId) != null)
             {
-                documentNode.ContentState = ContentSyncStates.Local;
+                documentNode.ContentState = ContentSyncStates.Synced;
             }
         }
 

@@ -12,7 +12,7 @@ namespace IxraRia.Drive.Win.Application.FileSystem.Nodes;
 public class WinDirectoryNode : DirectoryNode, IHasFileAttributes, IWinNode
 {
     public WinDirectoryNode(string path,
-        DirectoryKind kind = DirectoryKind.Document,
+        DirectoryKind kind = DirectoryKind.Default,
         FolderClientAccess? clientAccess = null) : base(path, kind, clientAccess)
     {
     }

@@ -63,11 +63,11 @@ public sealed class DokanDriveViewNotifier : IDriveViewNotifier
 
         var posted = change.Kind switch
         {
-            DriveViewChangeKind.Added
+            DriveViewChangeKind.Appeared
                 => Dokan.Notify.Create(volume, path, change.IsDirectory),
-            DriveViewChangeKind.Removed
+            DriveViewChangeKind.Vanished
                 => Dokan.Notify.Delete(volume, path, change.IsDirectory),
-            DriveViewChangeKind.Changed
+            DriveViewChangeKind.Updated
                 => Dokan.Notify.Update(volume, path),
             DriveViewChangeKind.Renamed
                 => NotifyRenamed(volume, change, path),

@@ -59,9 +59,9 @@ public class DiffStagingService : IDiffStagingService
         }
 
         // Nothing on disk - let the hydration task finish a hydration that is already underway
-        if (result.Status == HydrationBaseStatus.Attached) return true;
+        if (result.Status == HydrationBaseStatus.NotNeeded) return true;
 
-        if (result.Status != HydrationBaseStatus.DownloadStarted
+        if (result.Status != HydrationBaseStatus.Attached
             || result.VersionId is not { } baseVersionId)
         {
             _logger.Warn(
@@ -107,8 +107,7 @@ public class DiffStagingService : IDiffStagingService
             return false;
         }
 
-        if (hydration is SyncContentResult.Hydrated or SyncContentResult.Present
-            or SyncContentResult.EvictionFailed or SyncContentResult.UnpinFailed)
+        if (hydration is not SyncContentResult.Success)
         {
             _logger.Warn(
                 "The base content of a staged edit is not local",

@@ -11,7 +11,7 @@ namespace IxraRia.Drive.Win.Application
 {
     internal sealed class DokanMounter : IDokanMounter
     {
-        private readonly IxraRia.Common.Logging.ILogger _logger = IxraRia.Common.Logging.LogManager.GetLogger(sourceFilePath: "IxraRia/IxraRia.Drive.Win.Application/DokanMounter.cs");
+        private readonly IxraRia.Common.Logging.ILogger _logger = IxraRia.Common.Logging.LogManager.GetLogger(callerFilePath: "IxraRia/IxraRia.Drive.Win.Application/DokanMounter.cs");
         private readonly DokanVolumeBinding _volume;
 
         public DokanMounter(DokanVolumeBinding volume)

@@ -9,7 +9,7 @@ namespace IxraRia.Drive.Win.Application
     {
         private const string DriverLibraryFileName = "dokan2.dll";
 
-        private readonly ILogger _logger = LogManager.GetLogger(sourceFilePath: "IxraRia/IxraRia.Drive.Win.Application/DokanRuntimeProbe.cs");
+        private readonly ILogger _logger = LogManager.GetLogger(callerFilePath: "IxraRia/IxraRia.Drive.Win.Application/DokanRuntimeProbe.cs");
 
         public bool IsDriverLibraryAvailable()
         {

@@ -4,13 +4,12 @@ using Microsoft.Extensions.DependencyInjection;
 using IxraRia.Common;
 using IxraRia.Common.DependencyInjection;
 using IxraRia.Common.Diagnostics;
+using IxraRia.Common.Diagnostics.Metrics;
 using IxraRia.Core.Domain.Specifications;
-using IxraRia.Configuration.Running;
 using IxraRia.Drive.Application;
 using IxraRia.Drive.Application.FileSystem;
 using IxraRia.Drive.Application.FileSystem.FileTree;
 using IxraRia.Drive.Application.FileSystem.FileTree.Rebuild;
-using IxraRia.Drive.Application.FileSystem.Interfaces;
 using IxraRia.Drive.Application.FileSystem.Versions;
 using IxraRia.Drive.Application.Interfaces;
 using IxraRia.Drive.Win.Application.FileSystem;
@@ -46,6 +45,10 @@ namespace IxraRia.Drive.Win.Application
 
             dependencies.AddSingleton(static x => (IConnectionState)x.GetRequiredService<IConnectionInfo>());
             dependencies.AddSingleton<IProcessInfoResolver, ProcessInfoResolver>();
+            // Operation timings of the file system's callbacks: kept only when the options enable them.
+            dependencies.AddSingleton<PerformanceMetricsOptions>();
+            dependencies.AddSingleton<IMetricsSink, FileMetricsSink>();
+            dependencies.AddSingleton<IOperationMetrics, OperationMetrics>();
         }
 
         private static void RegisterFileSystemServices(IServiceCollection dependencies)

@@ -78,8 +78,8 @@ public class HandlerCleanup(
                         if (repinnedFingerprint != null)
                         {
                             HandleManager.RepinNode(documentNode, repinnedFingerprint);
-                            documentNode.LocalChanges |= ChangeTypes.ContentChanged;
-                            OutcomeSync.SendToSync(documentNode, ChangeTypes.ContentChanged);
+                            documentNode.LocalChanges |= ChangeTypes.Content;
+                            OutcomeSync.SendToSync(documentNode, ChangeTypes.Content);
                         }
 
                         return;
@@ -88,7 +88,7 @@ public class HandlerCleanup(
                     if (!OutcomeSync.HasUnpublishedContentChange(documentNode))
                         return;
 
-                    OutcomeSync.SendToSync(documentNode, ChangeTypes.ContentChanged);
+                    OutcomeSync.SendToSync(documentNode, ChangeTypes.Content);
                 }
                 finally
                 {

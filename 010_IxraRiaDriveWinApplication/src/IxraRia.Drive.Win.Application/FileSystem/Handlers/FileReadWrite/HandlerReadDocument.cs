@@ -46,26 +46,26 @@ public class HandlerReadDocument(IFileTree fileTree, IContentHydrationService co
                 if (fileHandle != null && hydration.VersionId != null)
                     _handleManager.PinVersion(documentNode, fileHandle, hydration.VersionId);
 
-                if (hydration.Status == HydrationReadStatus.Hydrated)
+                if (hydration.Status == HydrationReadStatus.Served)
                 {
                     bytesRead = documentNode.OverlayStagedDiff(offset, buffer, hydration.BytesRead);
                     return DokanResult.Success;
                 }
 
-                if (hydration.Status == HydrationReadStatus.SuspendedNotSealed && (fileHandle?.PinnedVersionId != null))
+                if (hydration.Status == HydrationReadStatus.Suspended && (fileHandle?.PinnedVersionId != null))
                 {
                     Logger.Warn("Cannot read, sync is suspended and the pinned version is not sealed", normalizedPath,
                         fileHandle.PinnedVersionId);
                     return OperationStatuses.AccessDenied;
                 }
 
-                if (hydration.Status == HydrationReadStatus.WaitTimedOut && !documentNode.ContentAvailable)
+                if (hydration.Status == HydrationReadStatus.Timeout && !documentNode.ContentAvailable)
                 {
                     Logger.Warn("Read timed out waiting for content that is still downloading", normalizedPath, offset);
                     return IoTimeout;
                 }
 
-                if (hydration.Status is HydrationReadStatus.NoRemote or HydrationReadStatus.LocalReadFailed ||
+                if (hydration.Status is HydrationReadStatus.Gone or HydrationReadStatus.Error ||
                     !documentNode.ContentAvailable)
                 {
                     Logger.Warn("Cannot read, the document's content is not local", normalizedPath, hydration.Status);

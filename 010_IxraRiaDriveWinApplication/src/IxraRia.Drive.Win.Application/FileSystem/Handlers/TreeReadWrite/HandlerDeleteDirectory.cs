@@ -4,6 +4,7 @@ using System;
 using IxraRia.Common.Extensions;
 using IxraRia.Core.Domain.Specifications;
 using IxraRia.Drive.Application.FileSystem.FileTree;
+using IxraRia.Drive.Application.FileSystem.Versions;
 using IxraRia.Drive.Application.Interfaces;
 using IxraRia.Drive.Application.Services.Sync.Outcome;
 using IxraRia.Drive.Win.Application.FileSystem.Handlers.Base;
@@ -45,7 +46,7 @@ public class HandlerDeleteDirectory(
             node.LocalChanges |= ChangeTypes.Deleted;
             outcomeSync.SendToSync(node, ChangeTypes.Deleted);
             
-            FileTree.RemoveDirectory(normalizedPath);
+            FileTree.RemoveDirectory(normalizedPath, TrashReason.CloudDeleted);
             return NtStatus.Success;
         }
         catch (Exception ex)

@@ -4,6 +4,7 @@ using System.Linq;
 using IxraRia.Common.Extensions;
 using IxraRia.Core.Domain.Specifications;
 using IxraRia.Drive.Application.FileSystem.FileTree;
+using IxraRia.Drive.Application.FileSystem.Versions;
 using IxraRia.Drive.Application.Interfaces;
 using IxraRia.Drive.Application.Services.Sync.Outcome;
 using IxraRia.Drive.Win.Application.FileSystem.Handlers.Base;
@@ -53,7 +54,7 @@ public class HandlerDeleteDocument(
                 outcomeSync.SendToSync(node, ChangeTypes.Deleted);
             }
             
-            FileTree.RemoveDocument(normalizedPath);
+            FileTree.RemoveDocument(normalizedPath, TrashReason.CloudDeleted);
             
             Logger.Info("File deleted", normalizedPath);
             return NtStatus.Success;

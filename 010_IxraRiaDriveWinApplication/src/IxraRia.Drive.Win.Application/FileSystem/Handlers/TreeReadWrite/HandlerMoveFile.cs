@@ -61,13 +61,13 @@ public class HandlerMoveFile(
             if (!FileTree.TryGetDirectory(sourceParentPath, out var sourceParent))
             {
                 Logger.Info("Parent directory not found", sourceParentPath, targetParentPath);
-                return NtStatus.PathNotFound;
+                return DokanResult.PathNotFound;
             }
 
             if (!FileTree.TryGetDirectory(targetParentPath, out var targetParent))
             {
                 Logger.Info("Parent directory not found", sourceParentPath, targetParentPath);
-                return NtStatus.PathNotFound;
+                return DokanResult.PathNotFound;
             }
 
             bool isMove = sourceNode.ParentId != targetParent.CloudId;
@@ -183,7 +183,7 @@ public class HandlerMoveFile(
         return DokanCallbackBudget.RunSyncWithinDokanTimeout(
             renameValidationService.CanRename(
                 sourceNode,
-                sourceNode.IsDirectory ? FileEntryType.Folder : FileEntryType.Document,
+                sourceNode.IsDirectory ? FileEntryType.Directory : FileEntryType.Document,
                 newName,
                 new RenameOperationContext()));
     }
@@ -193,7 +193,7 @@ public class HandlerMoveFile(
         return DokanCallbackBudget.RunSyncWithinDokanTimeout(
             moveValidationService.CanMove(
                 sourceNode,
-                sourceNode.IsDirectory ? FileEntryType.Folder : FileEntryType.Document,
+                sourceNode.IsDirectory ? FileEntryType.Directory : FileEntryType.Document,
                 targetParent,
                 new MoveOperationContext()));
     }

@@ -12,7 +12,7 @@ namespace IxraRia.Drive.Win.Application.FileSystem.Handlers.Base;
 /// </summary>
 public static class ExceptionToStatus
 {
-    public static NtStatus Convert(System.Exception? exception)
+    public static NtStatus Convert(this System.Exception? exception)
     {
         return exception switch
         {

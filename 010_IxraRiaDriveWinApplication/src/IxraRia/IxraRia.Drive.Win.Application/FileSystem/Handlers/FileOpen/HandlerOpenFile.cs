@@ -6,6 +6,7 @@ using IxraRia.Drive.Application.Interfaces;
 using IxraRia.Drive.Application.Services;
 using IxraRia.Drive.Application.Services.Sync.Income;
 using IxraRia.Common.Extensions;
+using IxraRia.Common.Logging;
 using IxraRia.Drive.Application.Services.Sync.Outcome;
 using IxraRia.Drive.Win.Application.FileSystem.Extensions;
 using IxraRia.Drive.Win.Application.FileSystem.Handlers.Base;
@@ -134,8 +135,8 @@ public class HandlerOpenFile : FileOperationHandlerBase
                     node.SetAttributes(CreatedNodeAttributes(node, attributes));
                     FileTree.AddOrUpdate(node);
 
-                    node.LocalChanges |= ChangeTypes.Create;
-                    _outcomeSync.SendToSync(node, ChangeTypes.Create);
+                    node.LocalChanges |= ChangeTypes.Created;
+                    _outcomeSync.SendToSync(node, ChangeTypes.Created);
 
                     return info.IsDirectory ? DokanResult.Success : CreateFileHandle(node, access, share, info);
                 }
@@ -179,8 +180,8 @@ public class HandlerOpenFile : FileOperationHandlerBase
                     newNode.SetAttributes(CreatedNodeAttributes(newNode, attributes));
                     FileTree.AddOrUpdate(newNode);
 
-                    newNode.LocalChanges |= ChangeTypes.Create;
-                    _outcomeSync.SendToSync(newNode, ChangeTypes.Create);
+                    newNode.LocalChanges |= ChangeTypes.Created;
+                    _outcomeSync.SendToSync(newNode, ChangeTypes.Created);
 
                     return info.IsDirectory ? DokanResult.Success : CreateFileHandle(newNode, access, share, info);
                 }
@@ -197,7 +198,7 @@ public class HandlerOpenFile : FileOperationHandlerBase
         }
         catch (Exception ex)
         {
-            FailureExtensions.LogGenericException(Logger, ex,
+            GenericExceptionLoggingExtensions.LogGenericException(Logger, ex,
                 "Failed to handle file operation",
                 path);
 
@@ -231,7 +232,7 @@ public class HandlerOpenFile : FileOperationHandlerBase
     private IFileNode CreateLocalNode(string path, DirectoryNode parent, bool isDirectory)
     {
         if (isDirectory)
-            return DokanCallbackBudget.RunSyncWithinDokanTimeout(_nodeFactory.CreateDirectory(path, DirectoryKind.Root, parent));
+            return DokanCallbackBudget.RunSyncWithinDokanTimeout(_nodeFactory.CreateDirectory(path, DirectoryKind.Default, parent));
 
         var node = DokanCallbackBudget.RunSyncWithinDokanTimeout(_nodeFactory.CreateDocument(path, parent));
         node.BeginContent();

@@ -3,7 +3,7 @@ using IxraRia.Core.Domain.ValueObjects;
 
 namespace IxraRia.Drive.Application.FileSystem.FileTree;
 
-public abstract class DirectoryNode : FileNode, IDirectoryNode {
+public abstract class DirectoryNode : FileNode, IDirectoryNode, IHasDirectoryKind {
 
 	protected DirectoryNode(string path, DirectoryKind kind = DirectoryKind.Default, FolderClientAccess? clientAccess = null)
 		: base(path, isDocument: false) {
