@@ -12,6 +12,7 @@ public static class ApplicationInstanceCommandLine
     public const string BaseApplicationUrlKey = "BaseApplicationUrl";
     public const string BaseAuthUrlKey = "BaseAuthUrl";
     public const string BaseCableUrlKey = "BaseCableUrl";
+    public const string ReleaseStorageUrlKey = "ReleaseStorageUrl";
     public const string EnableTracingKey = "EnableTracing";
     public const string SkipPrintMonitorLaunchKey = "SkipPrintMonitorLaunch";
 
@@ -77,6 +78,12 @@ public static class ApplicationInstanceCommandLine
                 continue;
             }
 
+            if (TryParseStringOption(key, value, ReleaseStorageUrlKey, out var releaseStorageUrl))
+            {
+                parsedOptions = parsedOptions with { ReleaseStorageUrl = releaseStorageUrl };
+                continue;
+            }
+
             if (TryParseEnableTracing(key, value, out var enableTracing))
             {
                 parsedOptions = parsedOptions with { EnableTracing = enableTracing };
@@ -123,6 +130,9 @@ public static class ApplicationInstanceCommandLine
 
         if (!string.IsNullOrWhiteSpace(options.BaseCableUrl))
             AppendArgument($"/{BaseCableUrlKey}:{options.BaseCableUrl}", builder);
+
+        if (!string.IsNullOrWhiteSpace(options.ReleaseStorageUrl))
+            AppendArgument($"/{ReleaseStorageUrlKey}:{options.ReleaseStorageUrl}", builder);
 
         if (options.EnableTracing)
             AppendArgument($"/{EnableTracingKey}:true", builder);

@@ -36,6 +36,11 @@ public sealed record ApplicationInstanceOptions
     public string? BaseCableUrl { get; init; }
 
     /// <summary>
+    /// Gets release storage base URL override (the release feed, the installers and the remote configuration).
+    /// </summary>
+    public string? ReleaseStorageUrl { get; init; }
+
+    /// <summary>
     /// Gets a value indicating whether tracing mode is enabled.
     /// </summary>
     public bool EnableTracing { get; init; }

@@ -52,11 +52,13 @@ public static class ApplicationInstanceOptionsBuilder
             nameof(options.BaseApplicationUrl));
 
         var normalizedBaseAuthUri = ParseAbsoluteUriOrThrow(options.BaseAuthUrl, nameof(options.BaseAuthUrl));
+        var normalizedReleaseStorageUri = ParseAbsoluteUriOrThrow(options.ReleaseStorageUrl, nameof(options.ReleaseStorageUrl));
 
         options = options with
         {
             BaseApplicationUrl = normalizedBaseApplicationUri?.AbsoluteUri,
             BaseAuthUrl = normalizedBaseAuthUri?.AbsoluteUri,
+            ReleaseStorageUrl = normalizedReleaseStorageUri?.AbsoluteUri,
         };
 
         if (options is { EnableMultiInstance: false, InstanceId: not null })

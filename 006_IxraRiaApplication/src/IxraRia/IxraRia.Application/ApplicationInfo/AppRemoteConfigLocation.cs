@@ -22,7 +22,7 @@ public sealed record AppRemoteConfigLocation(Uri ConfigUri, TimeSpan CheckInterv
     /// </value>
     public static AppRemoteConfigLocation Prod { get; } =
         new(
-            new Uri($"https://files.example/desktop/{ConfigFileName}"),
+            new Uri($"{ReleaseStorage.ProdUrl}{ConfigFileName}"),
             TimeSpan.FromDays(1));
 
     /// <summary>

@@ -1,3 +1,5 @@
+using IxraRia.Configuration.Instance;
+
 namespace IxraRia.Application.ApplicationInfo;
 
 public sealed class UpdateConfig
@@ -63,6 +65,6 @@ public sealed class UpdateConfig
 
 internal static class ReleaseStorage
 {
-    public const string ProdUrl = "https://files.example/desktop/";
+    public static string ProdUrl => ApplicationInstanceContext.Options.ReleaseStorageUrl ?? "https://files.example/desktop/";
     public const string QaUrl = "https://staging-desktop.example/qa/";
 }
