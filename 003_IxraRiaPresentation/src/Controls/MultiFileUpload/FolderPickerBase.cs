@@ -21,6 +21,7 @@ public abstract partial class FolderPickerBase : TemplatedControl
 {
     private const string ElementToggleButton = "PART_OpenCloseDropDownButton";
     private const string ElementDropDown = "PART_DropDown";
+    private ToggleButton? _toggleButton;
     private FolderTreeDropDown? _dropDown;
 
     /// <summary>

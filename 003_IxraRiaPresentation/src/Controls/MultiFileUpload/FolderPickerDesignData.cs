@@ -190,29 +190,29 @@ public static class FolderPickerDesignData
             {
                 [100] =
                 [
-                    Folder(110, 100, "2024", FolderClientAccess.Yes, 0),
-                    Folder(120, 100, "2025", FolderClientAccess.Yes, 1)
+                    Folder(110, 100, "2024", FolderClientAccess.ReadWrite, 0),
+                    Folder(120, 100, "2025", FolderClientAccess.ReadWrite, 1)
                 ],
-                [120] = [Folder(121, 120, "Amendments", FolderClientAccess.Yes, 0)],
+                [120] = [Folder(121, 120, "Amendments", FolderClientAccess.ReadWrite, 0)],
                 [200] =
                 [
-                    Folder(210, 200, "Q1", FolderClientAccess.No, 0),
-                    Folder(220, 200, "Q2", FolderClientAccess.No, 0)
+                    Folder(210, 200, "Q1", FolderClientAccess.NoAccess, 0),
+                    Folder(220, 200, "Q2", FolderClientAccess.NoAccess, 0)
                 ]
             };
 
             TopLevel =
             [
-                Folder(100, null, "Tax Returns", FolderClientAccess.Yes, 2),
-                Folder(200, null, "Bank Statements", FolderClientAccess.No, 2),
-                Folder(300, null, "Signed Documents", FolderClientAccess.Yes, 0),
+                Folder(100, null, "Tax Returns", FolderClientAccess.ReadWrite, 2),
+                Folder(200, null, "Bank Statements", FolderClientAccess.NoAccess, 2),
+                Folder(300, null, "Signed Documents", FolderClientAccess.ReadWrite, 0),
 
                 // a long name, to preview truncation
-                Folder(400, null, "Archive of prior-year returns, correspondence and supporting workpapers", FolderClientAccess.OnlyForMe, 0),
+                Folder(400, null, "Archive of prior-year returns, correspondence and supporting workpapers", FolderClientAccess.NoAccess, 0),
 
                 // folders whose branch loads stay pending / fail, to preview the placeholder rows
-                Folder(PendingChildParentId, null, "Payroll", FolderClientAccess.Yes, 1),
-                Folder(FailingChildParentId, null, "Invoices", FolderClientAccess.Yes, 1)
+                Folder(PendingChildParentId, null, "Payroll", FolderClientAccess.ReadWrite, 1),
+                Folder(FailingChildParentId, null, "Invoices", FolderClientAccess.ReadWrite, 1)
             ];
         }
     }

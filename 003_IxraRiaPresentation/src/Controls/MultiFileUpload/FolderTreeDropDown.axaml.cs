@@ -91,7 +91,7 @@ public class FolderTreeDropDown : TemplatedControl
         if (e.Source is not TextBox box || box.Name != ElementEditBox
             || box.DataContext is not FolderNodeViewModel folder
             || !folder.IsEditing
-            || folder.CommitEditCommand is not { } commitCommand
+            || folder.CommitEditCommand is not ICommand commitCommand
             || !commitCommand.CanExecute(null))
             return;
 

@@ -1,4 +1,4 @@
-using IxraRia.Application.ApplicationContext;
+using static IxraRia.Application.ApplicationContext;
 using IxraRia.Common.Tools;
 
 namespace IxraRia.Presentation.Hosting;

@@ -1,5 +1,5 @@
 using Avalonia;
-using IxraRia.Configuration.ApplicationInfo;
+using static IxraRia.Configuration.ApplicationInfo;
 using IxraRia.Presentation.ResourceHelpers;
 
 namespace IxraRia.Presentation.PlatformSpecific;

@@ -76,7 +76,7 @@ internal static class StaticResourcesCollection
 
     private static T? GetResource<T>(string resourceKey)
     {
-        if (Application.Current?.TryFindResource(resourceKey, out var resource) is true)
+        if (Avalonia.Application.Current?.TryFindResource(resourceKey, out var resource) is true)
         {
             if (resource is T typedResource)
                 return typedResource;

@@ -12,7 +12,7 @@ namespace IxraRia.Presentation.Services
     internal sealed class AppNotificationService : IAppNotificationService
     {
         private static readonly TimeSpan DefaultNotificationDuration = TimeSpan.FromSeconds(3);
-        private readonly ILogger _logger = LogManager.GetCurrentClassLogger();
+        private readonly ILogger _logger = LogManager.GetLogger();
         private int _currentGeneration;
 
         // The open confirmation and the notification held to wait for it.

@@ -23,7 +23,7 @@ namespace IxraRia.Presentation.Services
             _activationPolicy = activationPolicy;
             _mainWindowResolver = mainWindowResolver;
             _attentionSignal = attentionSignal;
-            _logger = LogManager.GetCurrentClassLogger();
+            _logger = LogManager.GetLogger();
         }
 
         public void Show()

@@ -3,6 +3,7 @@ using System;
 using System.Threading.Tasks;
 
 using IxraRia.Presentation.Interfaces;
+using IDispatcher = IxraRia.Presentation.Interfaces.IDispatcher;
 
 namespace IxraRia.Presentation.Services
 {

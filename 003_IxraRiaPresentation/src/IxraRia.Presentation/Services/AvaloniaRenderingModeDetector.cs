@@ -20,7 +20,7 @@ public static class AvaloniaRenderingModeDetector
     private const string LocatorTypeName = "Avalonia.AvaloniaLocator, Avalonia.Base";
     private const string PlatformGraphicsTypeName = "Avalonia.Platform.IPlatformGraphics, Avalonia.Base";
 
-    private static readonly ILogger _logger = LogManager.GetCurrentClassLogger();
+    private static readonly ILogger _logger = LogManager.GetLogger();
 
     public static RenderingMode? Detect()
     {

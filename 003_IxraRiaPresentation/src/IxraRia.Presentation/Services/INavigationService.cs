@@ -1,6 +1,5 @@
 using System;
 using IxraRia.Presentation.ViewModels;
-using IxraRia.Presentation.ViewModels.Settings;
 using IxraRia.Presentation.ViewModels.UploadsHistory;
 using IxraRia.Uploads.Application.Interfaces;
 

@@ -53,7 +53,7 @@ namespace IxraRia.Presentation.Services
                         SetState(UpdateAttemptState.Failed);
                         break;
 
-                    case SetupInstallOutcome.ManualRequired:
+                    case SetupInstallOutcome.RevealedToUser:
                         _logger.Info("Installer opened for a manual install.", trigger, result.Details);
                         SetState(UpdateAttemptState.NeedsManualInstall);
                         break;

@@ -1,4 +1,4 @@
-using IxraRia.Presentation.Assets.Lang.Resources;
+using IxraRia.Presentation.Assets.Lang;
 using IxraRia.Presentation.Interfaces;
 using IxraRia.Presentation.Services.Dialog;
 using IxraRia.Presentation.Views.Dialogs;
@@ -15,11 +15,11 @@ internal sealed class UploadConfirmationDialogService : IUploadConfirmationDialo
         var dialog = new WarningConfirmationDialogControl(
             BuildRemoveAllTitle(fileCount),
             [
-                new DialogMessagePart(BuildRemoveAllMessage(fileCount), isBold: false)
+                new DialogMessagePart(BuildRemoveAllMessage(fileCount), IsHighlighted: false)
             ],
             Resources.MultiFileUploadRemoveAllDialogConfirmButtonText);
 
-        return await DialogService.ShowDialog(dialog, owner: null, isModal: true);
+        return await DialogService.ShowDialog(dialog, rootControl: null, closeOnBackgroundClick: false);
     }
 
     public async Task<bool> ConfirmReplaceFoldersAsync(int fileCount, string targetFolderName)
@@ -29,7 +29,7 @@ internal sealed class UploadConfirmationDialogService : IUploadConfirmationDialo
             BuildReplaceFoldersMessageParts(fileCount, targetFolderName),
             Resources.MultiFileUploadReplaceFoldersDialogConfirmButtonText);
 
-        return await DialogService.ShowDialog(dialog, owner: null, isModal: true);
+        return await DialogService.ShowDialog(dialog, rootControl: null, closeOnBackgroundClick: false);
     }
 
     public async Task<bool> ConfirmChangeAccountAsync(int fileCount, string targetAccountName)
@@ -39,7 +39,7 @@ internal sealed class UploadConfirmationDialogService : IUploadConfirmationDialo
             BuildChangeAccountMessageParts(fileCount, targetAccountName),
             Resources.MultiFileUploadChangeAccountDialogConfirmButtonText);
 
-        return await DialogService.ShowDialog(dialog, owner: null, isModal: true);
+        return await DialogService.ShowDialog(dialog, rootControl: null, closeOnBackgroundClick: false);
     }
 
     internal static string BuildRemoveAllTitle(int fileCount) =>
@@ -54,25 +54,25 @@ internal sealed class UploadConfirmationDialogService : IUploadConfirmationDialo
 
     internal static IReadOnlyList<DialogMessagePart> BuildReplaceFoldersMessageParts(int fileCount, string targetFolderName) =>
     [
-        new DialogMessagePart(FormatFilesLead(fileCount), isBold: true),
+        new DialogMessagePart(FormatFilesLead(fileCount), IsHighlighted: true),
         new DialogMessagePart(
             fileCount == 1
                 ? Resources.MultiFileUploadReplaceFoldersDialogMessageSingular
                 : Resources.MultiFileUploadReplaceFoldersDialogMessage,
-            isBold: false),
+            IsHighlighted: false),
         new DialogMessagePart(
             string.Format(Resources.MultiFileUploadReplaceFoldersDialogFolderFormat, targetFolderName),
-            isBold: true)
+            IsHighlighted: true)
     ];
 
     internal static IReadOnlyList<DialogMessagePart> BuildChangeAccountMessageParts(int fileCount, string targetAccountName) =>
     [
-        new DialogMessagePart(FormatFilesLead(fileCount), isBold: true),
+        new DialogMessagePart(FormatFilesLead(fileCount), IsHighlighted: true),
         new DialogMessagePart(
             fileCount == 1
                 ? string.Format(Resources.MultiFileUploadChangeAccountDialogMessageSingularFormat, targetAccountName)
                 : string.Format(Resources.MultiFileUploadChangeAccountDialogMessageFormat, targetAccountName),
-            isBold: false)
+            IsHighlighted: false)
     ];
 
     private static string FormatFilesLead(int fileCount) =>

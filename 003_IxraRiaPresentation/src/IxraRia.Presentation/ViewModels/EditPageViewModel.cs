@@ -109,7 +109,7 @@ public class EditPageViewModel : ViewModelBase
         catch (RequestCancelledException rce)
         {
             _logger.Warn(rce, "Edit upload failed");
-            string error = rce.Reason == RequestCancellationReason.Offline ? Resources.OfflineErrorText : rce.Message;
+            string error = rce.Reason == RequestCancellationReason.ServerOffline ? Resources.OfflineErrorText : rce.Message;
             _appNotificationService.ShowErrorNotification(error);
         }
         catch (Exception e)

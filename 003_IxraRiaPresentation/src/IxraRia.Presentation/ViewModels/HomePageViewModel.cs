@@ -28,7 +28,7 @@ public class HomePageViewModel : ViewModelBase, IDisposable
     private readonly IAppNotificationService _appNotificationService;
     private readonly IMacExtensionEnablementGuide _macExtensionEnablementGuide;
     private readonly ILogger _logger = LogManager.GetLogger();
-    private DriveState _driveState = new DriveState(DriveConnectionState.NotConnected);
+    private DriveState _driveState = new DriveState(DriveConnectionState.Disconnected);
     private bool _isDriveConnectionInProgress;
     private PrinterHealthStatus _printerStatus = PrinterHealthStatus.Unknown;
 
@@ -116,13 +116,13 @@ public class HomePageViewModel : ViewModelBase, IDisposable
 
     public bool IsReconnectActionVisible =>
         !IsDriveConnectionInProgress &&
-        DriveState.State == DriveConnectionState.NotConnected &&
+        DriveState.State == DriveConnectionState.Disconnected &&
         !IsExtensionConsentPending;
 
     public bool IsTryAgainActionVisible =>
         !IsDriveConnectionInProgress &&
         DriveState is DriveConnectedState connectedState &&
-        connectedState.SyncState == DriveSyncState.Error;
+        connectedState.SyncState == DriveSyncState.SyncIssues;
 
     public bool IsEnableExtensionActionVisible =>
         !IsDriveConnectionInProgress &&
@@ -135,7 +135,7 @@ public class HomePageViewModel : ViewModelBase, IDisposable
         IsEnableExtensionActionVisible;
 
     private bool IsExtensionConsentPending =>
-        DriveState is MacDriveErrorState state && state.Error == MacDriveError.ExtensionConsentRequired;
+        DriveState is MacDriveErrorState state && state.Error == MacDriveError.ExtensionNotApproved;
 
     private bool IsPrinterWarningOnly => PrinterStatus.HasWarnings && !PrinterStatus.IsMisconfigured;
 
@@ -221,7 +221,7 @@ public class HomePageViewModel : ViewModelBase, IDisposable
                 DataContext = printerHealthStatusViewModel
             };
 
-            var dialog = new ModalDialogControl(view, closeButtonContent: Resources.PrinterHealthStatusViewCloseButtonText);
+            var dialog = new ModalDialogControl(view, buttons: DialogButtons.Ok, okButtonText: Resources.PrinterHealthStatusViewCloseButtonText);
             await DialogService.ShowModalDialog(dialog);
             await InitPrinterStatusAsync();
         }

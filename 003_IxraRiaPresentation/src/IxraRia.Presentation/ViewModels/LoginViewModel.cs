@@ -36,7 +36,7 @@ public class LoginViewModel : GlobalPageViewModel, IActivatableViewModel
     private string? _selectedCountryCode;
     private bool _keepSignedIn;
 
-    private readonly ILogger _logger = LogManager.GetLogger(Logger.CurrentFilePath());
+    private readonly ILogger _logger = LogManager.GetLogger();
 
     public ViewModelActivator Activator { get; } = new();
 
@@ -173,6 +173,8 @@ public class LoginViewModel : GlobalPageViewModel, IActivatableViewModel
         {
             ErrorText = string.Empty;
             var loggedIn = await _loginService.LogIn(loginArgs);
+            // a refused sign-in is reported through the application state (AppStateOrchestrator), as on the 2FA page
+            ErrorText = loggedIn ? null : _appStateController.CurrentState.AuthInfo.ErrorInfo?.ErrorKey;
             return loggedIn;
         }
         catch (GoogleSsoException ge)
@@ -202,7 +204,7 @@ public class LoginViewModel : GlobalPageViewModel, IActivatableViewModel
 
     private LoginArgs GetGoogleLoginArgs()
     {
-        return new LoginArgs(useProvider: true, sessionDurationSeconds: null, twoFaCode: null, KeepSignedIn);
+        return new LoginArgs(useGoogleAuth: true, firmId: null, twoFaCode: null, KeepSignedIn);
     }
 
     private void GoToForgotPasswordPage()

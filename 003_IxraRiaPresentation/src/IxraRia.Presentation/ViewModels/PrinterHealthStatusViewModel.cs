@@ -20,7 +20,7 @@ public class PrinterHealthStatusViewModel : ViewModelBase
     private bool _isInstalling;
     private bool _isInstalled;
 
-    private readonly ILogger _logger = LogManager.GetLogger(Logger.CurrentFilePath());
+    private readonly ILogger _logger = LogManager.GetLogger();
 
     public PrinterHealthStatusViewModel(IPrinterInstaller installer, PrinterHealthStatus status)
     {

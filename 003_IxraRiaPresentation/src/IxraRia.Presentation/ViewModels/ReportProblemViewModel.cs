@@ -23,7 +23,7 @@ public class ReportProblemViewModel : ViewModelBase
 
     public ReportProblemViewModel(IFeedbackService feedbackService, IAppNotificationService appNotificationService)
     {
-        _logger = LogManager.GetLogger(Logger.CurrentFilePath());
+        _logger = LogManager.GetLogger();
         _feedbackService = feedbackService;
         _appNotificationService = appNotificationService;
         SendProblemReportCommand = ReactiveCommand
@@ -72,7 +72,7 @@ public class ReportProblemViewModel : ViewModelBase
     {
         _logger.Info("Sending problem report...");
         SendReportError = null;
-        if (await _feedbackService.SendFeedback(ReportText ?? string.Empty, FeedbackType.Question))
+        if (await _feedbackService.SendFeedback(ReportText ?? string.Empty, FeedbackType.Feedback))
         {
             IsReportSent = true;
             ReportText = string.Empty;

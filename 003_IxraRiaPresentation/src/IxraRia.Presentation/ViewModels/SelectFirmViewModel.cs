@@ -32,7 +32,7 @@ class SelectFirmViewModel : GlobalPageViewModel
         _appStateController = appStateController;
         _loginService = loginService;
         _appNotificationService = appNotificationService;
-        _logger = LogManager.GetLogger(Logger.CurrentFilePath());
+        _logger = LogManager.GetLogger();
         if (firmInfoService.PossibleFirms is not null)
         {
             Firms = firmInfoService.PossibleFirms.Select(f => new FirmViewModel(f.Id, f.Name, firmInfoService.GetFirmLoginDate(f.Id))).ToList();
@@ -106,7 +106,7 @@ class SelectFirmViewModel : GlobalPageViewModel
             var result = await _loginService.ContinueLoginWithFirmId(SelectedFirm.Id).ConfigureAwait(false);
             if (!result)
             {
-                if (_appStateController.CurrentState.AuthInfo is LoggedOutAuthInfo { Status: LoggedOutStatus.WaitingFor2FaCode })
+                if (_appStateController.CurrentState.AuthInfo is LoggedOutAuthInfo { Status: LoggedOutStatus.TwoFaRequired })
                 {
                     return;
                 }

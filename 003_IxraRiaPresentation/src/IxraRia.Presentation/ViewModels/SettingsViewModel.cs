@@ -8,7 +8,7 @@ using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using ReactiveUI;
-using IxraRia.Application.ApplicationContext;
+using static IxraRia.Application.ApplicationContext;
 using IxraRia.Application.Events;
 using IxraRia.Application.Services.Update;
 using IxraRia.Application.Interfaces;
@@ -67,7 +67,7 @@ public class SettingsViewModel : ViewModelBase, IActivatableViewModel
 		_userPreferences = userSettingsService.GetUserPreferences();
 
 		AppVersionText = ApplicationInfo.StaticAppInfo.AppTitleWithVersion;
-		this.WhenActivated(_ =>
+		this.WhenActivated((CompositeDisposable _) =>
 		{
 			RefreshLaunchOnStartup();
 		});
@@ -169,7 +169,7 @@ public class SettingsViewModel : ViewModelBase, IActivatableViewModel
 
 			if (confirm)
 			{
-				await _updateService.RestartAndUpdate(UpdateTrigger.SettingsMenu);
+				await _updateService.RestartAndUpdate(UpdateTrigger.UserRequested);
 			}
 		}
 		catch (Exception ex)

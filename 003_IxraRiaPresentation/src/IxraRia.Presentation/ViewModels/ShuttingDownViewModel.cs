@@ -35,10 +35,10 @@ public class ShuttingDownViewModel : GlobalPageViewModel
 	{
 		Status = shutdownState switch
 		{
-			ApplicationShutdownState.Starting => Resources.ShuttingDownViewStartingText,
-			ApplicationShutdownState.SavingLocalData => Resources.ShuttingDownViewSavingDataText,
+			ApplicationShutdownState.Start => Resources.ShuttingDownViewStartingText,
+			ApplicationShutdownState.SavingData => Resources.ShuttingDownViewSavingDataText,
 			ApplicationShutdownState.StoppingServices => Resources.ShuttingDownViewStoppingServicesText,
-			ApplicationShutdownState.Finishing => Resources.ShuttingDownViewFinishingText,
+			ApplicationShutdownState.Finished => Resources.ShuttingDownViewFinishingText,
 			_ => Resources.ShuttingDownViewFinishingText
 		};
 	}

@@ -73,16 +73,16 @@ public class StartUpViewModel : GlobalPageViewModel, IActivatableViewModel
 		SetErrorMessages(state.Error);
 		Status = state.Value switch
 		{
-			ApplicationInitState.NoFastStartup => null,
-			ApplicationInitState.Migrating => Resources.StartUpViewInitializingText,
-			ApplicationInitState.Initializing => Resources.StartUpViewInitializingText,
-			ApplicationInitState.UpgradingStorage => Resources.StartUpViewUpgradingStorageText,
-			ApplicationInitState.ConfigurationLoaded => Resources.StartUpViewInitializingText,
-			ApplicationInitState.AppUpdateCheck => Resources.StartUpViewCheckingForUpdatesText,
-			ApplicationInitState.ConnectingToLanneTec => Resources.StartUpViewConnectingToServerText,
-			ApplicationInitState.SyncingDataFromLanneTec => Resources.StartUpViewFinishingText,
-			ApplicationInitState.InitializingDriveSync => Resources.StartUpViewFinishingText,
-			ApplicationInitState.Done => Resources.StartUpViewFinishingText,
+			ApplicationInitState.Default => null,
+			ApplicationInitState.TriggerServices => Resources.StartUpViewInitializingText,
+			ApplicationInitState.InitNetworkStatus => Resources.StartUpViewInitializingText,
+			ApplicationInitState.MigrateStorage => Resources.StartUpViewUpgradingStorageText,
+			ApplicationInitState.InitClusterInfo => Resources.StartUpViewInitializingText,
+			ApplicationInitState.CheckingForUpdates => Resources.StartUpViewCheckingForUpdatesText,
+			ApplicationInitState.RestoreSession => Resources.StartUpViewConnectingToServerText,
+			ApplicationInitState.InitRpc => Resources.StartUpViewFinishingText,
+			ApplicationInitState.InitFinalizing => Resources.StartUpViewFinishingText,
+			ApplicationInitState.InitFinished => Resources.StartUpViewFinishingText,
 			_ => Resources.StartUpViewFinishingText
 		};
 	}

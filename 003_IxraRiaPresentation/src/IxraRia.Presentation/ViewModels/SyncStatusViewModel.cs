@@ -139,7 +139,7 @@ public sealed class SyncStatusViewModel : ViewModelBase, IDisposable
         if (_driveService.DriveState is not DriveConnectedState)
             return (null, EnablePeriodicRefresh: false, IsReplacingSyncDescription: false);
 
-        if (_appStateProvider.CurrentState.NetworkState != AppNetworkState.Online)
+        if (_appStateProvider.CurrentState.NetworkState != NetworkState.Online)
             return (Resources.DriveSyncStatusOfflineText, EnablePeriodicRefresh: false, IsReplacingSyncDescription: true);
 
         if (_syncActivityMonitor.IsSyncing)

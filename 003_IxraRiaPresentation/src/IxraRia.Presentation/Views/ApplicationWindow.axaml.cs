@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Data;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform;
@@ -88,8 +89,21 @@ namespace IxraRia.Presentation.Views
                 Model.PresentationStateService.MainViewContentChanged += PresentationStateService_OnPresentationStateChanged;
             }
             
+            ShowUpdateBanner();
             ShowWindow();
             ApplyWindowSizePolicy();
+        }
+
+        private void ShowUpdateBanner()
+        {
+            if (Model == null || UpdateBannerHostBorder.Child != null)
+            {
+                return;
+            }
+
+            var updateBannerViewModel = ServiceContainer.Get<UpdateBannerViewModel>();
+            UpdateBannerHostBorder.Child = new UpdateBannerView { DataContext = updateBannerViewModel };
+            UpdateBannerHostBorder.Bind(IsVisibleProperty, new Binding(nameof(UpdateBannerViewModel.IsUpdateAvailable)) { Source = updateBannerViewModel });
         }
 
         protected override void OnClosing(WindowClosingEventArgs e)
@@ -213,7 +227,12 @@ namespace IxraRia.Presentation.Views
             MaxHeight = size.MaxHeight;
             Width = size.Width;
             Height = size.Height;
-            Position = newPos;
+
+            // Before the window is shown its size is not known yet and its startup location places it.
+            if (IsVisible)
+            {
+                Position = newPos;
+            }
 
             _logger.Trace("Window adjusted", ShowInTaskbar, WindowState);
         }

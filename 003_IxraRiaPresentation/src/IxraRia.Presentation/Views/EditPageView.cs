@@ -2,13 +2,14 @@
 
 namespace IxraRia.Presentation.Views;
 
-public class EditPageView : global::Avalonia.Controls.UserControl
+public partial class EditPageView : global::Avalonia.Controls.UserControl
 {
     public EditPageView()
     {
         InitializeComponent();
     }
 
+#if false // held out: a pasted copy of the generator's InitializeComponent; the build generates it from EditPageView.axaml
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.9.0")]
     [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute]
     public void InitializeComponent(bool loadXaml = true)
@@ -18,4 +19,5 @@ public class EditPageView : global::Avalonia.Controls.UserControl
             global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
         }
     }
+#endif
 }

@@ -12,6 +12,7 @@ using IxraRia.Presentation.ViewModels.UploadsHistory;
 using IxraRia.Presentation.Windows.Configuration;
 using IxraRia.Presentation.ViewModels.TwoFa;
 using IxraRia.Uploads.Application.Interfaces;
+using IDispatcher = IxraRia.Presentation.Interfaces.IDispatcher;
 
 namespace IxraRia.Presentation;
 

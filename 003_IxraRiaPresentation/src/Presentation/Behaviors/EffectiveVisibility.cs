@@ -95,5 +95,5 @@ public static class EffectiveVisibility
         SetPseudoClass(control, control.GetSelfAndVisualAncestors().All(visual => visual.IsVisible));
 
     private static void SetPseudoClass(Control control, bool value) =>
-        control.Classes.Set(PseudoClass, value);
+        ((IPseudoClasses)control.Classes).Set(PseudoClass, value);
 }

@@ -13,6 +13,10 @@ namespace IxraRia.Presentation.Controls.ComboBox;
 [TemplatePart("PART_TextBox", typeof(LanneTecTextBox))]
 public class LanneTecAutoCompleteBox : AutoCompleteBox
 {
+    private const string ElementTextBox = "PART_TextBox";
+    private const string ElementClearButton = "PART_ClearButton";
+    private const string ElementOpenCloseDropDownButton = "PART_OpenCloseDropDownButton";
+
     /// <summary>
     /// Defines the <see cref="HasErrors"/> property.
     /// </summary>
@@ -39,6 +43,12 @@ public class LanneTecAutoCompleteBox : AutoCompleteBox
         set => SetValue(ErrorTextProperty, value);
     }
     
+    private LanneTecIconButton? ClearButton { get; set; }
+
+    private LanneTecIconButton? OpenCloseDropDownButton { get; set; }
+
+    private LanneTecTextBox? TextBox { get; set; }
+
     protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
     {
         base.OnApplyTemplate(e);

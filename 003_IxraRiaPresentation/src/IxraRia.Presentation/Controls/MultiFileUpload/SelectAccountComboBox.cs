@@ -37,6 +37,7 @@ namespace IxraRia.Presentation.Controls.MultiFileUpload
         private const string ElementSearchTextBox = "PART_SearchTextBox";
         private const CompareOptions FilterCompareOptions = CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace;
 
+        private ToggleButton _openCloseDropDownButton = null!;
         private Popup _popup = null!;
         private TextBox _searchTextBox = null!;
         private readonly CompositeDisposable _disposables = new();
@@ -318,7 +319,7 @@ namespace IxraRia.Presentation.Controls.MultiFileUpload
             if (recentAccounts.Length > 0)
             {
                 items.Add(new AccountComboBoxGroup(
-                    Resources.MultiFileUploadFrequentlySelectedGroup,
+                    Assets.Lang.Resources.MultiFileUploadFrequentlySelectedGroup,
                     FrequentlySelectedGroupKey));
                 items.AddRange(recentAccounts.Select(account => new AccountComboBoxItem(account)));
             }
@@ -326,7 +327,7 @@ namespace IxraRia.Presentation.Controls.MultiFileUpload
             if (sortedAccounts.Length > 0)
             {
                 items.Add(new AccountComboBoxGroup(
-                    Resources.MultiFileUploadAllAccountsGroup,
+                    Assets.Lang.Resources.MultiFileUploadAllAccountsGroup,
                     AllAccountsGroupKey));
                 items.AddRange(sortedAccounts.Select(account => new AccountComboBoxItem(account)));
             }

@@ -1,7 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
-using IxraRia.Presentation.Views.ApplicationWindow;
+using MainAppWindow = IxraRia.Presentation.Views.ApplicationWindow;
 using IxraRia.Presentation.Views.Dialogs;
 
 namespace IxraRia.Presentation.Services.Dialog;

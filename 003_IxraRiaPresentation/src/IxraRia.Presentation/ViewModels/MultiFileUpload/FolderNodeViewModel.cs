@@ -9,6 +9,7 @@ using IxraRia.Application.Exceptions;
 using IxraRia.Common.Extensions;
 using IxraRia.Common.Logging;
 using IxraRia.Core.Domain.Entities;
+using Directory = IxraRia.Core.Domain.Entities.Directory;
 using IxraRia.Core.Domain.Exceptions;
 using IxraRia.Core.Domain.ValueObjects;
 using IxraRia.Presentation.Assets.Lang;
@@ -115,7 +116,7 @@ public sealed class FolderNodeViewModel : FolderTreeItemViewModel, IInlineEditVi
     /// and falls back to the client-editable default when none was.
     /// </summary>
     public FolderClientAccess ClientAccess => _directory?.DirectoryClientAccess
-        ?? _draftParentAccess ?? FolderClientAccess.Client;
+        ?? _draftParentAccess ?? FolderClientAccess.ReadWrite;
 
     /// <summary>
     /// This node's directory ID (when it has one) followed by its ancestor IDs, nearest ancestor

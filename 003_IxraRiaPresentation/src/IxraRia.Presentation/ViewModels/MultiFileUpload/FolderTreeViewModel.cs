@@ -62,6 +62,9 @@ public sealed partial class FolderTreeViewModel : ViewModelBase, IDisposable
         private set => this.RaiseAndSetIfChanged(ref _hasLoadError, value);
     }
 
+    /// <summary>True once the account root has loaded, so a top-level folder can be added to it.</summary>
+    public bool CanCreateFolder => _rootId is not null;
+
     /// <summary>Adds an inline-name draft folder at the account root, ready for typing.</summary>
     public ReactiveCommand<Unit, Unit> CreateFolderCommand { get; }
 

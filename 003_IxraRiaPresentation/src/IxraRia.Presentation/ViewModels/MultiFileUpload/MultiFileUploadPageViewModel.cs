@@ -26,6 +26,7 @@ using IxraRia.Presentation.ViewModels.Uploads;
 using IxraRia.Uploads.Application.Interfaces;
 using IxraRia.Uploads.Application.ProcessUnits.UploadJob;
 using IxraRia.Uploads.Application.ProcessUnits.UploadSource;
+using UploadSource = IxraRia.Uploads.Application.ProcessUnits.UploadSource;
 using IxraRia.Uploads.Application.UseCases;
 
 namespace IxraRia.Presentation.ViewModels.MultiFileUpload;
@@ -182,12 +183,12 @@ public sealed class MultiFileUploadPageViewModel :
 	{
 		_dispatcher.VerifyAccess();
 		HashSet<string> existingPaths = this.Uploads
-			.Where(file => file.Source.Type is not UploadSourceType.PrintedDocument)
+			.Where(file => file.Source.Type is not UploadSourceType.Printer)
 			.Select(file => file.FilePath)
 			.ToHashSet(StringComparer.OrdinalIgnoreCase);
 		List<UploadFileItemViewModel> newUploads = sources
 			.Select(source => new UploadFileItemViewModel(source, _dispatcher))
-			.Where(item => item.Source.Type is UploadSourceType.PrintedDocument ||
+			.Where(item => item.Source.Type is UploadSourceType.Printer ||
 						   existingPaths.Add(item.FilePath))
 			.ToList();
 		this.Uploads.InsertRange(0, newUploads);

@@ -142,7 +142,7 @@ public class TwoFactorViewModel : GlobalPageViewModel
         if (authInfo is TwoFaRequiredAuthInfo twoFaAuthInfo)
         {
             if (twoFaAuthInfo.TwoFaType is IxraRia.Application.ApplicationState.TwoFaType.Email or
-                IxraRia.Application.ApplicationState.TwoFaType.None)
+                IxraRia.Application.ApplicationState.TwoFaType.EmailExhausted)
             {
                 this.ViewMode = TwoFaViewMode.Email;
                 if (twoFaAuthInfo.IsSmsFallBackEnabled)
@@ -156,7 +156,7 @@ public class TwoFactorViewModel : GlobalPageViewModel
             {
                 this.ViewMode = twoFaAuthInfo.TwoFaType switch
                 {
-                    IxraRia.Application.ApplicationState.TwoFaType.IxraRia => TwoFaViewMode.App,
+                    IxraRia.Application.ApplicationState.TwoFaType.App => TwoFaViewMode.App,
                     _ => TwoFaViewMode.Email,
                 };
 
@@ -198,8 +198,8 @@ public class TwoFactorViewModel : GlobalPageViewModel
             {
                 TwoFaViewMode.Email => TwoFaCodeType.Email,
                 TwoFaViewMode.Sms => TwoFaCodeType.Sms,
-                TwoFaViewMode.App => TwoFaCodeType.IxraRia,
-                _ => TwoFaCodeType.IxraRia,
+                TwoFaViewMode.App => TwoFaCodeType.App,
+                _ => TwoFaCodeType.App,
             };
 
             var result = await _loginService.ContinueLoginWith2FaCode(new TwoFaCode(TwoFaCode, type));
@@ -330,14 +330,14 @@ public class TwoFactorViewModel : GlobalPageViewModel
         {
             switch (code)
             {
-                case AuthErrorCode.WrongTwoFaCode:
-                case AuthErrorCode.TwoFaCodeExpired:
+                case AuthErrorCode.TwoFaInvalidCode:
+                case AuthErrorCode.TwoFaExpiredCode:
                     // Normal flow is showing an error and allowing the user to re-enter code
                     TwoFABlockedReason = TwoFABlockedReason.None;
                     CodeError = GetErrorReasonDescription(currentAuthError.Value) ?? defaultUnknownErrorMsg;
                     break;
-                case AuthErrorCode.FailLimitPerAllOtpExhausted:
-                case AuthErrorCode.FailLimitPerEmailOtpExhausted:
+                case AuthErrorCode.TwoFaMaxRetryAttemptsForCurrentMethod:
+                case AuthErrorCode.TooManyLoginAttempts:
                     // Locked mode v1
                     // Disable entering of code, finally lock
                     CodeError = string.Empty;
@@ -345,24 +345,24 @@ public class TwoFactorViewModel : GlobalPageViewModel
 
                     _appNotificationService.ShowErrorNotification(GetErrorReasonDescription(currentAuthError.Value));
                     break;
-                case AuthErrorCode.TwoFaCodeRequestCooldownLimited:
-                case AuthErrorCode.SmsCodeRequestCooldownBlocked:
+                case AuthErrorCode.TwoFaEmailCodeRequestLimitReached:
+                case AuthErrorCode.TwoFaSmsCodeRequestLimitReached:
                     // Locked mode v2
                     // Code request blocked, allow user to try 2FA again after the blocking time
                     CodeError = GetErrorReasonDescription(currentAuthError.Value);
                     TwoFABlockedReason = TwoFABlockedReason.None;
                     break;
-                case AuthErrorCode.EmailResendAttemptsExhausted:
+                case AuthErrorCode.TwoFaEmailCurrentCodeAttemptsExhausted:
                     // Locked mode v3
                     CodeError = string.Empty;
                     TwoFABlockedReason = TwoFABlockedReason.CurrentCodeAttemptsExhausted;
                     break;
-                case AuthErrorCode.AllOtpResendAttemptsExhausted:
+                case AuthErrorCode.TwoFaAllOtpExhausted:
                     // Locked mode v4
                     CodeError = string.Empty;
                     TwoFABlockedReason = TwoFABlockedReason.AllOtpExhausted;
                     break;
-                case AuthErrorCode.TwoFaCodeRequestError:
+                case AuthErrorCode.Unexpected:
                     // Unexpected error
                     CodeError = string.Empty;
                     _appNotificationService.ShowErrorNotification(defaultUnknownErrorMsg);
@@ -376,12 +376,12 @@ public class TwoFactorViewModel : GlobalPageViewModel
     private string? GetErrorReasonDescription(AuthErrorCode reasonType) =>
         reasonType switch
         {
-            AuthErrorCode.WrongTwoFaCode => Resources.TwoFaViewIncorrectCodeText,
-            AuthErrorCode.TwoFaCodeExpired => Resources.TwoFaCodeExpiredErrorText,
-            AuthErrorCode.FailLimitPerAllOtpExhausted => Resources.TwoFaTooManyIncorrectAttempts,
-            AuthErrorCode.FailLimitPerEmailOtpExhausted => Resources.TwoFaTooManyIncorrectAttempts,
-            AuthErrorCode.TwoFaCodeRequestCooldownLimited => Resources.TwoFaTooManyCodeRequestsError,
-            AuthErrorCode.SmsCodeRequestCooldownBlocked => Resources.TwoFaTooManyCodeRequestsError,
+            AuthErrorCode.TwoFaInvalidCode => Resources.TwoFaViewIncorrectCodeText,
+            AuthErrorCode.TwoFaExpiredCode => Resources.TwoFaCodeExpiredErrorText,
+            AuthErrorCode.TwoFaMaxRetryAttemptsForCurrentMethod => Resources.TwoFaTooManyIncorrectAttempts,
+            AuthErrorCode.TooManyLoginAttempts => Resources.TwoFaTooManyIncorrectAttempts,
+            AuthErrorCode.TwoFaEmailCodeRequestLimitReached => Resources.TwoFaTooManyCodeRequestsError,
+            AuthErrorCode.TwoFaSmsCodeRequestLimitReached => Resources.TwoFaTooManyCodeRequestsError,
             _ => null,
         };
     

@@ -154,7 +154,7 @@ public class FinishedUploadViewModel : UploadViewModel
         HasValidDocInfo && DocumentActionsPermissions.IsLinkToInvoiceAllowed(ParentDirectory);
 
     public bool CanSendNotification =>
-        HasValidDocInfo && ClientNotificationStatus == ClientNotificationStatus.None &&
+        HasValidDocInfo && ClientNotificationStatus == ClientNotificationStatus.NotRequested &&
         DocumentActionsPermissions.IsSendNotificationAllowed(ParentDirectory, _uploadedDocument);
 
     public override bool CanDelete =>
@@ -188,7 +188,7 @@ public class FinishedUploadViewModel : UploadViewModel
             if (!_networkStatusService.WaitConnection(DeleteConnectionTimeout))
             {
                 await _uiDispatcher.InvokeAsync(() => IsDeleting = false);
-                return DriveEntryDeleteResult.Error;
+                return DriveEntryDeleteResult.Failed;
             }
 
             var result = await _driveEntryActionsService.DeleteDocument(AccountId, ParentDirectory.Id, DocumentId);
@@ -199,13 +199,13 @@ public class FinishedUploadViewModel : UploadViewModel
         {
             _logger.LogGenericException(e, "Delete from drive failed", AccountId, ParentDirectory.Id, DocumentId);
             await _uiDispatcher.InvokeAsync(() => IsDeleting = false);
-            return DriveEntryDeleteResult.Error;
+            return DriveEntryDeleteResult.Failed;
         }
     }
 
     public void CompleteDeletion(DriveEntryDeleteResult result)
     {
-        if (result is DriveEntryDeleteResult.Success or DriveEntryDeleteResult.NotFound)
+        if (result is DriveEntryDeleteResult.Deleted or DriveEntryDeleteResult.NotFound)
         {
             if (!_uploadHistoryService.RemoveJob(UploadJobId))
             {
@@ -311,7 +311,7 @@ public class FinishedUploadViewModel : UploadViewModel
         {
             _logger.Warn(ex, "Failed to execute delivery action", accountId, documentId);
             var additionalDescription =
-                ex.Reason == RequestCancellationReason.Offline ? Resources.OfflineErrorText : null;
+                ex.Reason == RequestCancellationReason.ServerOffline ? Resources.OfflineErrorText : null;
             return TaskResult.Failed(Resources.UploadsHistoryTaxReturnOpenFailedNotification, additionalDescription);
         }
         catch (Exception ex)
@@ -353,7 +353,7 @@ public class FinishedUploadViewModel : UploadViewModel
             _logger.Warn(ex, "Web action failed", AccountId, DocumentId, ParentDirectory.Id, webActionType);
             var executeWebError = WebActionErrors.GetDescription(webActionType, ex.Message);
             var additionalDescription =
-                ex.Reason == RequestCancellationReason.Offline ? Resources.OfflineErrorText : null;
+                ex.Reason == RequestCancellationReason.ServerOffline ? Resources.OfflineErrorText : null;
             return TaskResult.Failed(executeWebError, additionalDescription);
         }
         catch (Exception ex)
@@ -407,7 +407,7 @@ public class FinishedUploadViewModel : UploadViewModel
     {
         switch (result)
         {
-            case DriveEntryDeleteResult.Success:
+            case DriveEntryDeleteResult.Deleted:
                 _appNotificationService.ShowSuccessNotification(string.Format(Resources.UploadsHistoryFileDeletedNotificationTxt, FullName));
                 break;
             case DriveEntryDeleteResult.NotFound:

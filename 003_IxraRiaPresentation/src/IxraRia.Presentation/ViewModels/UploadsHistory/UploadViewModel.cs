@@ -7,9 +7,9 @@ using ReactiveUI;
 using IxraRia.Common.Extensions;
 using IxraRia.Common.Logging;
 using IxraRia.Core.Domain.Entities;
+using Directory = IxraRia.Core.Domain.Entities.Directory;
 using IxraRia.Presentation.Assets.Lang;
 using IxraRia.Presentation.Interfaces;
-using IxraRia.Presentation.Models.UploadsHistoryTree;
 using IxraRia.Presentation.Services;
 using IxraRia.Uploads.Application.ProcessUnits.UploadJob;
 

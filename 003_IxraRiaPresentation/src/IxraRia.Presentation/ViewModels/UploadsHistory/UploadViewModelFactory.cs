@@ -69,11 +69,11 @@ public class UploadViewModelFactory : IUploadViewModelFactory
         {
             case UploadJobStatus.Finished:
                 return CreateFinishedUploadViewModel(uploadJob);
-            case UploadJobStatus.Failed:
+            case UploadJobStatus.Unsuccessful:
                 return CreateFailedUploadViewModel(uploadJob);
-            case UploadJobStatus.Repeating:
-            case UploadJobStatus.Cancelling:
-            case UploadJobStatus.Uploading:
+            case UploadJobStatus.New:
+            case UploadJobStatus.UploadingBlob:
+            case UploadJobStatus.CreatingDocument:
             default:
                 return CreateUploadInProgressViewModel(uploadJob);
         }

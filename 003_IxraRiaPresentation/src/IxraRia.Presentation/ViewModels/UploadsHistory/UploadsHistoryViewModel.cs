@@ -364,7 +364,7 @@ public class UploadsHistoryViewModel : ViewModelBase, IActivatableViewModel, IDi
                 return;
             }
 
-            if (refreshedJobs.Any(job => job.UploadedDocument.IsDeliveredToClient()))
+            if (refreshedJobs.Any(job => TaxReturnDeliveryAvailability.IsDeliveredToClient(job.UploadedDocument)))
             {
                 _appNotificationService.ShowErrorNotification(Resources.UploadsHistorySomeFilesAlreadyDelivered);
                 return;
@@ -748,8 +748,8 @@ public class UploadsHistoryViewModel : ViewModelBase, IActivatableViewModel, IDi
 
             switch (result)
             {
-                case DriveEntryDeleteResult.Success:
-                case DriveEntryDeleteResult.AlreadyDeleted:
+                case DriveEntryDeleteResult.Deleted:
+                case DriveEntryDeleteResult.NotFound:
                     deletedCount++;
                     break;
             }
@@ -839,8 +839,8 @@ public class UploadsHistoryViewModel : ViewModelBase, IActivatableViewModel, IDi
     {
         _uiDispatcher.Post(() =>
         {
-            IsHistoryDisabled = _driveService.DriveState.State == DriveConnectionState.Disconnected ||
-                                _driveService.DriveState is DriveConnectedState { SyncState: DriveSyncState.ReadOnly };
+            // The drive (018) has no read-only sync state: `|| DriveState is DriveConnectedState { SyncState: DriveSyncState.ReadOnly }`
+            IsHistoryDisabled = _driveService.DriveState.State == DriveConnectionState.Disconnected;
         });
     }
 
@@ -983,7 +983,7 @@ public class UploadsHistoryViewModel : ViewModelBase, IActivatableViewModel, IDi
         }
         
         // If upload fails - open window
-        if (uploadJob.Status == UploadJobStatus.UploadFailed)
+        if (uploadJob.Status == UploadJobStatus.Unsuccessful)
         {
             if (uploadJob.IsValidationError && IgnoreUploadValidationErrors.Contains(uploadJob.ErrorInfo ?? string.Empty))
             {
@@ -1009,11 +1009,11 @@ public class UploadsHistoryViewModel : ViewModelBase, IActivatableViewModel, IDi
         }
 
         // Retried job - rebuild into new uploading state
-        if (uploadJob.Status == UploadJobStatus.Uploading && uploadViewModel is FailedUploadViewModel)
+        if (uploadJob.Status == UploadJobStatus.UploadingBlob && uploadViewModel is FailedUploadViewModel)
         {
             ReplaceUploadViewModel(uploadViewModel, CreateUploadViewModel(uploadJob));
         }
-        else if (uploadJob.Status is UploadJobStatus.Finished or UploadJobStatus.UploadFailed)
+        else if (uploadJob.Status is UploadJobStatus.Finished or UploadJobStatus.Unsuccessful)
         {
             // The job is done: replace the view model and stop listening to its progress
             ReplaceUploadViewModel(uploadViewModel, CreateUploadViewModel(uploadJob));
@@ -1027,7 +1027,7 @@ public class UploadsHistoryViewModel : ViewModelBase, IActivatableViewModel, IDi
         }
         
         // If upload fails - open window
-        if (uploadViewModel is UploadInProgressViewModel && uploadJob.Status == UploadJobStatus.UploadFailed && showWindowOnFailure)
+        if (uploadViewModel is UploadInProgressViewModel && uploadJob.Status == UploadJobStatus.Unsuccessful && showWindowOnFailure)
         {
             _logger.Info("Upload transitioned to failed - showing Document History window", uploadJob.FinalName);
             _windowController.Show();
@@ -1057,7 +1057,7 @@ public class UploadsHistoryViewModel : ViewModelBase, IActivatableViewModel, IDi
         
     private UploadViewModel CreateUploadViewModel(IUploadJob uploadJob)
     {
-        if (uploadJob.Status.IsOneOf(UploadJobStatus.Pending, UploadJobStatus.Uploading, UploadJobStatus.Preparing))
+        if (uploadJob.Status.IsOneOf(UploadJobStatus.New, UploadJobStatus.UploadingBlob, UploadJobStatus.CreatingDocument))
         {
             // We want to subscribe to progress change events to update progress
             uploadJob.ProgressChanged -= OnUploadJobProgressChanged;

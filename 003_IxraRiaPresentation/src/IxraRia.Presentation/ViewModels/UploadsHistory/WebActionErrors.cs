@@ -12,7 +12,7 @@ internal static class WebActionErrors
     {
         return webActionType switch
         {
-            WebActionType.OpenInWeb => Resources.OpenInWebErrorText,
+            WebActionType.ShowInWeb => Resources.OpenInWebErrorText,
             WebActionType.LinkToInvoice => Resources.LinkToInvoiceErrorText,
             WebActionType.RequestSignature => Resources.RequestSignatureErrorText,
             WebActionType.RequestApproval => Resources.RequestApprovalErrorText,

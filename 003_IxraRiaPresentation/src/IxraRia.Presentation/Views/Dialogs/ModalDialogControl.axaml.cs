@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using IxraRia.Common.Logging;
 using IxraRia.Presentation.Services.Dialog;
-using IxraRia.Presentation.Tools;
 
 namespace IxraRia.Presentation.Views.Dialogs;
 
@@ -29,6 +28,37 @@ public partial class ModalDialogControl : DialogBase
     public ModalDialogControl()
     {
         InitializeComponent();
+    }
+
+    /// <summary>
+    /// A dialog around <paramref name="content"/>: a title (none when empty), the buttons, the OK button's text, a
+    /// check run before applying, the work that applies it (the dialog stays open while it runs and when it fails),
+    /// what Cancel does besides closing, and the dialog's size.
+    /// </summary>
+    public ModalDialogControl(InputElement content, string? title = null, DialogButtons buttons = DialogButtons.OkCancel,
+        string? okButtonText = null, Func<bool>? onValidate = null, Func<Task<bool>>? onSuccess = null,
+        Action? onCancel = null, Size? size = null)
+        : this()
+    {
+        InnerContent.Content = content;
+        SetTitle(title);
+        SetupButtons(buttons);
+        if (!string.IsNullOrEmpty(okButtonText))
+        {
+            OkButton.Text = okButtonText;
+        }
+
+        _checkBeforeApply = onValidate;
+        _tryApply = onSuccess;
+        _onCancel = onCancel;
+
+        if (size is { } dialogSize)
+        {
+            Width = dialogSize.Width;
+            Height = dialogSize.Height;
+        }
+
+        KeyUp += ControlKeyUp;
     }
 
     public object FooterThirdContent

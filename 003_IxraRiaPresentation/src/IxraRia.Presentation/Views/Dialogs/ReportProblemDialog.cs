@@ -24,7 +24,7 @@ internal static class ReportProblemDialog
             hostedForm,
             title: null,
             buttons: DialogButtons.OkCancel,
-            okButtonText: Services.LocalizationService.ReportProblemDialogSendBtnText,
+            okButtonText: Assets.Lang.Resources.ReportProblemDialogSendBtnText,
             onSuccess: () => context.SendProblemReport(),
             onValidate: () => context.ValidateBeforeSend(),
             onCancel: onCancel)

@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 
 namespace IxraRia.Presentation.Views.UploadsHistory;
 
-public class UploadsHistoryList : UserControl
+public partial class UploadsHistoryList : UserControl
 {
     public UploadsHistoryList()
     {

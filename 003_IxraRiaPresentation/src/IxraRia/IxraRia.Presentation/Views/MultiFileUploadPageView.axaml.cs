@@ -32,7 +32,7 @@ public partial class MultiFileUploadPageView : ReactiveUserControl<MultiFileUplo
         if (viewModel is not { IsEmpty: true })
             return;
 
-        var clickCommand = viewModel.AddMoreFilesCommand;
+        System.Windows.Input.ICommand clickCommand = viewModel.AddMoreFilesCommand;
 
         if (clickCommand.CanExecute(null))
             clickCommand.Execute(null);

@@ -6,7 +6,7 @@ using IxraRia.Presentation.ViewModels;
 
 namespace IxraRia.Presentation.Views;
 
-public class StartUpView : ReactiveUserControl<StartUpViewModel>
+public partial class StartUpView : ReactiveUserControl<StartUpViewModel>
 {
     public StartUpView()
     {

@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace IxraRia.Presentation.Views;
 
-public class SelectFirmView : UserControl
+public partial class SelectFirmView : UserControl
 {
     public SelectFirmView()
     {

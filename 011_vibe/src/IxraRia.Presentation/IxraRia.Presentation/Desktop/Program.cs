@@ -6,7 +6,6 @@ using Avalonia;
 using IxraRia.Common.Logging;
 using IxraRia.Common.DependencyInjection;
 using IxraRia.Common.Tools;
-using IxraRia.Common.Utils;
 using IxraRia.Drive.Win.Application;
 using IxraRia.Integrity;
 using IxraRia.Presentation.Core.Win;
@@ -70,8 +69,9 @@ internal static class Program
         ];
 
         bool appStarted = DesktopApplicationHost.Run(args,
-            probe: new DxgiRenderingEnvironmentProbe(),
-            dependencyConfigs: dependencyConfigs);
+            failureHandler: new WindowsStartupFailureHandler(),
+            renderingEnvironmentProbe: new DxgiRenderingEnvironmentProbe(),
+            platformConfigs: dependencyConfigs);
 
         if (!appStarted)
             Environment.Exit(1);
@@ -102,7 +102,7 @@ internal static class Program
 
             _logger.Info($"Application integrity check completed ({result.Manifest!.Entries.Count} entries, " +
                          $"hash check: {(options.EnableIntegrityHashCheck ? "on" : "off")}). " +
-                         $"Elapsed: {stopwatch.ElapsedMilliseconds} ms.", additionalInfo: true);
+                         $"Elapsed: {stopwatch.ElapsedMilliseconds} ms.");
         }
         catch (Exception ex)
         {

@@ -28,7 +28,7 @@ public class UpdateViewModel : GlobalPageViewModel, IActivatableViewModel {
         });
 
         UpdateCommand = ReactiveCommand.CreateFromTask(
-            () => _attempt.RunAsync(UpdateTrigger.Manual),
+            () => _attempt.RunAsync(UpdateTrigger.UserRequested),
             this.WhenAnyValue(viewModel => viewModel.IsUpdating)
                 .Select(updating => !updating && CanUpdate));
     }

@@ -59,6 +59,7 @@ public partial class LanneTecCountryComboBox : TemplatedControl
     private const string ElementPopup = "PART_Popup";
     private const string ElementSearchTextBox = "PART_SearchTextBox";
 
+    private ToggleButton? _openCloseDropDownButton;
     private Popup? _popup;
     private TextBox? _searchTextBox;
 

@@ -12,6 +12,8 @@ using IxraRia.Uploads.Application.UseCases;
 using IxraRia.Common.Extensions;
 using IxraRia.Common.Logging;
 using IxraRia.Drive.Application.Interfaces;
+using IxraRia.Drive.Application.FileSystem.Versions;
+using IxraRia.Core.Domain.Services.Uploads;
 using ReactiveUI;
 
 namespace IxraRia.Presentation.ViewModels.UploadsHistory;
@@ -53,8 +55,8 @@ public class FailedUploadViewModel : UploadViewModel
 
         if (
             IsValidationError
-            && uploadJob.ErrorInfo == nameof(UploadValidationCodes.EMPTY_FILE)
-            && uploadJob.Source?.Type == UploadSourceType.DISPLAY
+            && uploadJob.ErrorInfo == UploadErrorCodes.EmptyFile
+            && uploadJob.Source?.Type == UploadSourceType.Drive
         )
         {
             _isValidatingFailure = true;
@@ -96,11 +98,11 @@ public class FailedUploadViewModel : UploadViewModel
         {
             return uploadJob.ErrorInfo switch
             {
-                nameof(UploadValidationCodes.FILE_TOO_LARGE) =>
+                UploadErrorCodes.FileTooLarge =>
                     Resources.UploadsHistoryValidationErrorFileTooLarge,
-                nameof(UploadValidationCodes.EMPTY_FILE) =>
+                UploadErrorCodes.EmptyFile =>
                     Resources.UploadsHistoryValidationErrorEmptyFile,
-                nameof(UploadValidationCodes.UNSUPPORTED_FORMAT) =>
+                UploadErrorCodes.UnsupportedFormat =>
                     Resources.UploadsHistoryValidationErrorUnsupportedFormat,
                 _ => uploadJob.ErrorInfo!
             };
@@ -110,33 +112,33 @@ public class FailedUploadViewModel : UploadViewModel
         {
             return uploadJob.ErrorInfo switch
             {
-                nameof(UploadFailureCodes.FILE_NOT_FOUND) =>
+                UploadErrorCodes.FileNotFound =>
                     Resources.UploadsHistoryFailureErrorFileNotFound,
-                nameof(UploadFailureCodes.UPLOAD_TIMEOUT) =>
+                UploadErrorCodes.UploadTimeout =>
                     Resources.UploadsHistoryFailureErrorUploadTimeout,
-                nameof(UploadFailureCodes.NO_INTERNET_CONNECTION) =>
+                UploadErrorCodes.NoInternetConnection =>
                     Resources.UploadsHistoryFailureErrorNoInternetConnection,
-                nameof(UploadFailureCodes.PRINTING_FAILURE) =>
+                UploadErrorCodes.PrintingFailure =>
                     Resources.UploadsHistoryFailureErrorPrintingFailure,
-                nameof(UploadFailureCodes.PRINT_JOB_ABORTED) =>
+                UploadErrorCodes.PrintJobAborted =>
                     Resources.UploadsHistoryFailureErrorPrintJobAborted,
-                nameof(UploadFailureCodes.CONVERSION_FAILURE) =>
+                UploadErrorCodes.ConversionFailure =>
                     Resources.UploadsHistoryFailureErrorConversionFailure,
-                nameof(UploadFailureCodes.FILE_DAMAGED) =>
+                UploadErrorCodes.FileDamaged =>
                     Resources.UploadsHistoryFailureErrorFileDamaged,
-                nameof(UploadFailureCodes.TARGET_DIRECTORY_DELETED) =>
+                UploadErrorCodes.TargetDirectoryDeleted =>
                     Resources.UploadsHistoryFailureErrorTargetDirectoryDeleted,
-                nameof(UploadFailureCodes.SERVER_ERROR) =>
+                UploadErrorCodes.ServerError =>
                     Resources.UploadsHistoryFailureErrorServerError,
-                nameof(UploadFailureCodes.REJECTED_BY_VIRUS_SCAN) =>
+                UploadErrorCodes.RejectedByVirusScan =>
                     Resources.UploadsHistoryFailureErrorRejectedByVirusScan,
-                nameof(UploadFailureCodes.REJECTED_TOO_LARGE) =>
+                UploadErrorCodes.RejectedTooLarge =>
                     Resources.UploadsHistoryFailureErrorRejectedTooLarge,
-                nameof(UploadFailureCodes.CONTENT_REJECTED) =>
+                UploadErrorCodes.ContentRejected =>
                     Resources.UploadsHistoryFailureErrorContentRejected,
-                nameof(UploadFailureCodes.UNKNOWN_UPLOAD_FAILURE) =>
+                UploadErrorCodes.UnknownUploadFailure =>
                     Resources.UploadsHistoryFailureErrorUnknown,
-                nameof(UploadFailureCodes.UNKNOWN_PREPARING_FAILURE) =>
+                UploadErrorCodes.UnknownPreparingFailure =>
                     Resources.UploadsHistoryFailureErrorUnknown,
                 _ => uploadJob.ErrorInfo!
             };
@@ -150,28 +152,28 @@ public class FailedUploadViewModel : UploadViewModel
         if (uploadJob.IsValidationError)
             return false;
 
-        if (uploadJob.Source?.Type == UploadSourceType.DISPLAY)
+        if (uploadJob.Source?.Type == UploadSourceType.Drive)
             return false;
 
         if (!string.IsNullOrEmpty(uploadJob.ErrorInfo))
         {
             return uploadJob.ErrorInfo switch
             {
-                nameof(UploadFailureCodes.UPLOAD_TIMEOUT) => true,
-                nameof(UploadFailureCodes.NO_INTERNET_CONNECTION) => true,
-                nameof(UploadFailureCodes.UNKNOWN_UPLOAD_FAILURE) => true,
-                nameof(UploadFailureCodes.SERVER_ERROR) => true,
-                nameof(UploadFailureCodes.REJECTED_BY_VIRUS_SCAN) => false,
-                nameof(UploadFailureCodes.REJECTED_TOO_LARGE) => false,
-                nameof(UploadFailureCodes.PRINTING_FAILURE) => false,
-                nameof(UploadFailureCodes.PRINT_JOB_ABORTED) => false,
-                nameof(UploadFailureCodes.CONVERSION_FAILURE) => false,
-                nameof(UploadFailureCodes.FILE_DAMAGED) => false,
-                nameof(UploadFailureCodes.FILE_NOT_FOUND) => false,
-                nameof(UploadFailureCodes.TARGET_DIRECTORY_DELETED) => false,
-                nameof(UploadFailureCodes.CONTENT_REJECTED) => false,
-                nameof(UploadFailureCodes.UNKNOWN_PREPARING_FAILURE) =>
-                    uploadJob.Source?.Type != UploadSourceType.PRINT,
+                UploadErrorCodes.UploadTimeout => true,
+                UploadErrorCodes.NoInternetConnection => true,
+                UploadErrorCodes.UnknownUploadFailure => true,
+                UploadErrorCodes.ServerError => true,
+                UploadErrorCodes.RejectedByVirusScan => false,
+                UploadErrorCodes.RejectedTooLarge => false,
+                UploadErrorCodes.PrintingFailure => false,
+                UploadErrorCodes.PrintJobAborted => false,
+                UploadErrorCodes.ConversionFailure => false,
+                UploadErrorCodes.FileDamaged => false,
+                UploadErrorCodes.FileNotFound => false,
+                UploadErrorCodes.TargetDirectoryDeleted => false,
+                UploadErrorCodes.ContentRejected => false,
+                UploadErrorCodes.UnknownPreparingFailure =>
+                    uploadJob.Source?.Type != UploadSourceType.Printer,
                 _ => true
             };
         }
@@ -184,7 +186,7 @@ public class FailedUploadViewModel : UploadViewModel
         try
         {
             var uploadJob = _uploadHistoryService.GetJob(UploadJobId);
-            uploadJob.ThrowIfNull(nameof(uploadJob));
+            uploadJob.ThrowIfArgumentNull(nameof(uploadJob));
 
             Delete();
 
@@ -224,7 +226,7 @@ public class FailedUploadViewModel : UploadViewModel
                 if (_fileTree.TryGetDocument(driveUpload.OriginalPath, out _))
                 {
                     _logger.Info("Removing document from FileTree (Drive will handle physical deletion)", driveUpload.OriginalPath);
-                    _fileTree.RemoveDocument(driveUpload.OriginalPath);
+                    _fileTree.RemoveDocument(driveUpload.OriginalPath, TrashReason.DeletedLocally);
                     _logger.Info("Document removed from FileTree successfully", driveUpload.OriginalPath);
                 }
                 else
@@ -274,14 +276,14 @@ public class FailedUploadViewModel : UploadViewModel
                         return;
                     }
 
-                    if (currentJob.Status != UploadJobStatus.FAILED)
+                    if (currentJob.Status != UploadJobStatus.Unsuccessful)
                     {
                         _logger.Debug("Validation delay timer: Job is no longer failed", jobId, currentJob.Status);
                         return;
                     }
 
                     if (!currentJob.IsValidationError
-                        || currentJob.ErrorInfo != nameof(UploadValidationCodes.EMPTY_FILE))
+                        || currentJob.ErrorInfo != UploadErrorCodes.EmptyFile)
                     {
                         _logger.Debug("Validation delay timer: Error changed", jobId, currentJob.ErrorInfo);
                         return;

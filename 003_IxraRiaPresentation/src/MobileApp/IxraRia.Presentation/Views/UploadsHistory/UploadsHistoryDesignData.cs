@@ -7,6 +7,7 @@ using IxraRia.Application.Services;
 using IxraRia.Application.ApplicationState;
 using IxraRia.Common.EventBus;
 using IxraRia.Core.Domain.Entities;
+using Directory = IxraRia.Core.Domain.Entities.Directory;
 using IxraRia.Core.Domain.ValueObjects;
 using IxraRia.Drive.Application.Interfaces;
 using IxraRia.Drive.Application.Services.Drive;
@@ -115,7 +116,7 @@ public static class UploadsHistoryDesignData
             {
                 FinalName = "Bank statement January.xlsx",
                 CompletedAt = DateTimeOffset.Now.AddMinutes(-9),
-                Status = UploadJobStatus.Error,
+                Status = UploadJobStatus.Unsuccessful,
                 ErrorInfo = "Upload failed"
             },
             new DesignDriveExplorerService(),
@@ -127,7 +128,7 @@ public static class UploadsHistoryDesignData
         new(new DesignUploadJob
         {
             FinalName = "Quarterly Profit and Loss.pdf",
-            Status = UploadJobStatus.Uploading,
+            Status = UploadJobStatus.UploadingBlob,
             Progress = 64
         }, new DesignDriveExplorerService(), new DesignAppNotificationService());
 
@@ -176,7 +177,7 @@ public static class UploadsHistoryDesignData
     sealed class DesignDriveService : IDriveService
     {
         public event EventHandler DriveStateChanged { add { } remove { } }
-        public DriveState DriveState { get; } = new DriveConnectedState(DriveSyncState.Normal);
+        public DriveState DriveState { get; } = new DriveConnectedState(DriveSyncState.Synced);
         public bool IsMounted => true;
         public string DrivePath => "T:\\";
         public Task MountAsync() => Task.CompletedTask;
@@ -303,10 +304,10 @@ public static class UploadsHistoryDesignData
 
     sealed class DesignDriveEntryActionsService : IDriveEntryActionsService
     {
-        public Task<DriveEntryDeleteResult> DeleteDocument(long accountId, long directoryId, long documentId) => Task.FromResult(DriveEntryDeleteResult.Success);
+        public Task<DriveEntryDeleteResult> DeleteDocument(long accountId, long directoryId, long documentId) => Task.FromResult(DriveEntryDeleteResult.Deleted);
 
         public Task<IReadOnlyDictionary<long, DriveEntryDeleteResult>> DeleteDocumentsAsync(long accountId, IReadOnlyCollection<long> documentIds) =>
-            Task.FromResult<IReadOnlyDictionary<long, DriveEntryDeleteResult>>(documentIds.Distinct().ToDictionary(id => id, _ => DriveEntryDeleteResult.Success));
+            Task.FromResult<IReadOnlyDictionary<long, DriveEntryDeleteResult>>(documentIds.Distinct().ToDictionary(id => id, _ => DriveEntryDeleteResult.Deleted));
     }
 
     sealed class DesignDriveExplorerService : IDriveExplorerService
@@ -399,7 +400,7 @@ public static class UploadsHistoryDesignData
     {
         public event EventHandler<AppStateChangedEventArgs>? StateChanged { add { } remove { } }
         public event Action<AuthErrorInfo>? ErrorOccurred { add { } remove { } }
-        public AppState CurrentState { get; } = new() { Lifecycle = AppLifecycleState.Active };
+        public AppState CurrentState { get; } = new() { Lifecycle = AppLifecycleState.Running };
     }
 
     sealed class DesignSessionPauseService : ISessionPauseService

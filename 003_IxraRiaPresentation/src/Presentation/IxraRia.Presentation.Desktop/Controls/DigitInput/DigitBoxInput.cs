@@ -94,7 +94,7 @@ public class DigitBoxInput : TemplatedControl
         SyncFromValue();
 
         // Keep the visual boxes in sync when Value is changed externally.
-        GetObservable(ValueProperty).Subscribe(_ =>
+        this.GetObservable(ValueProperty).Subscribe(_ =>
         {
             SyncFromValue();
             FocusFirstEmptyBox();

@@ -22,7 +22,7 @@ public class UploadInProgressViewModel : UploadViewModel
         IAppNotificationService appNotificationService
     ) : base(uploadJob, driveExplorerService, appNotificationService)
     {
-        _isDriveUpload = uploadJob.Source?.Type == UploadSourceType.TaxDrive;
+        _isDriveUpload = uploadJob.Source?.Type == UploadSourceType.Drive;
         UpdateFromJob(uploadJob);
         UpdateStatusText();
         Date = DateTime.Now;
@@ -63,15 +63,15 @@ public class UploadInProgressViewModel : UploadViewModel
     }
 
 
-    public bool IsPreparing => Status == UploadJobStatus.Waiting;
+    public bool IsPreparing => Status == UploadJobStatus.New;
 
-    public bool IsUploading => Status is UploadJobStatus.Uploading or UploadJobStatus.Finalizing;
+    public bool IsUploading => Status is UploadJobStatus.UploadingBlob or UploadJobStatus.CreatingDocument;
 
-    public bool IsCompleted => Status is UploadJobStatus.Completed or UploadJobStatus.Error;
+    public bool IsCompleted => Status is UploadJobStatus.Finished or UploadJobStatus.Unsuccessful;
 
     public override bool HasActiveStatus => IsPreparing || IsUploading;
 
-    public bool IsFinalizing => Status == UploadJobStatus.Finalizing || ProgressPercent >= 98;
+    public bool IsFinalizing => Status == UploadJobStatus.CreatingDocument || ProgressPercent >= 98;
 
     public bool IsIndeterminate => IsPreparing || IsFinalizing || ProgressPercent <= 0;
 
@@ -92,7 +92,7 @@ public class UploadInProgressViewModel : UploadViewModel
 
     private void UpdateStatusText()
     {
-        if (Status == UploadJobStatus.Waiting)
+        if (Status == UploadJobStatus.New)
         {
             StatusText = _isDriveUpload
                 ? Resources.UploadStatusUploadingText
@@ -102,8 +102,8 @@ public class UploadInProgressViewModel : UploadViewModel
 
         StatusText = Status switch
         {
-            UploadJobStatus.Uploading => Resources.UploadStatusUploadingText,
-            UploadJobStatus.Finalizing => Resources.UploadStatusUploadingText,
+            UploadJobStatus.UploadingBlob => Resources.UploadStatusUploadingText,
+            UploadJobStatus.CreatingDocument => Resources.UploadStatusUploadingText,
             _ => string.Empty
         };
     }

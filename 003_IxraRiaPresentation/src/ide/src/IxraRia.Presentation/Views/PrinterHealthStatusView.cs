@@ -8,7 +8,7 @@ using IxraRia.Presentation.Controls.Buttons;
 
 namespace IxraRia.Presentation.Views;
 
-public class PrinterHealthStatusView : UserControl
+public partial class PrinterHealthStatusView : UserControl
 {
     public PrinterHealthStatusView()
     {

@@ -125,7 +125,7 @@ public class PresentationNavigationService : INavigationService
 
         var authInfo = state.AuthInfo;
 
-        if (authInfo.State == AuthState.Uninitialized)
+        if (authInfo.State == AuthState.NotDefined)
             return GlobalAppPageType.StartUp;
 
         if (authInfo.State == AuthState.LoggedIn)
@@ -135,10 +135,10 @@ public class PresentationNavigationService : INavigationService
         {
             return loggedOutAuthInfo.Status switch
             {
-                LoggedOutStatus.NotLoggedIn => GlobalAppPageType.Login,
-                LoggedOutStatus.LoginCompletedUpgradeNeeded => GlobalAppPageType.Update,
-                LoggedOutStatus.MustDisplay2Fa => GlobalAppPageType.TwoFa,
-                LoggedOutStatus.FirmSelectionInProgress => GlobalAppPageType.FirmSelection,
+                LoggedOutStatus.Idle => GlobalAppPageType.Login,
+                LoggedOutStatus.UpdateRequired => GlobalAppPageType.Update,
+                LoggedOutStatus.TwoFaRequired => GlobalAppPageType.TwoFa,
+                LoggedOutStatus.FirmNameRequired => GlobalAppPageType.FirmSelection,
                 _ => GlobalAppPageType.StartUp
             };
         }

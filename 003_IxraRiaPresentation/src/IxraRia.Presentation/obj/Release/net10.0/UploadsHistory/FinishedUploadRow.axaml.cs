@@ -108,7 +108,7 @@ namespace IxraRia.Presentation.Views.UploadsHistory
 
             var fileTypeIcon = new FileTypeIcon { VerticalAlignment = VerticalAlignment.Center };
             uploadItemGrid.Children.Add(fileTypeIcon);
-            fileTypeIcon.Bind(FileTypeIcon.FileExtensionProperty, new Binding("FileExtension"));
+            fileTypeIcon.Bind(FileTypeIcon.FileExtensionProperty, new Binding("FileType"));
             fileTypeIcon.Bind(InputElement.IsEnabledProperty, CreateHistoryEnabledBinding());
             fileTypeIcon.Bind(AutomationProperties.AutomationIdProperty, CreateSelfBinding(FileTypeIcon.IconTypeProperty, "FileIconAutomationIdConverter"));
 
@@ -182,7 +182,7 @@ namespace IxraRia.Presentation.Views.UploadsHistory
             textPanel.Children.Add(uploadDateText);
             Register(nameScope, uploadDateText);
             AutomationProperties.SetAutomationId(uploadDateText, "uploadItemDate");
-            uploadDateText.Bind(TextBlock.TextProperty, new Binding("UploadDate") { StringFormat = "{0:g}" });
+            uploadDateText.Bind(TextBlock.TextProperty, new Binding("UploadCompletedAt") { StringFormat = "{0:g}" });
             uploadDateText.SetValue(TextBlock.ForegroundProperty, LookupResource("TextTertiary"));
             uploadDateText.SetValue(TextBlock.FontFamilyProperty, LookupResource("InterFont"));
 
@@ -205,7 +205,7 @@ namespace IxraRia.Presentation.Views.UploadsHistory
             Register(nameScope, folderButton);
             AutomationProperties.SetAutomationId(folderButton, "uploadItemFolderNameBtn");
             folderButton.Classes.Add("OpenLocationButtonStyle");
-            folderButton.Bind(Button.CommandProperty, new Binding("OpenFolderCommand"));
+            folderButton.Bind(Button.CommandProperty, new Binding("OpenLocationCommand"));
             folderButton.Bind(InputElement.IsEnabledProperty, CreateHistoryEnabledBinding());
             ToolTip.SetTip(folderButton, Lang.UploadsHistoryOpenLocationText);
 
@@ -221,7 +221,7 @@ namespace IxraRia.Presentation.Views.UploadsHistory
                 Margin = new Thickness(0, 0, 10, 0),
             };
             folderGrid.Children.Add(accessIcon);
-            accessIcon.Bind(FolderAccessRightsIcon.FolderClientAccessProperty, new Binding("Folder.ClientAccess"));
+            accessIcon.Bind(FolderAccessRightsIcon.FolderClientAccessProperty, new Binding("ParentDirectory.DirectoryClientAccess"));
             accessIcon.Bind(AutomationProperties.AutomationIdProperty, CreateSelfBinding(FolderAccessRightsIcon.FolderClientAccessProperty, "FolderAccessAutomationIdConverter"));
 
             var textBorder = new Border { Padding = new Thickness(0, 1, 0, 1) };
@@ -235,17 +235,17 @@ namespace IxraRia.Presentation.Views.UploadsHistory
             textPanel.Children.Add(accountNameText);
             Register(nameScope, accountNameText);
             AutomationProperties.SetAutomationId(accountNameText, "uploadItemClientName");
-            accountNameText.Bind(TextBlock.TextProperty, new Binding("AccountName"));
-            accountNameText.Bind(ToolTip.TipProperty, new Binding("AccountName"));
+            accountNameText.Bind(TextBlock.TextProperty, new Binding("ClientName"));
+            accountNameText.Bind(ToolTip.TipProperty, new Binding("ClientName"));
             accountNameText.Classes.Add("FileNameText");
 
             var folderNameText = new TextBlock { Name = "uploadItemFolderName", TextTrimming = TextTrimming.CharacterEllipsis };
             textPanel.Children.Add(folderNameText);
-            folderNameText.Bind(TextBlock.TextProperty, new Binding("Folder.Name"));
+            folderNameText.Bind(TextBlock.TextProperty, new Binding("ParentDirectory.Name"));
             Register(nameScope, folderNameText);
             AutomationProperties.SetAutomationId(folderNameText, "uploadItemFolderName");
             folderNameText.Classes.Add("LocationNameText");
-            folderNameText.Bind(ToolTip.TipProperty, new Binding("Folder.Name"));
+            folderNameText.Bind(ToolTip.TipProperty, new Binding("ParentDirectory.Name"));
 
             return host;
         }
@@ -254,7 +254,7 @@ namespace IxraRia.Presentation.Views.UploadsHistory
         {
             var host = new Border { Margin = new Thickness(12, 0, 0, 0) };
             Grid.SetColumn(host, 3);
-            host.Bind(Visual.IsVisibleProperty, new Binding("!Tag") { ElementName = ContentBorderName });
+            host.Bind(Visual.IsVisibleProperty, new Binding("!Tag") { ElementName = ContentBorderName, NameScope = new WeakReference<INameScope>(nameScope) });
 
             var appliedActions = new ItemsControl
             {
@@ -297,7 +297,7 @@ namespace IxraRia.Presentation.Views.UploadsHistory
 
             var actionsPanel = new StackPanel { Spacing = 8, Orientation = Orientation.Horizontal };
             actionsBorder.Child = actionsPanel;
-            actionsPanel.Bind(Visual.IsVisibleProperty, new Binding("Tag") { ElementName = ContentBorderName });
+            actionsPanel.Bind(Visual.IsVisibleProperty, new Binding("Tag") { ElementName = ContentBorderName, NameScope = new WeakReference<INameScope>(nameScope) });
 
             var textButtonsPanel = new StackPanel
             {
@@ -306,7 +306,7 @@ namespace IxraRia.Presentation.Views.UploadsHistory
                 VerticalAlignment = VerticalAlignment.Center,
             };
             actionsPanel.Children.Add(textButtonsPanel);
-            textButtonsPanel.Bind(Visual.IsVisibleProperty, new Binding("IsTextActionsVisible"));
+            textButtonsPanel.Bind(Visual.IsVisibleProperty, new Binding("HasDeliveryActions"));
 
             var deliveryButton = new LanneTecToolbarTextButton
             {
@@ -317,8 +317,8 @@ namespace IxraRia.Presentation.Views.UploadsHistory
             textButtonsPanel.Children.Add(deliveryButton);
             Register(nameScope, deliveryButton);
             AutomationProperties.SetAutomationId(deliveryButton, "uploadItemDeliveryBtn");
-            deliveryButton.Bind(Button.CommandProperty, new Binding("DeliveryCommand"));
-            deliveryButton.Bind(Visual.IsVisibleProperty, new Binding("IsDeliveryButtonVisible"));
+            deliveryButton.Bind(Button.CommandProperty, new Binding("DeliveryActionCommand"));
+            deliveryButton.Bind(Visual.IsVisibleProperty, new Binding("CanExecuteDeliveryAction"));
             ToolTip.SetTip(deliveryButton, Lang.UploadsHistoryDeliveryButtonTooltip);
 
             var configAndSendHost = new Border
@@ -327,7 +327,7 @@ namespace IxraRia.Presentation.Views.UploadsHistory
                 VerticalAlignment = VerticalAlignment.Center,
             };
             textButtonsPanel.Children.Add(configAndSendHost);
-            configAndSendHost.Bind(Visual.IsVisibleProperty, new Binding("IsConfigAndSendVisible"));
+            configAndSendHost.Bind(Visual.IsVisibleProperty, new Binding("CanExecuteConfigAndSend"));
             configAndSendHost.Bind(ToolTip.TipProperty, new Binding("ConfigAndSendTooltip"));
 
             var configAndSendButton = new LanneTecToolbarTextButton
@@ -340,7 +340,7 @@ namespace IxraRia.Presentation.Views.UploadsHistory
             configAndSendHost.Child = configAndSendButton;
             Register(nameScope, configAndSendButton);
             AutomationProperties.SetAutomationId(configAndSendButton, "uploadItemConfigAndSendBtn");
-            configAndSendButton.Bind(Button.CommandProperty, new Binding("WebActionCommand"));
+            configAndSendButton.Bind(Button.CommandProperty, new Binding("ExecuteWebActionCommand"));
             configAndSendButton.Bind(InputElement.IsEnabledProperty, new Binding("IsConfigAndSendEnabled"));
 
             var iconButtonsPanel = new StackPanel
@@ -352,23 +352,23 @@ namespace IxraRia.Presentation.Views.UploadsHistory
             actionsPanel.Children.Add(iconButtonsPanel);
 
             iconButtonsPanel.Children.Add(CreateIconButton(nameScope, "showInWebButton", "uploadItemShowInWebBtn", "ShowInLanneTecIconGeometry",
-                "WebActionCommand", WebActionType.ShowInWeb, "IsShowInWebVisible", Lang.UploadsHistoryShowInWebActionTooltip));
+                "ExecuteWebActionCommand", WebActionType.ShowInWeb, "CanOpenInWeb", Lang.UploadsHistoryShowInWebActionTooltip));
             iconButtonsPanel.Children.Add(CreateIconButton(nameScope, "requestSignatureBtn", "uploadItemRequestSignatureBtn", "RequestSignatureActionIconGeometry",
-                "WebActionCommand", WebActionType.RequestSignature, "IsRequestSignatureVisible", Lang.UploadsHistoryRequestSignatureBtnTooltip));
+                "ExecuteWebActionCommand", WebActionType.RequestSignature, "CanRequestSignature", Lang.UploadsHistoryRequestSignatureBtnTooltip));
             iconButtonsPanel.Children.Add(CreateIconButton(nameScope, "manageAccessBtn", "uploadItemManageAccessBtn", "ManageAccessActionIconGeometry",
-                "WebActionCommand", WebActionType.ManageAccess, "IsManageAccessVisible", Lang.UploadsHistoryManageAccessBtnTooltip));
+                "ExecuteWebActionCommand", WebActionType.ManageAccess, "CanManageAccess", Lang.UploadsHistoryManageAccessBtnTooltip));
             iconButtonsPanel.Children.Add(CreateIconButton(nameScope, "RequestApprovalBtn", "uploadItemRequestApprovalBtn", "RequestApprovalActionIconGeometry",
-                "WebActionCommand", WebActionType.RequestApproval, "IsRequestApprovalVisible", Lang.UploadsHistoryRequestApprovalActionTxt));
+                "ExecuteWebActionCommand", WebActionType.RequestApproval, "CanRequestApproval", Lang.UploadsHistoryRequestApprovalActionTxt));
             iconButtonsPanel.Children.Add(CreateIconButton(nameScope, "LinkToInvoiceBtn", "uploadItemLinkToInvoiceBtn", "LinkToInvoiceIconGeometry",
-                "WebActionCommand", WebActionType.LinkToInvoice, "IsLinkToInvoiceVisible", Lang.UploadsHistoryLinkToInvoiceActionTxt));
+                "ExecuteWebActionCommand", WebActionType.LinkToInvoice, "CanLinkToInvoice", Lang.UploadsHistoryLinkToInvoiceActionTxt));
             iconButtonsPanel.Children.Add(CreateIconButton(nameScope, "LinkJobsBtn", "uploadItemLinkJobsBtn", "LinkJobsActionIconGeometry",
-                "WebActionCommand", WebActionType.LinkJobs, "IsLinkJobsVisible", Lang.UploadsHistoryLinkJobsActionTxt));
+                "ExecuteWebActionCommand", WebActionType.LinkJobs, "CanLinkJobs", Lang.UploadsHistoryLinkJobsActionTxt));
             iconButtonsPanel.Children.Add(CreateIconButton(nameScope, "SendNotificationBtn", "uploadItemSendNotificationBtn", "SendNotificationIconGeometry",
-                "SendNotificationCommand", null, "IsSendNotificationVisible", Lang.UploadsHistorySendNotificationActionTxt));
+                "SendNotificationCommand", null, "CanSendNotification", Lang.UploadsHistorySendNotificationActionTxt));
             iconButtonsPanel.Children.Add(CreateIconButton(nameScope, "EditUploadBtn", "uploadItemEditBtn", "EditActionIconGeometry",
-                "EditCommand", null, null, Lang.UploadsHistoryEditActionTooltip));
+                "EditUploadCommand", null, null, Lang.UploadsHistoryEditActionTooltip));
             iconButtonsPanel.Children.Add(CreateIconButton(nameScope, "DeleteUploadBtn", "uploadHistoryDeleteBtn", "BinGeometry",
-                "DeleteCommand", null, "IsDeleteVisible", Lang.UploadsHistoryDeleteActionTxt));
+                "DeleteUploadCommand", null, "CanDelete", Lang.UploadsHistoryDeleteActionTxt));
 
             var menuIcon = new PathIcon
             {
@@ -380,7 +380,7 @@ namespace IxraRia.Presentation.Views.UploadsHistory
             menuIcon.SetValue(PathIcon.DataProperty, LookupResource("MenuDotsIconGeometry"));
             AutomationProperties.SetAutomationId(menuIcon, "uploadItemMenu");
             menuIcon.SetValue(TemplatedControl.ForegroundProperty, LookupResource("IconGray"));
-            menuIcon.Bind(Visual.IsVisibleProperty, new Binding("!Tag") { ElementName = ContentBorderName });
+            menuIcon.Bind(Visual.IsVisibleProperty, new Binding("!Tag") { ElementName = ContentBorderName, NameScope = new WeakReference<INameScope>(nameScope) });
 
             return host;
         }

@@ -46,8 +46,8 @@ public static class DesktopApplicationHost
             instanceOptions = ApplicationInstanceOptionsBuilder.BuildFromCommandLineArgs(args);
 
             // Read options to control diagnostic logging
-            diagnosticsOptions = args.ParseOptions<ApplicationDiagnosticsOptions>();
-            _testingOptions = args.ParseOptions<ApplicationTestingOptions>();
+            diagnosticsOptions = ConfigurationCommandLineUtils.ParseOptions<ApplicationDiagnosticsOptions>(args);
+            _testingOptions = ConfigurationCommandLineUtils.ParseOptions<ApplicationTestingOptions>(args);
         }
         catch (Exception ex) when (ex is ApplicationInstanceOptionsException or ConfigurationOptionsException)
         {
@@ -141,7 +141,7 @@ public static class DesktopApplicationHost
             }
 
             _logger!.Fatal(ex, "Unexpected Fatal Error Occurred", argsString);
-            ApplicationAnalytics.Service?.LogFatalException(ex, handled: true);
+            ApplicationAnalytics.Service?.LogFatalException(ex, isTerminating: true);
             ApplicationAnalytics.Service?.FinalizeAsync().GetAwaiter().GetResult();
 
             Console.Error.WriteLine($"Application failed: {ex.GetType().Name}.");

@@ -1,5 +1,6 @@
 using Avalonia.Threading;
 using IxraRia.Presentation.Interfaces;
+using IDispatcher = IxraRia.Presentation.Interfaces.IDispatcher;
 
 namespace IxraRia.Presentation.DesignTime;
 
