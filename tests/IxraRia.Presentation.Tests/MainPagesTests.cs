@@ -177,6 +177,31 @@ public sealed class MainPagesTests(PresentationFixture fixture)
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task Update_banner_of_the_window_still_snoozes_after_a_session_ended()
+    {
+        await SignInAsync();
+        var window = ShowApp("main");
+        await SignOutAsync(); // the window's banner outlives the session's scope
+        var snooze = Get<IUpdateNotificationSnoozeDataStore>();
+        await fixture.SetReleaseAsync("5.3.0", "");
+        try
+        {
+            await Get<Application.Interfaces.IUpdateService>().CheckForUpdates();
+            await Until(() => Find<UpdateBannerView>(window) is not null, 20);
+            var banner = (UpdateBannerViewModel)Find<UpdateBannerView>(window)!.DataContext!;
+            banner.SnoozeUpdateCommand.Execute(null);
+            await Until(() => !banner.IsUpdateAvailable);
+            Assert.Equal("5.3.0", (await snooze.Get())?.UpdateVersion);
+        }
+        finally
+        {
+            await snooze.Delete();
+            await fixture.SetReleaseAsync("5.1.0", "");
+            window.Close();
+        }
+    }
+
     private static UploadJobArgs Args(string path) => new()
     {
         AccountId = AccountId,

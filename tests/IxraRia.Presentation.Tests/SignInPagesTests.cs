@@ -72,6 +72,20 @@ public sealed class SignInPagesTests(PresentationFixture fixture)
     }
 
     [AvaloniaFact]
+    public async Task TwoFactor_page_by_email_shows_the_address_the_code_went_to()
+    {
+        await SignOutAsync();
+        await Get<Application.Interfaces.ILoginService>().LogIn(new Domain.ApiArgs.LoginArgs("dana@birch.example", "Birch-Email-2024!", 3600, null!));
+        await Until(() => State.AuthInfo is LoggedOutAuthInfo { Status: LoggedOutStatus.TwoFaRequired });
+        var window = ShowApp("twofa-email");
+        await Until(() => Find<TwoFactorView>(window) is not null);
+
+        await Until(() => Shows(window, "dana@birch.example"));
+        window.Close();
+        await SignOutAsync();
+    }
+
+    [AvaloniaFact]
     public async Task SelectFirm_page_lists_the_firms_of_a_user_in_several()
     {
         await SignOutAsync();

@@ -101,7 +101,7 @@ namespace IxraRia.Presentation.Views
                 return;
             }
 
-            var updateBannerViewModel = ServiceContainer.Get<UpdateBannerViewModel>();
+            var updateBannerViewModel = ServiceContainer.GetTransient<UpdateBannerViewModel>();
             UpdateBannerHostBorder.Child = new UpdateBannerView { DataContext = updateBannerViewModel };
             UpdateBannerHostBorder.Bind(IsVisibleProperty, new Binding(nameof(UpdateBannerViewModel.IsUpdateAvailable)) { Source = updateBannerViewModel });
         }

@@ -41,7 +41,7 @@ internal class PresentationDependencyConfig : IDependencyConfig
             new FileUpdateNotificationSnoozeDataStore(UpdateNotificationsHandler.UpdateNotificationSnoozeDataFilePath))
         .AddSingleton<IUpdateNotificationSnoozePolicy, UpdateNotificationSnoozePolicy>()
         .AddSingleton<IShellNavigator, ShellUrlHelper>()
-        .AddScoped<IUpdateNotificationsHandler, UpdateNotificationsHandler>()
+        .AddSingleton<IUpdateNotificationsHandler, UpdateNotificationsHandler>()
         .AddScoped<IDriveExplorerService, DriveExplorerService>()
         .AddScoped<IMacExtensionEnablementGuide, MacExtensionEnablementGuide>()
         .AddSingleton<IApplicationWindowSizePolicy, ApplicationWindowSizePolicy>()

@@ -145,6 +145,7 @@ public class TwoFactorViewModel : GlobalPageViewModel
                 IxraRia.Application.ApplicationState.TwoFaType.EmailExhausted)
             {
                 this.ViewMode = TwoFaViewMode.Email;
+                DisplayEmail = _loginService.LoginEmail ?? string.Empty;
                 if (twoFaAuthInfo.IsSmsFallBackEnabled)
                 {
                     _possibleTwoFaMethods = [ViewMode, TwoFaViewMode.Sms];
