@@ -1,4 +1,5 @@
 using System.Net;
+using IxraRia.Application.Interfaces;
 using IxraRia.Uploads.Application.Interfaces;
 using IxraRia.Uploads.Application.ProcessUnits.UploadJob;
 using IxraRia.Uploads.Application.ProcessUnits.UploadSource;
@@ -37,6 +38,19 @@ public class ClientNotificationTests(UploadsFixture fixture) : IAsyncLifetime
         // The announced row reads its state back from the server.
         await Until(() => Get<IUploadHistoryService>().GetUploadHistory()
             .Any(job => job.UploadedDocument?.Id == documentId && job.UploadedDocument.NotificationState == "sent"));
+    }
+
+    [Fact]
+    public async Task An_upload_is_announced_to_the_client_when_notify_clients_is_on()
+    {
+        var settings = Get<IUserSettingsService>();
+        var preferences = settings.GetUserPreferences();
+        preferences.InformClientsAboutUpload = true;
+        settings.SetUserPreferences(preferences);
+
+        var documentId = await UploadedDocumentAsync("Announced.txt");
+
+        Assert.True(Get<IClientNotificationQueue>().IsQueued(documentId));
     }
 
     [Fact]

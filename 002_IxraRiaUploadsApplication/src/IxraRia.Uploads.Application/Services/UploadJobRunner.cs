@@ -1,6 +1,7 @@
 using System.Net.Http;
 using IxraRia.Analytics;
 using IxraRia.Application.Exceptions;
+using IxraRia.Application.Interfaces;
 using IxraRia.Common.Logging;
 using IxraRia.Core.Domain.Services.Uploads;
 using IxraRia.Printer.External.Shared;
@@ -19,16 +20,22 @@ public sealed class UploadJobRunner : IUploadJobRunner
     private readonly IUploadsRemoteStorage _remoteStorage;
     private readonly IUploadHistoryService _uploadHistoryService;
     private readonly UploadValidationService _validationService;
+    private readonly IUserSettingsService _userSettingsService;
+    private readonly IClientNotificationQueue _clientNotificationQueue;
     private readonly ILogger _logger = LogManager.GetLogger();
 
     public UploadJobRunner(
         IUploadsRemoteStorage remoteStorage,
         IUploadHistoryService uploadHistoryService,
-        UploadValidationService validationService)
+        UploadValidationService validationService,
+        IUserSettingsService userSettingsService,
+        IClientNotificationQueue clientNotificationQueue)
     {
         _remoteStorage = remoteStorage;
         _uploadHistoryService = uploadHistoryService;
         _validationService = validationService;
+        _userSettingsService = userSettingsService;
+        _clientNotificationQueue = clientNotificationQueue;
     }
 
     public async Task Run(UploadJob job, CancellationToken cancellationToken = default)
@@ -69,6 +76,10 @@ public sealed class UploadJobRunner : IUploadJobRunner
 
             _logger.Info("Upload finished", job.Id, document.Id);
             LogUploadAction(job, isSuccess: true, document.Id);
+
+            // "Notify clients about new uploads": the client is told about the new document with the next batch.
+            if (_userSettingsService.GetUserPreferences().InformClientsAboutUpload)
+                _clientNotificationQueue.Enqueue(job.AccountId, document.Id);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
