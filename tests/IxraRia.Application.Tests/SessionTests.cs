@@ -65,4 +65,29 @@ public class SessionTests(ApplicationFixture fixture) : IAsyncLifetime
         Assert.Equal(newName, (await accounts.GetAccounts()).Single(a => a.Id == 5003).FullName);
         Assert.False(account.IsArchived);
     }
+
+    [Fact]
+    public async Task Archived_accounts_are_listed_only_while_the_setting_shows_them()
+    {
+        Assert.True(await Get<ILoginService>().LogIn(new LoginArgs(Email, Password, 3600, null!)));
+        var settings = Get<IUserSettingsService>();
+        var preferences = settings.GetUserPreferences();
+        var accounts = Get<IAccountsService>();
+        for (var tries = 0; tries < 100 && !(await accounts.GetAccounts()).Any(); tries++)
+            await Task.Delay(100); // the tracker loads the accounts after the sign-in
+        Assert.False(preferences.ShowArchivedAccounts);
+        Assert.DoesNotContain(await accounts.GetAccounts(), a => a.Id == 5030);
+
+        preferences.ShowArchivedAccounts = true;
+        settings.SetUserPreferences(preferences);
+        try
+        {
+            Assert.Contains(await accounts.GetAccounts(), a => a.Id == 5030 && a.IsArchived);
+        }
+        finally
+        {
+            preferences.ShowArchivedAccounts = false;
+            settings.SetUserPreferences(preferences);
+        }
+    }
 }
