@@ -3,38 +3,24 @@ using IxraRia.DataAccess.Caches;
 using IxraRia.DataAccess.Http;
 using IxraRia.DataAccess.Interfaces;
 using IxraRia.Domain.ApiArgs;
-using IxraRia.StandInServer;
+using IxraRia.TestSupport;
 
 namespace IxraRia.DataAccess.Tests;
 
 /// <summary>
-/// The stand-in server on a free 127.0.0.1 port, and the DataAccess factory initialized against it as the program
-/// initializes it (BackendClientFactory): one API connection for every client.
+/// The stand-in server (<see cref="StandInServerFixture"/>), and the DataAccess factory initialized against it as the
+/// program initializes it (BackendClientFactory): one API connection for every client.
 /// </summary>
-public sealed class StandInFixture : IAsyncLifetime
+public sealed class StandInFixture() : StandInServerFixture("dataaccess")
 {
-    public const string Password = "Harbor-2024!";
-    public const string Email = "anna@harbor.example";
-
-    public StandInServer.StandInServer Server { get; private set; } = null!;
-
     public TestConnectionInfo Connection { get; } = new();
 
-    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "ixraria-dataaccess-tests-" + Guid.NewGuid().ToString("N"));
-
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        System.IO.Directory.CreateDirectory(Folder);
-        Server = await StandInServer.StandInServer.StartAsync("http://127.0.0.1:0", StandInServer.StandInServer.DefaultDataFile, Path.Combine(Folder, "server"));
+        await base.InitializeAsync();
 
         DataAccess.InitDataAccess(Connection, new NoReachabilityReports(), new PooledApiHttpClient(), Server.BaseUri, Server.BaseUri,
             new Uri(Server.BaseUri, "desktop/win/"), new Uri(Server.BaseUri, "desktop/win/WinReleaseInfo_V1.json"));
-    }
-
-    public async Task DisposeAsync()
-    {
-        await Server.DisposeAsync();
-        try { System.IO.Directory.Delete(Folder, recursive: true); } catch (IOException) { }
     }
 
     /// <summary>Signs in as the program's LoginService does: the login client's tokens become the session's.</summary>

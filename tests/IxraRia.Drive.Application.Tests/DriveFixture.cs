@@ -1,15 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
-using IxraRia.Application;
-using IxraRia.Application.ApplicationInfo;
-using IxraRia.Application.ApplicationState;
-using IxraRia.Application.Initialization;
 using IxraRia.Application.Interfaces;
 using IxraRia.Application.Services;
 using IxraRia.Common.DependencyInjection;
 using IxraRia.Common.Extensions;
-using IxraRia.Common.Logging;
-using IxraRia.Configuration;
-using IxraRia.Configuration.Instance;
 using IxraRia.Domain.ApiArgs;
 using IxraRia.Drive.Application.FileSystem;
 using IxraRia.Core.Domain.ValueObjects;
@@ -19,87 +12,32 @@ using IxraRia.Drive.Application.Interfaces;
 using IxraRia.Drive.Application.Services.Sync.Income;
 using IxraRia.Drive.Application.Services.Sync.Outcome;
 using IxraRia.Drive.Application.Services.Versions;
+using IxraRia.TestSupport;
 
 namespace IxraRia.Drive.Application.Tests;
 
 /// <summary>
-/// The stand-in server on a free 127.0.0.1 port, and the services built as the program builds them: the configuration,
-/// application and drive dependency configs with the test drive head (<see cref="TestDriveDependencyConfig"/>) over the
-/// service container, the program's instance options pointing at the stand-in. The application is started, signed in,
+/// The stand-in server and the services built as the program builds them (<see cref="StandInAppFixture"/>): the
+/// configuration, application and drive dependency configs with the test drive head (<see cref="TestDriveDependencyConfig"/>),
+/// the release feed and the remote configuration read from the stand-in. The application is started, signed in,
 /// and the drive engine started as the drive's mount starts it.
 /// </summary>
-public sealed class DriveFixture : IAsyncLifetime
+public sealed class DriveFixture() : StandInAppFixture("drive")
 {
-    public const string Email = "anna@harbor.example";
-    public const string Password = "Harbor-2024!";
     public const string Alder = "/Alder Holdings LLC";
     public const string Shared = Alder + "/Shared with client";
 
-    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "ixraria-drive-tests-" + Guid.NewGuid().ToString("N"));
+    protected override IEnumerable<IDependencyConfig> Configs => [new DriveApplicationDependencyConfig(), new TestDriveDependencyConfig()];
 
-    public StandInServer.StandInServer Server { get; private set; } = null!;
-
-    public HttpClient Http { get; } = new();
-
-    private string[] _args = [];
-
-    public async Task InitializeAsync()
-    {
-        System.IO.Directory.CreateDirectory(Folder);
-        Server = await StandInServer.StandInServer.StartAsync("http://127.0.0.1:0", StandInServer.StandInServer.DefaultDataFile,
-            Path.Combine(Folder, "server"));
-        var server = Server.BaseUri.ToString().TrimEnd('/');
-        _args =
-        [
-            "/EnableMultiInstance:true", $"/ApplicationInstanceId:{Guid.NewGuid()}", $"/Profile:{Path.Combine(Folder, "profile")}",
-            $"/BaseApplicationUrl:{server}", $"/BaseAuthUrl:{server}", $"/BaseCableUrl:{server}",
-        ];
-
-        ApplicationInstanceContext.Initialize(ApplicationInstanceOptionsBuilder.BuildFromCommandLineArgs(_args));
-        LogManager.Configure(ApplicationContext.AppData.LogFolder, new LogOptions());
-
-        await StartAsync();
-    }
-
-    public async Task DisposeAsync()
-    {
-        await ServiceContainer.Get<IGracefulShutdown>().ShutdownAsync();
-        ServiceContainer.Reset();
-        await Server.DisposeAsync();
-        LogManager.Release();
-        Http.Dispose();
-        try { System.IO.Directory.Delete(Folder, recursive: true); } catch (IOException) { }
-    }
-
-    public static T Get<T>() where T : notnull => ServiceContainer.Get<T>();
+    protected override IEnumerable<ServiceDescriptor> Replacements =>
+    [
+        .. StandInFeeds(),
+        // The outcome worker's own tunable: changes are handed on after 0.2 s of quiet instead of 5 s.
+        ServiceDescriptor.Scoped<IOutcomeSyncWorker>(x => new OutcomeSyncWorker(
+            x.GetRequiredService<IChangesProcessingWorker>(), TimeSpan.FromMilliseconds(200), TimeSpan.FromSeconds(30))),
+    ];
 
     public static IFileTree Tree => Get<IFileTree>();
-
-    /// <summary>Quits the application gracefully, starts it again on the same profile, signs in and starts the drive.</summary>
-    public async Task RestartAsync(Action? whileStopped = null)
-    {
-        await Get<IGracefulShutdown>().ShutdownAsync();
-        ServiceContainer.Reset();
-        whileStopped?.Invoke();
-        await StartAsync();
-    }
-
-    public Uri Admin(string pathAndQuery) => new(Server.BaseUri, "_stand-in/" + pathAndQuery);
-
-    public async Task PostAdmin(string pathAndQuery) =>
-        (await Http.PostAsync(Admin(pathAndQuery), null)).EnsureSuccessStatusCode();
-
-    public static async Task Until(Func<bool> condition, int seconds = 20)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-                throw new TimeoutException("The condition was not met in time.");
-
-            await Task.Delay(50);
-        }
-    }
 
     /// <summary>The directory at the path, its children and those of the directories above it synced from the server.</summary>
     public static async Task<DirectoryNode> SyncedDirectory(string path)
@@ -179,23 +117,9 @@ public sealed class DriveFixture : IAsyncLifetime
         }
     }
 
-    private async Task StartAsync()
+    protected override async Task StartAsync()
     {
-        ServiceContainer.AddConfig(new ConfigurationDependencyConfig(_args));
-        ServiceContainer.AddConfig(new ApplicationDependencyConfig());
-        ServiceContainer.AddConfig(new DriveApplicationDependencyConfig());
-        ServiceContainer.AddConfig(new TestDriveDependencyConfig());
-        ServiceContainer.Replace(ServiceDescriptor.Singleton<IUpdateConfigProvider>(new StandInUpdateConfigProvider(Server.BaseUri)));
-        ServiceContainer.Replace(ServiceDescriptor.Singleton(
-            new AppRemoteConfigLocation(new Uri(Server.BaseUri, "desktop/AppRemoteConfig_V1.json"), TimeSpan.FromDays(1))));
-        // The outcome worker's own tunable: changes are handed on after 0.2 s of quiet instead of 5 s.
-        ServiceContainer.Replace(ServiceDescriptor.Scoped<IOutcomeSyncWorker>(x => new OutcomeSyncWorker(
-            x.GetRequiredService<IChangesProcessingWorker>(), TimeSpan.FromMilliseconds(200), TimeSpan.FromSeconds(30))));
-        ServiceContainer.Build();
-
-        var initializer = Get<IApplicationInitializer>();
-        await initializer.Start(CancellationToken.None);
-        Assert.Null(initializer.State.Error);
+        await base.StartAsync();
 
         Assert.True(await Get<ILoginService>().LogIn(new LoginArgs(Email, Password, 3600, null!)));
         await Until(() => LoginScope.TryGet<IAccountsService>(out _));
@@ -215,11 +139,6 @@ public sealed class DriveFixture : IAsyncLifetime
         Get<IDirectoryResyncScheduler>().Start();
         _ = Get<IOutcomeSyncService>().Run().ContinueWith(_ => maintenance.RunStartupPass(), TaskScheduler.Default);
         maintenance.StartPeriodic();
-    }
-
-    private sealed class StandInUpdateConfigProvider(Uri server) : IUpdateConfigProvider
-    {
-        public UpdateConfig GetConfig() => UpdateConfig.FromBaseUrl(new Uri(server, "desktop/win/").ToString(), "WinReleaseInfo_V1.json");
     }
 }
 

@@ -5,18 +5,14 @@ using Avalonia.ReactiveUI;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
-using IxraRia.Analytics;
-using IxraRia.Application;
 using IxraRia.Application.ApplicationState;
-using IxraRia.Application.Initialization;
 using IxraRia.Application.Interfaces;
 using IxraRia.Application.Services;
 using IxraRia.Common.DependencyInjection;
-using IxraRia.Common.Logging;
 using IxraRia.Configuration;
-using IxraRia.Configuration.Instance;
 using IxraRia.Drive.Win.Application;
 using IxraRia.Presentation.Core.Win;
+using IxraRia.TestSupport;
 
 [assembly: AvaloniaTestApplication(typeof(IxraRia.Presentation.Tests.TestApp))]
 
@@ -33,72 +29,18 @@ public static class TestApp
 }
 
 /// <summary>
-/// The stand-in server on a free 127.0.0.1 port and the services built as the program builds them: DependencyBuilder
-/// with the command line's configuration (pointed at the stand-in) and the head's platform configurations; the
-/// analytics events are dropped (IDependencyOverrides). The application is started.
+/// The stand-in server and the services built as the program builds them (<see cref="StandInAppFixture"/>):
+/// DependencyBuilder with the command line's configuration (pointed at the stand-in) and the head's platform
+/// configurations; the analytics events are recorded (IDependencyOverrides). The application is started. Waiting runs the
+/// UI thread's jobs.
 /// </summary>
-public sealed class PresentationFixture : IAsyncLifetime
+public sealed class PresentationFixture : StandInAppFixture
 {
-    public const string Email = "anna@harbor.example";
-    public const string Password = "Harbor-2024!";
-
-    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "ixraria-presentation-tests-" + Guid.NewGuid().ToString("N"));
-
-    public StandInServer.StandInServer Server { get; private set; } = null!;
-
-    public async Task InitializeAsync()
-    {
-        Directory.CreateDirectory(Folder);
-        Server = await StandInServer.StandInServer.StartAsync("http://127.0.0.1:0", StandInServer.StandInServer.DefaultDataFile,
-            Path.Combine(Folder, "server"));
-        var server = Server.BaseUri.ToString().TrimEnd('/');
-        string[] args =
-        [
-            "/EnableMultiInstance:true", $"/ApplicationInstanceId:{Guid.NewGuid()}", $"/Profile:{Path.Combine(Folder, "profile")}",
-            $"/BaseApplicationUrl:{server}", $"/BaseAuthUrl:{server}", $"/BaseCableUrl:{server}", $"/ReleaseStorageUrl:{server}/desktop/",
-        ];
-
-        ApplicationInstanceContext.Initialize(ApplicationInstanceOptionsBuilder.BuildFromCommandLineArgs(args));
-        LogManager.Configure(ApplicationContext.AppData.LogFolder, new LogOptions());
-
-        DependencyBuilder.Build(
-            [new ConfigurationDependencyConfig(args), new WindowsPresentationDependencyConfig(), new WinDriveDependencyConfig()],
-            new AnalyticsOverride());
-
-        var initializer = Get<IApplicationInitializer>();
-        await initializer.Start(CancellationToken.None);
-        Assert.True(initializer.IsInitialized);
-    }
-
-    public async Task DisposeAsync()
-    {
-        await Get<IGracefulShutdown>().ShutdownAsync();
-        ServiceContainer.Reset();
-        await Server.DisposeAsync();
-        LogManager.Release();
-        try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
-    }
-
-    /// <summary>A file in the test folder with the given content.</summary>
-    public string File(string name, string content)
-    {
-        var path = Path.Combine(Folder, "files", Guid.NewGuid().ToString("N"), name);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        System.IO.File.WriteAllText(path, content);
-        return path;
-    }
+    public PresentationFixture() : base("presentation") => WhileWaiting = () => Dispatcher.UIThread.RunJobs();
 
     /// <summary>Sets the stand-in's release feed: the latest version and the minimal version it still serves.</summary>
-    public async Task SetReleaseAsync(string version, string minimalSupportedVersion)
-    {
-        using var http = new HttpClient();
-        (await http.PostAsync(new Uri(Server.BaseUri,
-            $"_stand-in/release?version={version}&minimal_supported_version={minimalSupportedVersion}"), null)).EnsureSuccessStatusCode();
-    }
-
-    public static T Get<T>() where T : notnull => ServiceContainer.Get<T>();
-
-    public static AppState State => Get<IAppStateProvider>().CurrentState;
+    public Task SetReleaseAsync(string version, string minimalSupportedVersion) =>
+        PostAdmin($"release?version={version}&minimal_supported_version={minimalSupportedVersion}");
 
     /// <summary>Signs in as <paramref name="email"/> unless signed in already, and waits for the session's services.</summary>
     public static async Task SignInAsync(string email = Email, string password = Password)
@@ -109,34 +51,6 @@ public sealed class PresentationFixture : IAsyncLifetime
         }
 
         await Until(() => State.AuthInfo.State == AuthState.LoggedIn && LoginScope.TryGet<IAccountsService>(out _));
-    }
-
-    public static async Task SignOutAsync()
-    {
-        if (State.AuthInfo.State == AuthState.LoggedIn)
-        {
-            await Get<ILoginService>().LogOut();
-        }
-
-        await Until(() => !LoginScope.TryGet<IAccountsService>(out _));
-    }
-
-    /// <summary>Waits for the condition, running the UI thread's jobs meanwhile.</summary>
-    public static async Task Until(Func<bool> condition, int seconds = 10)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-            {
-                throw new TimeoutException("The condition was not met in time.");
-            }
-
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-
-        Dispatcher.UIThread.RunJobs();
     }
 
     /// <summary>
@@ -192,22 +106,13 @@ public sealed class PresentationFixture : IAsyncLifetime
         }
     }
 
-    private sealed class AnalyticsOverride : IDependencyOverrides
+    protected override void BuildServices() => DependencyBuilder.Build(
+        [new ConfigurationDependencyConfig(Args), new WindowsPresentationDependencyConfig(), new WinDriveDependencyConfig()],
+        new AnalyticsOverride(RecordedAnalytics()));
+
+    private sealed class AnalyticsOverride(ServiceDescriptor analytics) : IDependencyOverrides
     {
-        public IReadOnlyList<ServiceDescriptor> Replacements { get; } =
-        [
-            ServiceDescriptor.Singleton<IAnalyticsService>(
-                new AnalyticsService(new AnalyticsParametersBuilder("5.0.0", "Linux", "LanneTec", false), new DiscardingAnalyticsQueue())),
-        ];
-    }
-
-    private sealed class DiscardingAnalyticsQueue : IAnalyticsEventQueue
-    {
-        public Task EnqueueAndFlushIfFullAsync(AnalyticsData data) => Task.CompletedTask;
-
-        public Task SendImmediatelyAsync(AnalyticsBatch batch, CancellationToken cancellationToken) => Task.CompletedTask;
-
-        public Task FinalizeAsync() => Task.CompletedTask;
+        public IReadOnlyList<ServiceDescriptor> Replacements { get; } = [analytics];
     }
 }
 

@@ -1,18 +1,9 @@
 using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Time.Testing;
-using IxraRia.Analytics;
-using IxraRia.Application;
-using IxraRia.Application.ApplicationInfo;
-using IxraRia.Application.ApplicationState;
-using IxraRia.Application.Initialization;
 using IxraRia.Application.Interfaces;
 using IxraRia.Application.Services;
 using IxraRia.Common.DependencyInjection;
-using IxraRia.Common.Logging;
-using IxraRia.Configuration;
-using IxraRia.Configuration.Instance;
-using IxraRia.Core.Domain.Entities;
 using IxraRia.DataAccess.Http;
 using IxraRia.Domain.ApiArgs;
 using IxraRia.Printer.External.Shared;
@@ -23,27 +14,21 @@ using IxraRia.Uploads.Application.Interfaces;
 using IxraRia.Uploads.Application.ProcessUnits.UploadJob;
 using IxraRia.Uploads.Application.Services.ClientNotifications;
 using IxraRia.Uploads.Application.UseCases;
-using Directory = System.IO.Directory;
+using IxraRia.TestSupport;
 
 namespace IxraRia.Uploads.Application.Tests;
 
 /// <summary>
-/// The stand-in server on a free 127.0.0.1 port, and the services built as the program builds them: the configuration,
-/// application and uploads dependency configs, with the program's instance options (/Profile, /BaseApplicationUrl, ...).
-/// A small head config stands in for the Windows head: the printing service whose events the tests raise, the
-/// unsupported printer status provider, and a result presenter that counts. Requests pass through a recorder that can
-/// answer a server error instead; the client notification queue runs on a fake clock.
+/// The stand-in server and the services built as the program builds them (<see cref="StandInAppFixture"/>): the
+/// configuration, application and uploads dependency configs. A small head config stands in for the Windows head: the
+/// printing service whose events the tests raise, the unsupported printer status provider, and a result presenter that
+/// counts. Requests pass through a recorder that can answer a server error instead; the client notification queue runs
+/// on a fake clock.
 /// </summary>
-public sealed class UploadsFixture : IAsyncLifetime
+public sealed class UploadsFixture() : StandInAppFixture("uploads")
 {
-    public const string Email = "anna@harbor.example";
-    public const string Password = "Harbor-2024!";
     public const long AccountId = 5001;
     public const long FolderId = 7002;
-
-    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "ixraria-uploads-tests-" + Guid.NewGuid().ToString("N"));
-
-    public StandInServer.StandInServer Server { get; private set; } = null!;
 
     public RecordingHttpClient Requests { get; } = new();
 
@@ -53,38 +38,15 @@ public sealed class UploadsFixture : IAsyncLifetime
 
     public FakeTimeProvider QueueClock { get; } = new(DateTimeOffset.UtcNow);
 
-    private string[] _args = [];
+    protected override IEnumerable<IDependencyConfig> Configs => [new UploadsDependencyConfig(), new TestHeadConfig(this)];
 
-    public async Task InitializeAsync()
-    {
-        Directory.CreateDirectory(Folder);
-        Server = await StandInServer.StandInServer.StartAsync("http://127.0.0.1:0", StandInServer.StandInServer.DefaultDataFile,
-            Path.Combine(Folder, "server"));
-        var server = Server.BaseUri.ToString().TrimEnd('/');
-        _args =
-        [
-            "/EnableMultiInstance:true", $"/ApplicationInstanceId:{Guid.NewGuid()}", $"/Profile:{Path.Combine(Folder, "profile")}",
-            $"/BaseApplicationUrl:{server}", $"/BaseAuthUrl:{server}", $"/BaseCableUrl:{server}",
-        ];
-
-        ApplicationInstanceContext.Initialize(ApplicationInstanceOptionsBuilder.BuildFromCommandLineArgs(_args));
-        LogManager.Configure(ApplicationContext.AppData.LogFolder, new LogOptions());
-
-        await StartAsync();
-    }
-
-    public async Task DisposeAsync()
-    {
-        await Get<IGracefulShutdown>().ShutdownAsync();
-        ServiceContainer.Reset();
-        await Server.DisposeAsync();
-        LogManager.Release();
-        try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
-    }
-
-    public static T Get<T>() where T : notnull => ServiceContainer.Get<T>();
-
-    public static AppState State => Get<IAppStateProvider>().CurrentState;
+    /// <summary>The stand-in's feeds and analytics; requests pass the recorder and the queue runs on the fake clock.</summary>
+    protected override IEnumerable<ServiceDescriptor> Replacements =>
+    [
+        .. base.Replacements,
+        ServiceDescriptor.Singleton<IApiHttpClient>(Requests),
+        ServiceDescriptor.Scoped(provider => ActivatorUtilities.CreateInstance<ClientNotificationQueue>(provider, (TimeProvider)QueueClock)),
+    ];
 
     /// <summary>Signs in (choosing the firm when the user has several), and waits for the session's uploads.</summary>
     public async Task SignInAsync(string email = Email, string password = Password, long? firmId = null)
@@ -94,34 +56,6 @@ public sealed class UploadsFixture : IAsyncLifetime
         var signedIn = await login.LogIn(new LoginArgs(email, password, 3600, null!));
         Assert.True(firmId is null ? signedIn : await login.ContinueLoginWithFirmId(firmId.Value));
         await Until(() => LoginScope.TryGet<IClientNotificationQueue>(out _));
-    }
-
-    /// <summary>Signs out if signed in, and waits until the session's scope is closed.</summary>
-    public static async Task SignOutAsync()
-    {
-        if (State.AuthInfo.State == AuthState.LoggedIn)
-        {
-            await Get<ILoginService>().LogOut();
-        }
-
-        await Until(() => !LoginScope.TryGet<IUploadHistoryService>(out _));
-    }
-
-    /// <summary>Quits the application gracefully and starts it again on the same profile.</summary>
-    public async Task RestartAsync()
-    {
-        await Get<IGracefulShutdown>().ShutdownAsync();
-        ServiceContainer.Reset();
-        await StartAsync();
-    }
-
-    /// <summary>A file in the test folder with the given content.</summary>
-    public string File(string name, string content)
-    {
-        var path = Path.Combine(Folder, "files", Guid.NewGuid().ToString("N"), name);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        System.IO.File.WriteAllText(path, content);
-        return path;
     }
 
     /// <summary>Starts an upload into the account's "Shared with client" folder, as the upload page does.</summary>
@@ -146,39 +80,6 @@ public sealed class UploadsFixture : IAsyncLifetime
         return (doc, System.Text.Encoding.UTF8.GetString(Server.State.Blobs[doc.BlobId].Data!));
     }
 
-    public static async Task Until(Func<bool> condition, int seconds = 15)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-            {
-                throw new TimeoutException("The condition was not met in time.");
-            }
-
-            await Task.Delay(50);
-        }
-    }
-
-    private async Task StartAsync()
-    {
-        ServiceContainer.AddConfig(new ConfigurationDependencyConfig(_args));
-        ServiceContainer.AddConfig(new ApplicationDependencyConfig());
-        ServiceContainer.AddConfig(new UploadsDependencyConfig());
-        ServiceContainer.AddConfig(new TestHeadConfig(this));
-        foreach (var descriptor in new StandInOverrides(this).Replacements)
-        {
-            ServiceContainer.Replace(descriptor);
-        }
-
-        ServiceContainer.Build();
-
-        var initializer = Get<IApplicationInitializer>();
-        await initializer.Start(CancellationToken.None);
-        Assert.Null(initializer.State.Error);
-        Assert.True(initializer.IsInitialized);
-    }
-
     /// <summary>What the Windows head registers for the printer, and the presentation's result presenter.</summary>
     private sealed class TestHeadConfig(UploadsFixture fixture) : IDependencyConfig
     {
@@ -186,37 +87,6 @@ public sealed class UploadsFixture : IAsyncLifetime
             .AddSingleton<IPrintingService>(fixture.Printing)
             .AddSingleton<IPrinterStatusProvider, UnsupportedPrinterStatusProvider>()
             .AddSingleton<IClientNotificationResultPresenter>(fixture.Presenter);
-    }
-
-    /// <summary>
-    /// The program's override mechanism (IDependencyOverrides): the release feed and the remote configuration are read
-    /// from the stand-in, analytics events are dropped, requests pass the recorder and the queue runs on the fake clock.
-    /// </summary>
-    private sealed class StandInOverrides(UploadsFixture fixture) : IDependencyOverrides
-    {
-        public IReadOnlyList<ServiceDescriptor> Replacements { get; } =
-        [
-            ServiceDescriptor.Singleton<IUpdateConfigProvider>(new StandInUpdateConfigProvider(fixture.Server.BaseUri)),
-            ServiceDescriptor.Singleton(new AppRemoteConfigLocation(new Uri(fixture.Server.BaseUri, "desktop/AppRemoteConfig_V1.json"), TimeSpan.FromDays(1))),
-            ServiceDescriptor.Singleton<IAnalyticsService>(
-                new AnalyticsService(new AnalyticsParametersBuilder("5.0.0", "Linux", "LanneTec", false), new DroppingAnalyticsQueue())),
-            ServiceDescriptor.Singleton<IApiHttpClient>(fixture.Requests),
-            ServiceDescriptor.Scoped(provider => ActivatorUtilities.CreateInstance<ClientNotificationQueue>(provider, (TimeProvider)fixture.QueueClock)),
-        ];
-    }
-
-    private sealed class StandInUpdateConfigProvider(Uri server) : IUpdateConfigProvider
-    {
-        public UpdateConfig GetConfig() => UpdateConfig.FromBaseUrl(new Uri(server, "desktop/win/").ToString(), "WinReleaseInfo_V1.json");
-    }
-
-    private sealed class DroppingAnalyticsQueue : IAnalyticsEventQueue
-    {
-        public Task EnqueueAndFlushIfFullAsync(AnalyticsData data) => Task.CompletedTask;
-
-        public Task SendImmediatelyAsync(AnalyticsBatch batch, CancellationToken cancellationToken) => Task.CompletedTask;
-
-        public Task FinalizeAsync() => Task.CompletedTask;
     }
 }
 
