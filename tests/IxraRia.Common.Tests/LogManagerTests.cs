@@ -1,6 +1,9 @@
 using IxraRia.Common.Logging;
 using IxraRia.Common.Logging.Diagnostics;
 
+// LogManager is process-wide: configuring and releasing it here must not run beside the tests that get loggers.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace IxraRia.Common.Tests;
 
 public class LogManagerTests
