@@ -19,6 +19,9 @@ public sealed class PrintingServiceTests : IDisposable
         service.Start();
 
         _folders.DropStarted("job_7", 7, "Invoice 2024.pdf");
+        // The port monitor writes the completed file only after the job has spooled; the two
+        // watchers raise their events on their own threads.
+        await WaitUntil(() => events.All.Count == 1);
         _folders.DropCompleted("job_7", 7, "Invoice 2024.pdf", Xps);
 
         var completed = Assert.IsType<PrintCompletedEventArgs>(await events.Ended());
