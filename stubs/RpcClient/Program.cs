@@ -1,7 +1,8 @@
 // Stand-in for the external test driver (the UI/E2E harness) that drives the program through its in-app RPC
 // server (017_External): a short example client. It reads the server's port from <app folder>/rpc-server-info,
 // where the program publishes it, and runs one pass of calls, printing each answer:
-// application GetState and GetInitializationState, Login, GetLoadedCountryCodes, drive GetState and GetSyncStatus,
+// application GetState and GetInitializationState, Login, GetLoadedCountryCodes, drive GetState, GetSyncStatus, Unmount,
+// Mount, PauseSync and ResumeSync,
 // GetPrinterHealthStatus, FindElement and GetRenderedText (only served when the program runs with
 // /EnableTestingMode=true), then Quit, and waits until the program has gone.
 using Grpc.Core;
@@ -94,6 +95,14 @@ public static class Program
         await Call("Application.GetState", () => application.GetStateAsync(new ApplicationStateRequest()).ResponseAsync);
         await Call("Application.GetLoadedCountryCodes", () => application.GetLoadedCountryCodesAsync(new LoadedCountryCodesRequest()).ResponseAsync);
         await Call("Drive.GetState", () => drive.GetStateAsync(new EmptyMessage()).ResponseAsync);
+        await Call("Drive.GetSyncStatus", () => drive.GetSyncStatusAsync(new EmptyMessage()).ResponseAsync);
+        await Call("Drive.Unmount", () => drive.UnmountAsync(new EmptyMessage()).ResponseAsync);
+        await Call("Drive.GetState", () => drive.GetStateAsync(new EmptyMessage()).ResponseAsync);
+        await Call("Drive.Mount", () => drive.MountAsync(new EmptyMessage()).ResponseAsync);
+        await Call("Drive.GetState", () => drive.GetStateAsync(new EmptyMessage()).ResponseAsync);
+        await Call("Drive.PauseSync", () => drive.PauseSyncAsync(new EmptyMessage()).ResponseAsync);
+        await Call("Drive.GetSyncStatus", () => drive.GetSyncStatusAsync(new EmptyMessage()).ResponseAsync);
+        await Call("Drive.ResumeSync", () => drive.ResumeSyncAsync(new EmptyMessage()).ResponseAsync);
         await Call("Drive.GetSyncStatus", () => drive.GetSyncStatusAsync(new EmptyMessage()).ResponseAsync);
         await Call("Printer.GetPrinterHealthStatus", () => printer.GetPrinterHealthStatusAsync(new GetPrinterHealthStatusRequest()).ResponseAsync);
 

@@ -237,6 +237,11 @@ public static class Endpoints
             state.AdminRenameDocument(id, name);
             return Results.NoContent();
         });
+        app.MapPost("/_stand-in/documents/{id:long}/lock", (long id) =>
+        {
+            state.AdminLockDocument(id);
+            return Results.NoContent();
+        });
         app.MapPost("/_stand-in/accounts/{id:long}/touch", (long id, string? what, string? name, bool? archived) =>
         {
             state.TouchAccount(id, what ?? "client", name, archived);

@@ -691,6 +691,23 @@ public sealed partial class ServerState
         Raise(account.FirmId, account.Id, "tree_node_changed");
     }
 
+    /// <summary>The client signs the document on the web: its completed signature request locks it.</summary>
+    public void AdminLockDocument(long id)
+    {
+        Account account;
+        lock (_gate)
+        {
+            var doc = Docs.FirstOrDefault(d => d.Id == id && d.DeletedAt == null) ?? throw ApiError.NotFound("Document");
+            doc.IsLocked = true;
+            doc.SignatureRequest = new SignatureRequestState();
+            Touch(doc);
+            account = Accounts.First(a => a.Id == doc.ClientId);
+            TreeChanged(account);
+        }
+
+        Raise(account.FirmId, account.Id, "tree_node_changed");
+    }
+
     /// <summary>The bytes of a document of the firm (legacy download path).</summary>
     public (Doc Doc, Blob Blob) DocumentContent(Session session, long accountId, long id)
     {

@@ -25,7 +25,7 @@ public class WinDriveTests(WinDriveFixture fixture)
         fixture.Server.State.BlobById(fixture.Server.State.Docs.Single(d => d.Id == documentId).BlobId).Data!;
 
     [Fact]
-    public async Task The_mount_reports_the_missing_Dokan_driver_and_leaves_the_drive_unmounted()
+    public async Task The_drive_reports_the_missing_Dokan_driver_and_mounts_through_its_library_once_it_is_there()
     {
         var drive = Get<IDriveService>();
 
@@ -33,6 +33,18 @@ public class WinDriveTests(WinDriveFixture fixture)
 
         Assert.Equal(new DriveDriverErrorState(DriveDriverError.NotInstalled), drive.DriveState);
         Assert.False(drive.IsMounted);
+
+        // the driver's library (its stand-in, stubs/DokanLibrary) is installed: it is found under its own name
+        System.Runtime.InteropServices.NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "dokan2.dll"));
+        await drive.MountAsync();
+        Assert.True(drive.IsMounted);
+        Assert.IsType<DriveConnectedState>(drive.DriveState);
+
+        drive.Unmount();
+        Assert.Equal(new DriveState(DriveConnectionState.Disconnected), drive.DriveState);
+        await drive.MountAsync();
+        Assert.True(drive.IsMounted);
+        drive.Unmount();
     }
 
     [Fact]

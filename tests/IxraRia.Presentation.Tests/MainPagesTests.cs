@@ -1,5 +1,10 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using IxraRia.Presentation.Controls.MultiFileUpload;
 using IxraRia.Presentation.Services;
@@ -150,6 +155,42 @@ public sealed class MainPagesTests(PresentationFixture fixture)
         Find<WarningConfirmationDialogControl>(window)!.FindControl<Controls.Buttons.LanneTecSecondaryButton>("CancelButton")!
             .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
         Assert.False(await warning);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_confirmation_notification_pressed_on_its_button_runs_its_action()
+    {
+        await SignInAsync();
+        var window = ShowApp("main");
+        await Until(() => Find<HomePageView>(window) is not null);
+        await fixture.SetReleaseAsync("5.2.0", ""); // the update banner moves the content area, and the notification, down
+        try
+        {
+            await Get<Application.Interfaces.IUpdateService>().CheckForUpdates();
+            await Until(() => Find<UpdateBannerView>(window) is not null, 20);
+        }
+        finally
+        {
+            await fixture.SetReleaseAsync("5.1.0", "");
+        }
+
+        var confirmed = false;
+        Get<IAppNotificationService>().ShowConfirmationNotification("Delete Receipt.pdf?", "", () => confirmed = true, "Delete", "Cancel");
+        await Until(() => Find<SnackNotificationControl>(window) is not null);
+
+        // the press reaches the window's pointer hook first, then the button: the notification stays for the click
+        var snack = Find<SnackNotificationControl>(window)!;
+        var button = snack.FindControl<Button>("ActionButton")!;
+        var adorner = snack.GetVisualAncestors().OfType<Control>().First(c => AdornerLayer.GetAdornedElement(c) is not null);
+        var point = AdornerLayer.GetAdornedElement(adorner)!.TranslatePoint(
+            button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), adorner)!.Value, window)!.Value;
+        window.MouseMove(point);
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(confirmed);
         window.Close();
     }
 

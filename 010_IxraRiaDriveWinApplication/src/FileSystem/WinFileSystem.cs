@@ -51,7 +51,7 @@ public class WinFileSystem(
     private readonly IOperationMetrics _operationMetrics = operationMetrics;
     private readonly ConcurrentDictionary<string, string> _userNamesBySid = new();
     private readonly ConcurrentDictionary<string, bool> _deniedRequestorSids = new();
-    private readonly WindowsIdentity? _currentIdentity = WindowsIdentity.GetCurrent();
+    private readonly WindowsIdentity? _currentIdentity = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent() : null;
     private bool _disposed;
     private IFileTree FileTree { get; } = fileTree;
     private INodeFactory NodeFactory { get; } = nodeFactory;

@@ -1,9 +1,12 @@
 using System.Timers;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using IxraRia.Presentation.ApplicationAdorner;
 using IxraRia.Presentation.ResourceHelpers;
 using IxraRia.Presentation.Services;
 using IxraRia.Presentation.Utils;
@@ -150,7 +153,12 @@ public partial class SnackNotificationControl : UserControl
         if (TopLevel.GetTopLevel(this) is not { } topLevel) return;
 
         var renderScaling = topLevel.RenderScaling;
-        var screenPosition = this.PointToScreen(new Point(0, 0));
+        // The notification is drawn on an adorner over the content area, at an offset that the visual tree does not hold.
+        var adorner = this.FindAncestorOfType<AdornerControl>();
+        var adorned = adorner is null ? null : AdornerLayer.GetAdornedElement(adorner);
+        var screenPosition = adorned is null
+            ? this.PointToScreen(new Point(0, 0))
+            : adorned.PointToScreen(this.TranslatePoint(new Point(0, 0), adorner!) ?? default);
 
         var width = Bounds.Width * renderScaling;
         var height = Bounds.Height * renderScaling;
@@ -165,6 +173,8 @@ public partial class SnackNotificationControl : UserControl
 
     private void SystemMouseClick(object sender, MouseClickEventArgs e)
     {
+        // Where the notification is now: the rect posted when its type was set is taken before it is in the window.
+        UpdateScreenNotificationRect();
         if (!IsPointerInsideNotification(e.Point))
         {
             Close();
