@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
@@ -20,6 +21,9 @@ using IxraRia.Uploads.Application.Interfaces;
 using IxraRia.Uploads.Application.ProcessUnits.UploadJob;
 using IxraRia.Uploads.Application.ProcessUnits.UploadSource;
 using IxraRia.Uploads.Application.UseCases;
+using IxraRia.Uploads.Application.Services;
+using IxraRia.Common.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection;
 using Lang = IxraRia.Presentation.Assets.Lang.Resources;
 using static IxraRia.Presentation.Tests.PresentationFixture;
 
@@ -71,6 +75,8 @@ public sealed class MainPagesTests(PresentationFixture fixture)
         picker.IsDropDownOpen = true;
         await Until(() => FolderButton(picker, "Shared with client") is not null);
         Shot(window, "upload-page");
+        var banner = window.GetVisualDescendants().OfType<Border>().Single(b => AutomationProperties.GetAutomationId(b) == "uploadInfoBanner");
+        AssertTextsWhole(banner, banner, new Rect(banner.Bounds.Size));
         FolderButton(picker, "Shared with client")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Assert.Equal(7002, page.Uploads.Single().SelectedFolder?.Id);
 
@@ -120,6 +126,8 @@ public sealed class MainPagesTests(PresentationFixture fixture)
         home.ReportProblemCommand.Execute(null);
         await Until(() => Find<ReportProblemView>(window) is not null);
         Shot(window, "report-problem");
+        var form = Find<ReportProblemView>(window)!;
+        AssertTextsWhole(form, form, new Rect(form.Bounds.Size));
         var report = (ReportProblemViewModel)Find<ReportProblemView>(window)!.DataContext!;
         report.ReportText = "The history does not show my upload.";
         Find<ModalDialogControl>(window)!.TryApply();
@@ -133,6 +141,50 @@ public sealed class MainPagesTests(PresentationFixture fixture)
         Find<ModalDialogControl>(window)!.TryApply();
         await Until(() => Find<PrinterHealthStatusView>(window) is null);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Home_footer_shows_its_cards_beside_its_buttons_each_text_whole()
+    {
+        await SignInAsync();
+        var history = Get<IUploadHistoryService>();
+        history.RemoveJobs(history.GetUploadHistory().Select(job => job.Id).ToList());
+        // here the driver is missing (the drive's longest description); a printer status that is not healthy shows its card
+        await AssertFooterFitsAsync(new UnknownPrinterStatus(), "home-footer-printer");
+
+        var finished = await UploadAsync(fixture.File("Receipt.pdf", "%PDF-1.4 receipt")); // a row: Upload files shows
+        await Until(() => !finished.IsIncomplete, 20);
+        await AssertFooterFitsAsync(Get<IPrinterHealthStatusService>(), "home-footer-upload");
+    }
+
+    private static async Task AssertFooterFitsAsync(IPrinterHealthStatusService printer, string name)
+    {
+        var home = ActivatorUtilities.CreateInstance<HomePageViewModel>(ServiceContainer.Scope.ServiceProvider, printer);
+        var window = Show(new HomePageView(), home, name, 944, 520); // Home's size in the 960 x 600 main window
+        await home.InitAsync();
+        await Until(() => home.UploadsHistoryViewModel.IsInitialized);
+        Shot(window, name);
+
+        var footer = window.GetVisualDescendants().OfType<Control>().Single(c => c.Name == "driveStateText").GetVisualAncestors().OfType<Grid>()
+            .First(grid => grid.ColumnDefinitions.Count == 2 && grid.ColumnDefinitions[1].Width.IsAuto && grid.GetValue(Grid.RowProperty) == 1);
+        AssertTextsWhole(footer.Children[0], footer, new Rect(0, 0, footer.ColumnDefinitions[0].ActualWidth, footer.Bounds.Height));
+        window.Close();
+    }
+
+    /// <summary>Each text shown under the root lies inside the area (in the coordinates of relativeTo), whole.</summary>
+    private static void AssertTextsWhole(Visual root, Visual relativeTo, Rect area)
+    {
+        foreach (var text in root.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible))
+        {
+            var bounds = new Rect(text.TranslatePoint(default, relativeTo)!.Value, text.Bounds.Size);
+            Assert.True(area.Inflate(0.5).Contains(bounds), $"'{text.Text}' at {bounds} outside {area}");
+            Assert.True(text.TextLayout.Width <= text.Bounds.Width + 0.5, $"'{text.Text}' cut at {text.Bounds.Width}");
+        }
+    }
+
+    private sealed class UnknownPrinterStatus : IPrinterHealthStatusService
+    {
+        public Task<PrinterHealthStatus> GetPrinterHealthStatusAsync() => Task.FromResult(PrinterHealthStatus.Unknown);
     }
 
     [AvaloniaFact]
