@@ -1,9 +1,11 @@
 using System.IO.Compression;
+using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using IxraRia.Application.ApplicationState;
 using IxraRia.Application.Feedback;
 using IxraRia.Application.Interfaces;
+using IxraRia.Application.Services;
 using IxraRia.Application.Services.Update;
 using IxraRia.Common.DependencyInjection;
 using IxraRia.Domain.ApiArgs;
@@ -75,13 +77,32 @@ public class ServicesTests(ApplicationFixture fixture) : IAsyncLifetime
         var sent = await Get<IFeedbackService>().SendFeedback("The upload button does nothing.", FeedbackType.BugReport);
 
         Assert.True(sent);
-        var report = Directory.GetDirectories(Path.Combine(fixture.Server.State.StateDir, "error_reports")).Single();
-        var fields = JObject.Parse(File.ReadAllText(Path.Combine(report, "fields.json")));
-        Assert.Contains("The upload button does nothing.", (string)fields["error_report[body]"]!);
+        var report = Reports("The upload button does nothing.").Single();
         using var logs = ZipFile.OpenRead(Path.Combine(report, "Logs.zip"));
         Assert.Contains(logs.Entries, e => e.Name.EndsWith(".log"));
         var reportInfo = JObject.Parse(File.ReadAllText(Path.Combine(report, "ReportInfo.txt")));
         Assert.True((int)reportInfo["SystemDiagnosticsInfo"]!["ProcessorCount"]! > 0);
         Assert.True((int)reportInfo["LogsSummary"]!["FilesAdded"]! > 0);
+    }
+
+    [Fact]
+    public async Task The_diagnostic_report_that_the_start_sets_going_sends_itself()
+    {
+        // what the report's timer runs, 5 minutes after the start and then every half hour
+        typeof(ReportAutomation).GetMethod("TimerCallback", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(Get<ReportAutomation>(), [null]);
+
+        await Until(() => Reports("[AutoReport] Diagnostic report").Any());
+    }
+
+    /// <summary>The problem reports that the stand-in received with the text in their body.</summary>
+    private IEnumerable<string> Reports(string text)
+    {
+        var folder = Path.Combine(fixture.Server.State.StateDir, "error_reports");
+        return Directory.Exists(folder)
+            ? Directory.GetDirectories(folder).Where(report =>
+                File.Exists(Path.Combine(report, "fields.json"))
+                && ((string?)JObject.Parse(File.ReadAllText(Path.Combine(report, "fields.json")))["error_report[body]"])?.Contains(text) == true)
+            : [];
     }
 }

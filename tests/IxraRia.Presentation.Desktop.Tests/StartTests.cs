@@ -26,7 +26,8 @@ public sealed class StartTests
         try
         {
             DesktopProgram.CopyDirectory(DesktopProgram.InstallDirectory, install);
-            using (var file = new FileStream(Path.Combine(install, "IxraRia.Common.dll"), FileMode.Append))
+            // the print monitor, which the build installs beside the program
+            using (var file = new FileStream(Path.Combine(install, "LanneTecPrintMonitor.exe"), FileMode.Append))
                 file.Write(new byte[16]);
 
             (exitCode, standardError) = DesktopProgram.Run(
@@ -39,7 +40,7 @@ public sealed class StartTests
 
         Assert.Equal(3, exitCode);
         Assert.Contains("Application integrity check failed", standardError);
-        Assert.Contains("Modified: IxraRia.Common.dll.", standardError);
+        Assert.Contains("Modified: LanneTecPrintMonitor.exe.", standardError);
     }
 
     [Fact]

@@ -111,6 +111,7 @@ namespace IxraRia.Application
                 .AddSingleton<IAppStateProvider>(provider => provider.GetRequiredService<IAppStateController>())
                 .AddSingleton<IAppStateController, AppStateController>()
                 .AddSingleton<IFeedbackService, FeedbackService>()
+                .AddSingleton<ReportAutomation>()
                 .AddSingleton<NetworkAvailabilityTracker>()
                 .AddSingleton<IServerReachabilityReporter, ServerReachabilityPublisher>()
                 .AddSingleton<INetworkStatusNotifier, NetworkStatusNotifier>()

@@ -3,6 +3,7 @@ using IxraRia.Analytics;
 using IxraRia.Application.ApplicationState;
 using IxraRia.Application.Events;
 using IxraRia.Application.Interfaces;
+using IxraRia.Application.Services;
 using IxraRia.Common.EventBus;
 using IxraRia.Common.Logging;
 
@@ -216,6 +217,9 @@ internal sealed class ApplicationStartup : IApplicationInitializer, IStartedServ
         var updateNotificationsService = Get<IUpdateNotificationsService>();
         await updateNotificationsService.StartAsync().ConfigureAwait(false);
         Started("update notifications", _ => updateNotificationsService.StopAsync());
+
+        // The diagnostic report, sent by itself a while after the start and then periodically.
+        Get<ReportAutomation>().Start();
 
         var autostartService = Get<IAutostartService>();
         if (autostartService.IsSupported)
