@@ -42,7 +42,9 @@ namespace IxraRia.XpsToPdf.External.Win.Utils
                 return fullPath;
             }
 
-            var fullLongPath = LongPathPrefix + fullPath;
+            var fullLongPath = fullPath.StartsWith("\\\\")
+                ? LongPathPrefix + "UNC" + fullPath.Substring(1)
+                : LongPathPrefix + fullPath;
             return fullLongPath;
         }
     }

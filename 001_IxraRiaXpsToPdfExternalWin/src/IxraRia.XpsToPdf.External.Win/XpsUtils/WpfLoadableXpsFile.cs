@@ -58,6 +58,8 @@ namespace IxraRia.XpsToPdf.External.Win.XpsUtils
 
         private static string StripExtendedLengthPrefix(string path)
         {
+            if (path.StartsWith(ExtendedLengthPrefix + @"UNC\", StringComparison.Ordinal))
+                return @"\" + path.Substring(ExtendedLengthPrefix.Length + 3);
             if (!path.StartsWith(ExtendedLengthPrefix, StringComparison.Ordinal))
                 return path;
             return path.Substring(ExtendedLengthPrefix.Length);
