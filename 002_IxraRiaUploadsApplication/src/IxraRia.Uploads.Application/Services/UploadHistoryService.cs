@@ -583,25 +583,32 @@ public class UploadHistoryService : IUploadHistoryService, IDisposable
 
     private async void OnDocumentMoved(DocumentMovedEvent e)
     {
-        var upload = _history.Values.FirstOrDefault(x => x.UploadedDocument?.Id == e.DocumentId);
-
-        if (upload == null || (e.AccountId == upload.AccountId && e.ParentId == upload.UploadedDocument?.ParentId))
-            return;
-
-        var account = await _uploadDocumentStorage.GetAccount(e.AccountId);
-
-        if (account == null) return;
-        upload.UpdateAccountInfo(account.Id, account.FullName);
-
-        if (e.ParentId != null)
+        try
         {
-            var directory = await _uploadDocumentStorage.GetDirectory(account.Id, e.ParentId.Value);
+            var upload = _history.Values.FirstOrDefault(x => x.UploadedDocument?.Id == e.DocumentId);
 
-            if (directory == null) return;
-            upload.UpdateDirectory(directory);
+            if (upload == null || (e.AccountId == upload.AccountId && e.ParentId == upload.UploadedDocument?.ParentId))
+                return;
+
+            var account = await _uploadDocumentStorage.GetAccount(e.AccountId);
+
+            if (account == null) return;
+            upload.UpdateAccountInfo(account.Id, account.FullName);
+
+            if (e.ParentId != null)
+            {
+                var directory = await _uploadDocumentStorage.GetDirectory(account.Id, e.ParentId.Value);
+
+                if (directory == null) return;
+                upload.UpdateDirectory(directory);
+            }
+
+            UpdateJob(upload);
         }
-
-        UpdateJob(upload);
+        catch (Exception ex)
+        {
+            _logger.Error(ex, "Failed to process document moved event in upload history");
+        }
     }
 
     private void OnDocumentRenamed(DocumentRenamedEvent e)
