@@ -65,12 +65,15 @@ namespace IxraRia.Presentation.Controls.Buttons
         
         public double LoadingIconSize => FontSize + 2;
 
+        private IDisposable? _isExecutingSubscription;
+
         protected override void OnClick()
         {
             // Find out IsExecuting
             if (Command is ReactiveCommand<Unit, Unit> isExecutableCommand)
             {
-                isExecutableCommand.IsExecuting.Subscribe(HandleCommandExecution);
+                _isExecutingSubscription?.Dispose();
+                _isExecutingSubscription = isExecutableCommand.IsExecuting.Subscribe(HandleCommandExecution);
             }
 
             base.OnClick();
