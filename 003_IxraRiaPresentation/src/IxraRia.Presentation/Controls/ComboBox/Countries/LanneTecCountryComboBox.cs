@@ -307,7 +307,11 @@ public partial class LanneTecCountryComboBox : TemplatedControl
 
     private void SyncSelectedItemFromCode()
     {
-        if (string.IsNullOrEmpty(SelectedCountryCode)) return;
+        if (string.IsNullOrEmpty(SelectedCountryCode))
+        {
+            if (SelectedCountry is not null) SetValue(SelectedCountryProperty, null);
+            return;
+        }
 
         var selectedItem = FilteredItems.OfType<CountryComboBoxItem>()
             .FirstOrDefault(item => string.Equals(item.IsoCode, SelectedCountryCode, StringComparison.OrdinalIgnoreCase));
