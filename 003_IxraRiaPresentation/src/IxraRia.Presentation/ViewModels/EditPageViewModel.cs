@@ -90,6 +90,11 @@ public class EditPageViewModel : ViewModelBase
 
     private async Task Save()
     {
+        if (!string.IsNullOrWhiteSpace(ErrorText))
+        {
+            return;
+        }
+
         try
         {
             if (string.IsNullOrWhiteSpace(ErrorText))
