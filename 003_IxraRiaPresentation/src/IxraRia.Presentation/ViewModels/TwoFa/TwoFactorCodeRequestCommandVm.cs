@@ -61,8 +61,8 @@ public class TwoFactorCodeRequestCommandVm : ViewModelBase
     private IObservable<bool> CanRequestCode()
     {
         var isCooldownExpired = this.WhenAnyValue(
-            x => x._nextAllowedTime,
-            x => DateTime.Now >= x
+            x => x.IsInCooldown,
+            x => !x
         );
 
         return isCooldownExpired;
