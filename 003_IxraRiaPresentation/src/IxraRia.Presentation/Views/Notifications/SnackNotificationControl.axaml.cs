@@ -88,6 +88,7 @@ public partial class SnackNotificationControl : UserControl
     public void Cancel()
     {
         CancelAction?.Invoke();
+        _timer?.Stop();
         Close();
     }
 
