@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reactive.Concurrency;
 using System.Threading;
 using System.Threading.Tasks;
 using IxraRia.Presentation.Assets.Lang;
@@ -290,13 +291,13 @@ public class FailedUploadViewModel : UploadViewModel
                     }
 
                     _logger.Debug("Validation delay timer: Showing validation error", jobId);
-                    IsValidatingFailure = false;
+                    RxApp.MainThreadScheduler.Schedule(() => IsValidatingFailure = false);
                 }
                 catch (OperationCanceledException) { _logger.Debug("Validation delay timer cancelled", jobId); }
                 catch (Exception ex)
                 {
                     _logger.Error(ex, "Error in validation delay timer", jobId);
-                    IsValidatingFailure = false;
+                    RxApp.MainThreadScheduler.Schedule(() => IsValidatingFailure = false);
                 }
             },
             _validationDelayCts.Token
