@@ -186,7 +186,7 @@ public class TwoFactorViewModel : GlobalPageViewModel
         // Validate when 2FA code filled
         var valid = this.WhenAnyValue(
             x => x.TwoFaCode,
-            x => x != null && x.Length == CodeLength);
+            x => x != null && x.Length == CodeLength && !x.Contains(' '));
 
         return valid;
     }

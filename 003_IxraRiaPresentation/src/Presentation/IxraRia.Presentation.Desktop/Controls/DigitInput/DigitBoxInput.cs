@@ -61,7 +61,7 @@ public class DigitBoxInput : TemplatedControl
     public string Value
     {
         get => GetValue(ValueProperty);
-        set => SetValue(ValueProperty, value.Trim());
+        set => SetValue(ValueProperty, value.TrimEnd());
     }
 
     protected override AutomationPeer OnCreateAutomationPeer()
@@ -269,7 +269,15 @@ public class DigitBoxInput : TemplatedControl
 
             // If input is empty or not valid, reset TextBox.
             // Note: no need to check the mask as IsValidChar does so automatically.
-            if (string.IsNullOrEmpty(text) || !IsValidChar(index, text[0]))
+            if (string.IsNullOrEmpty(text))
+            {
+                var cleared = Value.PadRight(Length, ' ').ToCharArray();
+                cleared[index] = ' ';
+                Value = new string(cleared);
+                return;
+            }
+
+            if (!IsValidChar(index, text[0]))
             {
                 box.Text = string.Empty;
                 return;
@@ -328,7 +336,7 @@ public class DigitBoxInput : TemplatedControl
             i++;
         }
 
-        Value = new string(full).Trim();
+        Value = new string(full).TrimEnd();
 
         SyncFromValue();
         FocusFirstEmptyBox();
