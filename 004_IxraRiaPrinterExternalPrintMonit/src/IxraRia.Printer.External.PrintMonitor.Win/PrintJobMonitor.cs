@@ -52,6 +52,7 @@ namespace IxraRia.Printer.External.PrintMonitor.Win
 
         public void StopListen()
         {
+            _monitorFolderPathExistTimer.Stop();
             StopListenWatcherEvents();
             _lastEventReceived = null;
         }
