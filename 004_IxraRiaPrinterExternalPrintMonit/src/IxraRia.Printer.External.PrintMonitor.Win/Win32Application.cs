@@ -62,9 +62,9 @@ namespace IxraRia.Printer.External.PrintMonitor.Win
                     if (wParam != UIntPtr.Zero)
                     {
                         Logger.Info("WM_ENDSESSION: Session is ending. Quitting the process.");
+                        Windows.PostQuitMessage(0);
                     }
 
-                    Windows.PostQuitMessage(0);
                     return IntPtr.Zero;
             }
 
