@@ -18,7 +18,7 @@ public class FileCorruptionChecker
         try
         {
             if (HasExtension(documentName, ".docx") || HasExtension(documentName, ".xlsx"))
-                return CheckOfficeDocument(filePath);
+                return CheckOfficeDocument(filePath, HasExtension(documentName, ".xlsx"));
             else if (HasExtension(documentName, ".pdf"))
                 return CheckPdfDocument(filePath);
             else
@@ -52,7 +52,10 @@ public class FileCorruptionChecker
         }
     }
     [Safe]
-    public CheckResult CheckOfficeDocument(string filePath)
+    public CheckResult CheckOfficeDocument(string filePath) =>
+        CheckOfficeDocument(filePath, HasExtension(filePath, ".xlsx"));
+
+    private CheckResult CheckOfficeDocument(string filePath, bool isSpreadsheet)
     {
         try
         {
@@ -68,7 +71,9 @@ public class FileCorruptionChecker
                 };
             }
             using FileStream fileStream = File.OpenRead(filePath);
-            using WordprocessingDocument doc = WordprocessingDocument.Open(fileStream, false);
+            using OpenXmlPackage doc = isSpreadsheet
+                ? (OpenXmlPackage)SpreadsheetDocument.Open(fileStream, false)
+                : WordprocessingDocument.Open(fileStream, false);
             return new()
             {
                 FilePath = filePath,
