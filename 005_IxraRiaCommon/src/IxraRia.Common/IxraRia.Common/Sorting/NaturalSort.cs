@@ -47,7 +47,8 @@ public static partial class NaturalSort
                 }
                 else if (int.TryParse(xTokens[tokenIndex], out int xNum) && int.TryParse(yTokens[tokenIndex], out int yNum))
                 {
-                    return xNum.CompareTo(yNum);
+                    if (xNum != yNum)
+                        return xNum.CompareTo(yNum);
                 }
                 else
                 {
