@@ -260,7 +260,7 @@ internal class Logger : ILogger
 		var formattedMessage = new StringBuilder();
 		formattedMessage.Append($"{message}");
 
-		AddDataInfo(formattedMessage, var1, var2, var3, var4, var1Name, var2Name, var3Name, var4Name);
+		AddDataInfo(formattedMessage, var1, var2, var3, var4, var1Name, var2Name, var3Name, var4Name, limitCollections);
 
 		return TextSanitizer.Process(formattedMessage.ToString());
 	}
@@ -275,6 +275,12 @@ internal class Logger : ILogger
 	private void AddDataInfo(StringBuilder formattedMessage, object? var1, object? var2, object? var3, object? var4,
 		string? var1Name, string? var2Name, string? var3Name, string? var4Name)
 	{
+		AddDataInfo(formattedMessage, var1, var2, var3, var4, var1Name, var2Name, var3Name, var4Name, true);
+	}
+
+	private void AddDataInfo(StringBuilder formattedMessage, object? var1, object? var2, object? var3, object? var4,
+		string? var1Name, string? var2Name, string? var3Name, string? var4Name, bool limitCollections)
+	{
 		var lastLineLength = 0;
 
 		void AppendNamedVariable(string? varName, object? var)
@@ -282,7 +288,7 @@ internal class Logger : ILogger
 			if (varName == null)
 				return;
 
-			var variable = FormatNamedVariable(lastLineLength, varName, var);
+			var variable = FormatNamedVariable(lastLineLength, varName, var, limitCollections);
 			formattedMessage.Append(variable);
 			lastLineLength = variable.Length;
 		}
@@ -321,6 +327,12 @@ internal class Logger : ILogger
 			varName,
 			var.ToLogString(true));
 
+	private static string FormatNamedVariable(int previousItemLength, string varName, object? var, bool limitCollections) =>
+		string.Format(
+			SeparatorSegment(previousItemLength),
+			varName,
+			var.ToLogString(limitCollections));
+
 	/// <summary>
 	/// Format of a pair: no separator for a zero previous length, a line break for a previous
 	/// rendering of 5000 characters or more, <c>", "</c> for anything in between.
@@ -338,7 +350,7 @@ internal class Logger : ILogger
 		[CallerArgumentExpression(nameof(var1))] string? var1Name = null, [CallerArgumentExpression(nameof(var2))] string? var2Name = null,
 		[CallerArgumentExpression(nameof(var3))] string? var3Name = null, [CallerArgumentExpression(nameof(var4))] string? var4Name = null, [CallerMemberName] string callerName = "")
 	{
-		Info(BuildHeaderBlock(header), callerName: "InfoHeader");
+		Info(BuildHeaderBlock(header), var1, var2, var3, var4, var1Name, var2Name, var3Name, var4Name, callerName: callerName);
 	}
 
 	public void InfoSection(string section, object? var1 = null, object? var2 = null, object? var3 = null, object? var4 = null,
