@@ -9,7 +9,7 @@ internal sealed class TextSanitizer
         RegexOptions.Compiled);
         
     private static readonly Regex PasswordJsonFieldRegex = new(
-        @"(?<field>""password"")\s*:\s*(?<value>"".+?"")",
+        @"(?<field>""password"")\s*:\s*(?<value>""(?:[^""\\]|\\.)*"")",
         RegexOptions.Compiled);
 
     private static readonly Regex RefreshTokenJsonFieldRegex = new(
