@@ -14,6 +14,7 @@ namespace IxraRia.Common.Threading
         #region Fields and Constructor
         private readonly SemaphoreSlim _writeSemaphore;
         private readonly SemaphoreSlim _readSemaphore;
+        private readonly SemaphoreSlim _readerCountSemaphore = new SemaphoreSlim(initialCount: 1, maxCount: 1);
         private int _readerCount;
 
         /// <summary>
@@ -34,8 +35,16 @@ namespace IxraRia.Common.Threading
         {
             await this._readSemaphore.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
 
-            if (Interlocked.Increment(ref this._readerCount) == 1)
-                await this._writeSemaphore.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+            await this._readerCountSemaphore.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+            try
+            {
+                if (Interlocked.Increment(ref this._readerCount) == 1)
+                    await this._writeSemaphore.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+            }
+            finally
+            {
+                this._readerCountSemaphore.Release();
+            }
 
             return new DisposableAction(() =>
             {
@@ -64,8 +73,16 @@ namespace IxraRia.Common.Threading
         {
             await this._readSemaphore.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
 
-            if (Interlocked.Increment(ref this._readerCount) == 1)
-                await this._writeSemaphore.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+            await this._readerCountSemaphore.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+            try
+            {
+                if (Interlocked.Increment(ref this._readerCount) == 1)
+                    await this._writeSemaphore.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+            }
+            finally
+            {
+                this._readerCountSemaphore.Release();
+            }
 
             return new UpgradeableDisposableAction(this);
         }
@@ -79,6 +96,7 @@ namespace IxraRia.Common.Threading
         {
             this._writeSemaphore.Dispose();
             this._readSemaphore.Dispose();
+            this._readerCountSemaphore.Dispose();
         }
 
         #region Helper Classes
