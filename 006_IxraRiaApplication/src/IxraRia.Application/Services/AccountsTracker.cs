@@ -289,9 +289,20 @@ internal class AccountsTracker : IAccountsTracker, IDisposable
 
                 var askedAt = _timeProvider.GetTimestamp();
                 var updatedFrom = overlapOwed ? sweptThrough - SweepOverlap : sweptThrough;
-                var processed = await Task.Run(
-                    () => FetchAndProcessChangesAsync(updatedFrom, cancellationToken),
-                    cancellationToken).ConfigureAwait(false);
+                IReadOnlyCollection<Account> processed;
+                try
+                {
+                    processed = await Task.Run(
+                        () => FetchAndProcessChangesAsync(updatedFrom, cancellationToken),
+                        cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    _logger.LogGenericException(ex, "Polling fetch failed");
+                    await WaitForNextPollAsync(cancellationToken).ConfigureAwait(false);
+                    cancellationToken.ThrowIfCancellationRequested();
+                    continue;
+                }
 
                 var reached = Later(sweptThrough, NewestUpdatedAt(processed));
                 if (reached != sweptThrough)
