@@ -236,8 +236,19 @@ public static partial class ApplicationContext
 
         if (!File.Exists(SettingsFilePath)) return result;
 
-        var json = TextFileEncryptor.DecryptFromFile(SettingsFilePath, SettingsFilePwd);
-        var storedUserSettings = JsonConvert.DeserializeObject<StoredUserSettings>(json);
+        StoredUserSettings? storedUserSettings;
+
+        try
+        {
+            var json = TextFileEncryptor.DecryptFromFile(SettingsFilePath, SettingsFilePwd);
+            storedUserSettings = JsonConvert.DeserializeObject<StoredUserSettings>(json);
+        }
+        catch (Exception ex) when (ex is CryptographicException or JsonException)
+        {
+            _logger.Warn(ex, "The stored settings do not open and are dropped.");
+            File.Delete(SettingsFilePath);
+            return result;
+        }
 
         if (storedUserSettings?.Version == StoredUserSettings.CurrentSettingsVersion)
         {
