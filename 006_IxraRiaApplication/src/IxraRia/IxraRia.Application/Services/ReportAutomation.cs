@@ -31,7 +31,7 @@ public class ReportAutomation
 
 	public void Start()
 	{
-		_timer.Change(DelayAfterStart, Period);
+		_timer.Change(DelayAfterStart, Timeout.InfiniteTimeSpan);
 		_logger.Info("ReportAutomation started");
 	}
 
@@ -45,17 +45,18 @@ public class ReportAutomation
 			TimeSpan lifeTime = DateTime.Now - process.StartTime;
 			_logger.Info("Sending diagnostics report...", lifeTime);
 			_reportService.SendFeedback(text, FeedbackType.AutoReport);
+			_timer.Change(Period, Timeout.InfiniteTimeSpan);
 		}
 		catch (IOException ex)
 		{
 			TimeSpan val2 = TimeSpan.FromMinutes(1.0);
 			_logger.Error(ex);
-			_timer.Change(val2, Period);
+			_timer.Change(val2, Timeout.InfiniteTimeSpan);
 		}
 		catch (Exception ex2)
 		{
 			_logger.Error(ex2);
-			_timer.Change(OnErrorDelay, Period);
+			_timer.Change(OnErrorDelay, Timeout.InfiniteTimeSpan);
 		}
 	}
 }
