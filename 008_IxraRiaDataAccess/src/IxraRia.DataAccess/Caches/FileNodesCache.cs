@@ -14,7 +14,7 @@ public class FileNodesCache : CacheBase<FileNodesCollection>, IFileNodesCache
     {
         lock (FileLocker)
         {
-            return this.Cache.Entities?.Get(accountId, parentId);
+            return this.Cache.Entities?.Get(accountId, parentId)?.ToList();
         }
     }
 
