@@ -9,7 +9,7 @@ public class ServerRequestException : Exception
     private const string DefaultMessage = "Server request exception";
 
     public ServerRequestException(string? message, Exception? innerException = null)
-        : base(DefaultMessage, innerException) { }
+        : base(message ?? DefaultMessage, innerException) { }
 
 
     public ServerRequestException(string message, HttpStatusCode statusCode, string? url, Exception? innerException = null)
