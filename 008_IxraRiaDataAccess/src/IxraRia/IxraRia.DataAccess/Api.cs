@@ -335,6 +335,11 @@ namespace IxraRia.DataAccess.Api
 
                 var apiResponse = new ApiResponse(response, responseContent, response.Headers, response.StatusCode, requestUrl, data, method, requestId);
 
+                if (method == HttpMethod.Post && (requestUrl == SmsAuthPath || requestUrl == EmailAuthPath))
+                    CheckRequestCodeErrors(apiResponse);
+                if (method == HttpMethod.Post && requestUrl == AccountsPath)
+                    CheckAccountErrors(apiResponse);
+
                 CheckErrors(apiResponse);
 
                 return apiResponse;
