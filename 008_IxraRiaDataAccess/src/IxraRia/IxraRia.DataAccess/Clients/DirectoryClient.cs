@@ -149,6 +149,7 @@ namespace IxraRia.DataAccess.Clients
             {
                 var moveResponse = await ApiCallWrapper.ExecuteApiCall(api =>
                     api.MoveDirectory(accountId, id, newAccountId, newParentId));
+                _cache.RemoveById(accountId, id);
 
                 var accountToRefreshAfterMove = newAccountId ?? accountId;
                 var directoriesResponse = await ApiCallWrapper.ExecuteApiCall(api =>
@@ -158,10 +159,13 @@ namespace IxraRia.DataAccess.Clients
                     return new MoveDirectoryResult(moveResponse.MovedDocumentIds, moveResponse.NotMovedDocumentIds) { Status = moveResponse.Status };
 
                 var directories = DirectoryConverters.ConvertGetDirectoryResponse(directoriesResponse);
+                var movedDirectory = directories.FirstOrDefault(d => d.Id == id && d.AccountId == accountToRefreshAfterMove);
+                if (movedDirectory is not null)
+                    _cache.AddOrUpdate(movedDirectory);
                 return new MoveDirectoryResult(moveResponse.MovedDocumentIds, moveResponse.NotMovedDocumentIds)
                 {
                     Status = moveResponse.Status,
-                    Directory = directories.FirstOrDefault(d => d.Id == id && d.AccountId == accountToRefreshAfterMove)
+                    Directory = movedDirectory
                 };
             }
         }
