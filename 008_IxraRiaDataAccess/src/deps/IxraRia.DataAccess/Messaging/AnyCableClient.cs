@@ -385,6 +385,7 @@ namespace IxraRia.DataAccess.Messaging
         private async Task ReceiveMessagesAsync(CancellationToken cancellationToken)
         {
             var buffer = new byte[4096];
+            using var messageStream = new System.IO.MemoryStream();
 
             while (_webSocket.State == WebSocketState.Open && !cancellationToken.IsCancellationRequested)
             {
@@ -397,10 +398,15 @@ namespace IxraRia.DataAccess.Messaging
                         break;
                     }
 
-                    if (response.MessageType == WebSocketMessageType.Text && response.EndOfMessage)
+                    if (response.MessageType == WebSocketMessageType.Text)
                     {
-                        var message = Encoding.UTF8.GetString(buffer, 0, response.Count);
-                        ProcessMessage(message, cancellationToken);
+                        messageStream.Write(buffer, 0, response.Count);
+                        if (response.EndOfMessage)
+                        {
+                            var message = Encoding.UTF8.GetString(messageStream.GetBuffer(), 0, (int)messageStream.Length);
+                            messageStream.SetLength(0);
+                            ProcessMessage(message, cancellationToken);
+                        }
                     }
                 }
                 catch (OperationCanceledException)
