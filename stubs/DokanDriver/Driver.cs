@@ -113,8 +113,6 @@ public sealed class Driver
             if (IsStatusRequest(fileName))
                 return;
 
-            Cleanup(fileName, info);
-
             if (info.Context is FileHandle handle)
                 using (_fileLocker.WriteLock(handle.Node))
                 {

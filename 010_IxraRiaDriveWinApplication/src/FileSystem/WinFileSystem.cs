@@ -180,7 +180,6 @@ public class WinFileSystem(
                 return;
 
             LogTrace(nameof(CloseFile), info, fileName);
-            Cleanup(fileName, info);
 
             if (info.Context is FileHandle handle)
                 using (FileLocker.WriteLock(handle.Node))
