@@ -28,7 +28,9 @@ public class HandlerDeleteDocument(
                 return NtStatus.ObjectNameNotFound;
             }
             
-            var isTemp = normalizedPath.Contains(".tmp", StringComparison.OrdinalIgnoreCase);
+            var extension = Path.GetExtension(normalizedPath);
+            var isTemp = extension.Equals(".tmp", StringComparison.OrdinalIgnoreCase) ||
+                         extension.StartsWith(".tmp ", StringComparison.OrdinalIgnoreCase);
             
             if(!isTemp)
             {
