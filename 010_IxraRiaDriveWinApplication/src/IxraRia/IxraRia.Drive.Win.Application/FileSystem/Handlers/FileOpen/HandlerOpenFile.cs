@@ -163,7 +163,14 @@ public class HandlerOpenFile : FileOperationHandlerBase
                             node.SetAttributes(CreatedNodeAttributes(node, attrs));
                         }
 
-                        return CreateFileHandle(node, access, share, info);
+                        var result = CreateFileHandle(node, access, share, info);
+                        if (result == DokanResult.Success && mode == FileMode.Create && node is IDocumentNode document)
+                        {
+                            using var writeLock = _locker.WriteLock((ILocalNode)node);
+                            document.Resize(0);
+                        }
+
+                        return result;
                     }
 
                     if (string.IsNullOrEmpty(parentPath) || !FileTree.TryGetDirectory(parentPath, out var parent))
