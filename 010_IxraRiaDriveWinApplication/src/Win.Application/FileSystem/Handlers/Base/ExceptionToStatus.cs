@@ -52,14 +52,14 @@ public static class ExceptionToStatus
                 // STATUS_FILE_LOCK_CONFLICT
                 33 => unchecked((NtStatus)0xC0000054),
                 // STATUS_END_OF_FILE
-                39 => unchecked((NtStatus)0xC0000011),
-                112 => DokanResult.DiskFull,
+                38 => unchecked((NtStatus)0xC0000011),
+                39 or 112 => DokanResult.DiskFull,
                 5 => OperationStatuses.AccessDenied,
                 2 => DokanResult.FileNotFound,
                 3 => DokanResult.PathNotFound,
                 18 => unchecked((NtStatus)0xC000007B),
                 87 => DokanResult.InvalidParameter,
-                80 => DokanResult.NotImplemented,
+                80 => DokanResult.FileExists,
                 _ => MapHResult(io.HResult)
             },
 
@@ -82,8 +82,8 @@ public static class ExceptionToStatus
         unchecked((int)0x80070021) => unchecked((NtStatus)0xC0000054),
         unchecked((int)0x80070057) => DokanResult.InvalidParameter,
         unchecked((int)0x80070070) => DokanResult.DiskFull,
-        // ERROR_ALREADY_EXISTS -> STATUS_OBJECT_NAME_EXISTS
-        unchecked((int)0x800700B7) => unchecked((NtStatus)0x40000000),
+        // ERROR_ALREADY_EXISTS -> STATUS_OBJECT_NAME_COLLISION
+        unchecked((int)0x800700B7) => DokanResult.FileExists,
         // Any other failure HRESULT reports an error, never success.
         _ => hResult < 0 ? DokanResult.Error : DokanResult.Success
     };
