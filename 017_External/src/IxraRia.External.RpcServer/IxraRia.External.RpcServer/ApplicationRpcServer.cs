@@ -79,10 +79,11 @@ public sealed class ApplicationRpcServer : IApplicationRpcServer
         _webApplication.MapGrpcService<PrinterApplicationGrpcService>().EnableGrpcWeb();
         MapTestingEndpoints(_webApplication, _testingOptions, _logger);
 
-        _runTask = _webApplication.RunAsync();
-
         try
         {
+            await _webApplication.StartAsync(cancellationToken).ConfigureAwait(false);
+            _runTask = _webApplication.WaitForShutdownAsync();
+
             if (!TryResolveListenAddress(_webApplication, out var listenAddressUri))
             {
                 throw new InvalidOperationException("Could not resolve RPC server listen address.");
@@ -156,6 +157,10 @@ public sealed class ApplicationRpcServer : IApplicationRpcServer
 
         NotifyRpcServerStopped();
 
+        await _webApplication.DisposeAsync().ConfigureAwait(false);
+        _webApplication = null;
+        _runTask = null;
+
         _logger.Debug("Stopped RPC server ...");
     }
 
@@ -196,6 +201,8 @@ public sealed class ApplicationRpcServer : IApplicationRpcServer
         }
 
         await WriteRpcServerInfoAsync(listenAddressUri.Port, cancellationToken).ConfigureAwait(false);
+
+        _rpcServerStartedEventHandle?.Set();
     }
 
     /// <summary>
