@@ -28,7 +28,10 @@ public class SyncHistoryService
 
     public IReadOnlyDictionary<ChangeTypes, SyncHistoryItem> GetRecords(long cloudId)
     {
-        return GetRecordsInternal(cloudId).ToDictionary();
+        lock (_lock)
+        {
+            return GetRecordsInternal(cloudId).ToDictionary();
+        }
     }
 
     public void RemoveRecord(long cloudId, ChangeTypes type, DateTime committedAtOrBefore)
