@@ -45,6 +45,7 @@ public class LocalChangeRepository(ICommitService commitService) : ILocalChangeR
 
     public IReadOnlySet<LocalChange> GetChanges(long cloudId, bool isDirectory)
     {
+        EnsureLoaded();
         return commitService.GetChanges(cloudId, isDirectory);
     }
 
