@@ -50,7 +50,7 @@ public static class DriveVirtualPathResolver
         }
 
         string relativePath = Path.GetRelativePath(pathRoot, absoluteLocalPath);
-        virtualPath = "\\" + relativePath.Replace("/", "\\");
+        virtualPath = relativePath == "." ? "\\" : "\\" + relativePath.Replace("/", "\\");
         return true;
     }
 
