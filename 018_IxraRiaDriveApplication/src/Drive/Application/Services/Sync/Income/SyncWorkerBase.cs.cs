@@ -34,11 +34,11 @@ public abstract class SyncWorkerBase : ISyncWorker
 
     private void SyncJobStarted()
     {
-        if (Interlocked.Increment(ref _syncJobCount) != 1)
-            return;
-
         lock (_syncLock)
         {
+            if (Interlocked.Increment(ref _syncJobCount) != 1)
+                return;
+
             _idleTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         }
 
@@ -47,12 +47,13 @@ public abstract class SyncWorkerBase : ISyncWorker
 
     private void SyncJobFinished()
     {
-        if (Interlocked.Decrement(ref _syncJobCount) != 0)
-            return;
+        lock (_syncLock)
+        {
+            if (Interlocked.Decrement(ref _syncJobCount) != 0)
+                return;
 
-        TaskCompletionSource<bool> tcs;
-        lock (_syncLock) tcs = _idleTcs;
-        tcs.TrySetResult(true);
+            _idleTcs.TrySetResult(true);
+        }
 
         StateChanged?.Invoke(this);
     }
