@@ -55,6 +55,7 @@ public sealed class OutcomeSyncWorker : IOutcomeSyncWorker
 	{
 		_processingChangesTask.StartProcessing();
 		RaiseIsSyncingChangedIfTransitioned();
+		_ = _processingChangesTask.WaitProcessing(CancellationToken.None).ContinueWith(t => RaiseIsSyncingChangedIfTransitioned(), TaskScheduler.Default);
 	}
 
 	public void StopProcessing()
@@ -270,6 +271,7 @@ public sealed class OutcomeSyncWorker : IOutcomeSyncWorker
 			lock (_pauseLock)
 			{
 				_isPaused = false;
+				_drainTcs?.TrySetResult(true);
 				_drainTcs = null;
 				Monitor.PulseAll(_pauseLock);
 			}
