@@ -9,7 +9,7 @@ public sealed class ValidatePermissionsMoveDirectoryRule : IMoveDirectoryRule
 {
     public ValidateResult Validate(MetaDirectory directory, MetaDirectory targetDirectory)
     {
-        if (directory.CloudDirectory is null || targetDirectory.CloudDirectory is null)
+        if (directory.CloudDirectory is null)
         {
             return ValidateResult.Allow();
         }
@@ -20,7 +20,7 @@ public sealed class ValidatePermissionsMoveDirectoryRule : IMoveDirectoryRule
             return ValidateResult.Deny("Directory policy permissions forbid to move directory.");
         }
 
-        if (targetDirectory.CloudDirectory.Policy is not null
+        if (targetDirectory.CloudDirectory?.Policy is not null
             && !targetDirectory.CloudDirectory.Policy.Permissions.HasFlag(FilePermissions.CanUpdate))
         {
             return ValidateResult.Deny("Target directory policy permissions forbid to update directory.");
