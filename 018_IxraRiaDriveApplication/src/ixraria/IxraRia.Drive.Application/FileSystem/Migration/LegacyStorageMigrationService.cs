@@ -93,7 +93,7 @@ public sealed class LegacyStorageMigrationService : ILegacyStorageMigrationServi
 
         var snapshot = SalvageIdentities(rawTreeJson, stores.SnapshotStore);
         var pendingContentDocuments = legacyChanges
-            .Where(change => change.Change.Type == ChangeTypes.Content)
+            .Where(change => change.Change.Type == ChangeTypes.Content && change.Change.BlobPath is not null && File.Exists(change.Change.BlobPath))
             .Select(change => change.Change.LocalId)
             .ToHashSet();
 
