@@ -132,6 +132,47 @@ public class WinDriveTests(WinDriveFixture fixture)
     }
 
     [Fact]
+    public void A_file_replaced_under_its_name_keeps_the_new_content()
+    {
+        ListAccountAndShared();
+        var folderPath = Shared + S + "Win drive " + Guid.NewGuid().ToString("N")[..8];
+        var folderInfo = new DriverFileInfo { IsDirectory = true };
+        Driver.CreateFile(folderPath, FileAccess.GenericRead, FileShare.ReadWrite, FileMode.CreateNew, FileOptions.None, FileAttributes.Directory, folderInfo);
+        Driver.CloseFile(folderPath, folderInfo);
+        var path = folderPath + S + "Report.txt";
+        Write(path, FileMode.CreateNew, "0123456789"u8.ToArray());
+
+        // deleted, and its handle closed late: after a new file of that name is written
+        var deleteInfo = new DriverFileInfo();
+        Driver.CreateFile(path, FileAccess.Delete, FileShare.Delete, FileMode.Open, FileOptions.None, FileAttributes.Normal, deleteInfo);
+        Assert.Equal(DokanResult.Success, Driver.DeleteFile(path, deleteInfo));
+        deleteInfo.DeletePending = true;
+        Driver.Cleanup(path, deleteInfo);
+        Write(path, FileMode.CreateNew, "0123456789"u8.ToArray());
+        Driver.CloseFile(path, deleteInfo);
+        Assert.True(Tree.Exists(path));
+
+        // opened to be created anew: the old bytes are gone
+        Write(path, FileMode.Create, "abc"u8.ToArray());
+        var info = new DriverFileInfo();
+        Driver.CreateFile(path, FileAccess.GenericRead, FileShare.Read, FileMode.Open, FileOptions.None, FileAttributes.Normal, info);
+        var buffer = new byte[64];
+        Driver.ReadFile(path, buffer, out var bytesRead, 0, info);
+        Driver.CloseFile(path, info);
+        Assert.Equal("abc"u8.ToArray(), buffer[..bytesRead]);
+    }
+
+    private void Write(string path, FileMode mode, byte[] content)
+    {
+        var info = new DriverFileInfo();
+        Assert.Equal(DokanResult.Success, Driver.CreateFile(path, FileAccess.GenericRead | FileAccess.GenericWrite, FileShare.None,
+            mode, FileOptions.None, FileAttributes.Normal, info));
+        Assert.Equal(DokanResult.Success, Driver.WriteFile(path, content, out _, 0, info));
+        Driver.Cleanup(path, info);
+        Driver.CloseFile(path, info);
+    }
+
+    [Fact]
     public void A_file_in_an_account_folder_and_a_renamed_account_folder_are_refused()
     {
         ListAccountAndShared();
