@@ -90,4 +90,17 @@ public class SessionTests(ApplicationFixture fixture) : IAsyncLifetime
             settings.SetUserPreferences(preferences);
         }
     }
+
+    [Fact]
+    public void Stored_settings_that_do_not_open_are_dropped_for_the_defaults()
+    {
+        var settings = Get<IUserSettingsService>();
+        var file = Path.Combine(ApplicationContext.AppData.AppFolder, "LanneTecSettings.cfg");
+        File.WriteAllBytes(file, [1, 2, 3]);
+
+        ApplicationContext.ReloadSettings(); // as the start reads them
+
+        Assert.False(File.Exists(file));
+        Assert.False(settings.GetUserPreferences().ShowArchivedAccounts);
+    }
 }
