@@ -26,6 +26,7 @@ public class LogManagerTests
             var account = "acme";
             logger.Info("Signed in", account);
             logger.Error(new InvalidOperationException("boom"), "Upload failed");
+            logger.Info("Request {\"password\":\"Harbor\\\"2024!\"}");
         }
         finally
         {
@@ -39,6 +40,8 @@ public class LogManagerTests
         Assert.Contains("Signed in [account: \"acme\"]", main);
         Assert.Contains("Upload failed - boom", errors);
         Assert.DoesNotContain("Signed in", errors);
+        Assert.Contains("Request {\"password\": \"******\"}", main);
+        Assert.DoesNotContain("2024!", main);
         Assert.Contains(DiagnosticLoggingStore.Instance.GetAll(), e => e.Message == "boom" && e.CategoryName == "LogManagerTests");
     }
 
