@@ -1,7 +1,10 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using IxraRia.Application.ApplicationState;
 using IxraRia.Application.Initialization;
+using IxraRia.Presentation.Controls.DigitInput;
 using IxraRia.Presentation.Controls.ListBox;
 using IxraRia.Presentation.Controls.TextBoxes;
 using IxraRia.Presentation.ViewModels;
@@ -60,6 +63,18 @@ public sealed class SignInPagesTests(PresentationFixture fixture)
         var window = ShowApp("twofa");
         await Until(() => Find<TwoFactorView>(window) is not null);
         var twoFa = Assert.IsType<TwoFactorViewModel>(((ApplicationViewModel)window.DataContext!).CurrentPage);
+
+        // a digit typed and then deleted leaves its box empty in the code, and the code is not complete
+        var boxes = Find<DigitBoxInput>(window)!.GetVisualDescendants().OfType<TextBox>().ToList();
+        foreach (var (box, digit) in boxes.Zip("123456"))
+        {
+            box.Text = digit.ToString();
+            Dispatcher.UIThread.RunJobs();
+        }
+        boxes[2].Text = "";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("12 456", twoFa.TwoFaCode);
+        Assert.False(((System.Windows.Input.ICommand)twoFa.LoginCommand).CanExecute(null));
 
         twoFa.TwoFaCode = "000000";
         ((System.Windows.Input.ICommand)twoFa.LoginCommand).Execute(null);
