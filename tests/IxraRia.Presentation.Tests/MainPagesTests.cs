@@ -103,8 +103,14 @@ public sealed class MainPagesTests(PresentationFixture fixture)
 
         Get<INavigationService>().GoToEditPage(row);
         await Until(() => Find<EditPageView>(window) is not null && Shows(window, Lang.EditUploadHeaderText));
-        Assert.Equal("Invoice 2024", ((EditPageViewModel)Find<EditPageView>(window)!.DataContext!).FileName);
+        var edit = (EditPageViewModel)Find<EditPageView>(window)!.DataContext!;
+        Assert.Equal("Invoice 2024", edit.FileName);
         Shot(window, "edit-page");
+        // a name that cannot be saved keeps the page open with its error
+        edit.FileName = "";
+        ((System.Windows.Input.ICommand)edit.SaveCommand).Execute(null);
+        Assert.Same(edit, ((MainViewModel)((ApplicationViewModel)window.DataContext!).CurrentPage).CurrentPage);
+        await Until(() => Shows(window, Lang.EditUploadEmptyFileNameErrorText));
         Get<INavigationService>().GoToPreviousPage();
 
         Get<INavigationService>().GoToSettings();
