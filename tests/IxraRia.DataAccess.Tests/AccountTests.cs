@@ -1,3 +1,4 @@
+using IxraRia.Core.Domain.Exceptions;
 using IxraRia.Core.Domain.ValueObjects;
 using IxraRia.DataAccess.Messaging;
 using IxraRia.Domain.ApiArgs;
@@ -42,12 +43,14 @@ public class AccountTests(StandInFixture fixture) : IAsyncLifetime
         await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
         await Task.Delay(300); // the subscriptions are confirmed
 
-        var account = await DataAccess.CreateAccountClient(fixture.NewAccountCache()).CreateAccount(new CreateAccountArgs(
+        var args = new CreateAccountArgs(
             new CreateAccountDto("Quill " + Guid.NewGuid().ToString("N")[..6], "Quinn", "Quill", null!, AccountType.Individual),
-            actor.Id, actor.ActorType));
+            actor.Id, actor.ActorType);
+        var account = await DataAccess.CreateAccountClient(fixture.NewAccountCache()).CreateAccount(args);
 
         Assert.Equal(account.Id, await created.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal("Quinn Quill", account.FullName);
+        await Assert.ThrowsAsync<AccountExistsException>(() => DataAccess.CreateAccountClient(fixture.NewAccountCache()).CreateAccount(args));
         await cable.StopAsync();
     }
 
