@@ -111,7 +111,7 @@ internal class Logger : ILogger
 	public void DebugStack(int deepness = 10)
 	{
 		var stackTrace = new StackTrace();
-		var strBld = new StringBuilder();
+		var callChain = new StringBuilder();
 		var count = 0;
 
 		// Skip the current frame
@@ -121,24 +121,24 @@ internal class Logger : ILogger
 			if (frame == null)
 				break;
 
-			var method1 = frame.GetMethod();
-			if (method1 != null && IsUserCode(method1))
+			var method = frame.GetMethod();
+			if (method != null && IsUserCode(method))
 			{
-				string methodName = method1.Name;
-				strBld.Append(methodName);
-				strBld.Append("<-");
+				string methodName = method.Name;
+				callChain.Append(methodName);
+				callChain.Append("<-");
 
 				if (++count >= deepness)
 					break;
 			}
 		}
 
-		strBld.Append(']');
+		callChain.Append(']');
 
 		var callerName = stackTrace.GetFrame(1)?.GetMethod()?.Name ?? "Unknown";
-		Log(LogLevel.Debug, strBld.ToString(), null, null, null, null, null, null, null, null, null, callerName, limitCollections: true);
+		Log(LogLevel.Debug, callChain.ToString(), null, null, null, null, null, null, null, null, null, callerName, limitCollections: true);
 
-		Debug(strBld.ToString(), callerName: "DebugStack");
+		Debug(callChain.ToString(), callerName: "DebugStack");
 	}
 
 	/// <summary>

@@ -11,7 +11,7 @@ internal static class ChecksumValidationError
 		[JsonProperty("errors")]
 		public ChecksumValidationErrorData ErrorData { get; init; }
 
-		public bool IsCorrect => ErrorData?.IsCorrect ?? false;
+		public bool IsChecksumMismatch => ErrorData?.IsChecksumMismatch ?? false;
 	}
 
 	internal class ChecksumValidationErrorData
@@ -22,7 +22,7 @@ internal static class ChecksumValidationError
 		[JsonProperty("validation")]
 		public ValidationData Validation { get; init; }
 
-		public bool IsCorrect => !string.IsNullOrEmpty(Validation?.ChecksumMismatch);
+		public bool IsChecksumMismatch => !string.IsNullOrEmpty(Validation?.ChecksumMismatch);
 	}
 
 	internal class ValidationData

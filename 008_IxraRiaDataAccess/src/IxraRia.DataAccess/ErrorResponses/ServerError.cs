@@ -13,13 +13,13 @@ internal static class ServerError
 		public required ResponseError<ResponseGeneralError> Errors { get; init; }
 	}
 
-	internal class Response2 : BaseJsonServerObject<Response2>
+	internal class ErrorListResponse : BaseJsonServerObject<ErrorListResponse>
 	{
 		[JsonProperty("errors")]
 		public required string[] Errors { get; init; }
 	}
 
-	internal class Response3 : BaseJsonServerObject<Response3>
+	internal class NameErrorsResponse : BaseJsonServerObject<NameErrorsResponse>
 	{
 		[JsonProperty("errors")]
 		public required ErrorList Errors { get; init; }
@@ -36,7 +36,7 @@ internal static class ServerError
 		}
 	}
 
-	internal class Response4 : BaseJsonServerObject<Response4>
+	internal class MultipleGeneralErrorsResponse : BaseJsonServerObject<MultipleGeneralErrorsResponse>
 	{
 		[JsonProperty("errors")]
 		public required ResponseError<ResponseGeneralErrorMultiple> Errors { get; init; }

@@ -573,7 +573,7 @@ namespace IxraRia.DataAccess.Api
                                 {
                                     if (httpStatusCode.IsUnprocessableEntity())
                                     {
-                                        if (BaseJsonServerObject<ChecksumValidationError.Response>.TryParse(response, out var checksumResponse) && checksumResponse.IsCorrect)
+                                        if (BaseJsonServerObject<ChecksumValidationError.Response>.TryParse(response, out var checksumResponse) && checksumResponse.IsChecksumMismatch)
                                             throw new WrongChecksumException(response);
 
                                         if (FolderExistsValidationError.IsMatched(response))
@@ -616,12 +616,12 @@ namespace IxraRia.DataAccess.Api
                                 {
                                     try
                                     {
-                                        var errorResponse = BaseJsonServerObject<ServerError.Response2>.FromJson(response);
+                                        var errorResponse = BaseJsonServerObject<ServerError.ErrorListResponse>.FromJson(response);
                                         errorMessage = Environment.NewLine + string.Join(", ", errorResponse.Errors);
                                     }
                                     catch (ServerRequestException)
                                     {
-                                        var errorResponse = BaseJsonServerObject<ServerError.Response4>.FromJson(response);
+                                        var errorResponse = BaseJsonServerObject<ServerError.MultipleGeneralErrorsResponse>.FromJson(response);
                                         var errors = errorResponse.Errors.GetAllGeneralErrorMessages();
                                         errorMessage = Environment.NewLine + string.Join(", ", errors);
 
@@ -660,20 +660,20 @@ namespace IxraRia.DataAccess.Api
             {
                 string message;
 
-                if (BaseJsonServerObject<ServerError.Response>.TryParse(response, out var error1))
+                if (BaseJsonServerObject<ServerError.Response>.TryParse(response, out var generalError))
                 {
-                    message = error1.Errors.General.Message;
+                    message = generalError.Errors.General.Message;
 
-                    if (error1.Errors.Validation != null)
+                    if (generalError.Errors.Validation != null)
                     {
-                        var errors = error1.Errors.GetValidationErrors().Where(e => !string.IsNullOrEmpty(e));
+                        var errors = generalError.Errors.GetValidationErrors().Where(e => !string.IsNullOrEmpty(e));
                         message += Environment.NewLine + string.Join("; ", errors);
                     }
                 }
                 else
                 {
-                    var error3 = BaseJsonServerObject<ServerError.Response3>.FromJson(response);
-                    message = error3.ToString();
+                    var nameErrors = BaseJsonServerObject<ServerError.NameErrorsResponse>.FromJson(response);
+                    message = nameErrors.ToString();
                 }
 
                 errorMessage = !string.IsNullOrEmpty(message) ? message : response;

@@ -260,18 +260,17 @@ public class CommitService : ICommitService
 
             sb.AppendLine();
 
-            foreach (var x in nodeData)
+            foreach (var nodeGroup in nodeData)
             {
-                sb.AppendLine($"{x.NodeType}:");
+                sb.AppendLine($"{nodeGroup.NodeType}:");
 
-                foreach (var x2 in x.Changes)
-                    sb.AppendLine($"\t{x2.ChangeType}: {x2.Count}");
+                foreach (var change in nodeGroup.Changes)
+                    sb.AppendLine($"\t{change.ChangeType}: {change.Count}");
             }
         }
 
         sb.TrimEnd(Environment.NewLine);
-        var result = sb.ToString();
-        return result;
+        return sb.ToString();
     }
 
     private string GetChangeFilePath(LocalChange change)
