@@ -41,7 +41,7 @@ internal class AccountsTracker : IAccountsTracker, IDisposable
 
     private readonly ConcurrentDictionary<long, Lazy<Task<bool>>> _accountResyncs = [];
 
-    internal static readonly TimeSpan PollingInterval = TimeSpan.FromMinutes(10);
+    internal static readonly TimeSpan PollingInterval = TimeSpan.FromMinutes(PollingIntervalMinutes);
 
     // Ten minutes rather than a few seconds, so the sweep also overlaps the last one.
     internal static readonly TimeSpan SweepOverlap = TimeSpan.FromMinutes(10);

@@ -151,7 +151,7 @@ namespace IxraRia.Presentation.Controls.MultiFileUpload
             base.OnLoaded(e);
 
             this.WhenAnyValue(x => x.Filter)
-                .Throttle(TimeSpan.FromMilliseconds(100))
+                .Throttle(FilterThrottleDueTime)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(_ => RebuildItems())
                 .DisposeWith(_disposables);

@@ -29,9 +29,9 @@ internal static class StartupApprovedState
 
 	public static byte[] SwitchedOffAt(DateTime moment)
 	{
-		byte[] array = new byte[12];
-		array[0] = 3;
-		BitConverter.TryWriteBytes(array.AsSpan(4), moment.ToFileTimeUtc());
-		return array;
+		byte[] value = new byte[Length];
+		value[0] = DisabledFlag;
+		BitConverter.TryWriteBytes(value.AsSpan(FileTimeOffset), moment.ToFileTimeUtc());
+		return value;
 	}
 }

@@ -35,7 +35,7 @@ internal sealed class UpdateNotificationsService : IUpdateNotificationsService
 
 	public event Action<UpdateAvailableEventArgs>? UpdateAvailable;
 
-	public UpdateNotificationsService(IUpdateService updateService, UpdateConfig config, IScheduler scheduler, TimeSpan? minimumScheduledInterval = null, int fallbackCheckIntervalHours = 12)
+	public UpdateNotificationsService(IUpdateService updateService, UpdateConfig config, IScheduler scheduler, TimeSpan? minimumScheduledInterval = null, int fallbackCheckIntervalHours = DefaultFallbackCheckIntervalHours)
 	{
 		_updateService = updateService;
 		_config = config;
@@ -47,7 +47,7 @@ internal sealed class UpdateNotificationsService : IUpdateNotificationsService
 		}
 		if (fallbackCheckIntervalHours <= 0)
 		{
-			fallbackCheckIntervalHours = 12;
+			fallbackCheckIntervalHours = DefaultFallbackCheckIntervalHours;
 		}
 		_fallbackCheckInterval = TimeSpan.FromHours(fallbackCheckIntervalHours);
 	}

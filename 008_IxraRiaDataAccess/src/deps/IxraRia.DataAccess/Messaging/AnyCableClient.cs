@@ -512,7 +512,7 @@ namespace IxraRia.DataAccess.Messaging
                 return;
             }
 
-            if (disconnectMessage?.Reason == "unauthorized")
+            if (disconnectMessage?.Reason == DisconnectMessage.UnauthorizedReason)
             {
                 _rejectedAccessToken = _connectionAccessToken;
                 _logger.Warn("Server closed the connection as unauthorized. Access token will be refreshed before the next reconnect attempt.");

@@ -40,7 +40,7 @@ internal static class Program
                 AppIntegrityOptions.FromCommandLineArgs(args));
             Console.Error.WriteLine("Application load failed: " + ex.GetType().Name + ".");
             Console.Error.WriteLine(ex);
-            Environment.Exit(3);
+            Environment.Exit(AppExitCodes.IntegrityCheckFailed);
         }
     }
 
@@ -52,7 +52,7 @@ internal static class Program
         ILogger? logger = DesktopApplicationHost.Initialize(args);
         if (logger is null)
         {
-            Environment.Exit(2);
+            Environment.Exit(AppExitCodes.OptionsError);
             return;
         }
 
@@ -74,7 +74,7 @@ internal static class Program
             platformConfigs: dependencyConfigs);
 
         if (!appStarted)
-            Environment.Exit(1);
+            Environment.Exit(AppExitCodes.FatalError);
     }
 
     private static void VerifyIntegrityOrExit(string[] commandLineArgs)
@@ -96,7 +96,7 @@ internal static class Program
                 _logger.Fatal($"{message}. Elapsed: {stopwatch.ElapsedMilliseconds} ms.");
                 Console.Error.WriteLine(message);
                 AppIntegrityCheckUI.ReportIntegrityFailureIfEnabled(result.Failure, options);
-                Environment.Exit(3);
+                Environment.Exit(AppExitCodes.IntegrityCheckFailed);
                 return;
             }
 
@@ -111,7 +111,7 @@ internal static class Program
             AppIntegrityCheckUI.ReportIntegrityFailureIfEnabled(AppIntegrityFailure.Create(AppIntegrityFailureReason.Unknown, ex), options);
             Console.Error.WriteLine(message);
             Console.Error.WriteLine(ex);
-            Environment.Exit(4);
+            Environment.Exit(AppExitCodes.IntegrityCheckUnavailable);
         }
         finally
         {

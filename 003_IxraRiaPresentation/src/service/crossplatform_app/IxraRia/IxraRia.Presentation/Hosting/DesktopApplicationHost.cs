@@ -137,7 +137,7 @@ public static class DesktopApplicationHost
                     // Best-effort only -- never mask the failure UI with a cleanup fault.
                 }
 
-                Environment.Exit(0);
+                Environment.Exit(AppExitCodes.Success);
             }
 
             _logger!.Fatal(ex, "Unexpected Fatal Error Occurred", argsString);
