@@ -73,8 +73,7 @@ namespace IxraRia.Printer.External.Win
 
         private static string GetJobKey(PrintJobInfo jobInfo)
         {
-            var jobKey = $"{jobInfo.JobId}_{jobInfo.XpsName}";
-            return jobKey;
+            return $"{jobInfo.JobId}_{jobInfo.XpsName}";
         }
 
         #endregion

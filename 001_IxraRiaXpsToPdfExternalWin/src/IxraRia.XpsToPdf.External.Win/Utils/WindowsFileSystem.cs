@@ -18,8 +18,7 @@ namespace IxraRia.XpsToPdf.External.Win.Utils
         {
             PathSecurity.ValidateNoTraversalSegments(path);
             var fullPath = Path.GetFullPath(path);
-            var fullLongPath = EnsureLongPathPrefix(fullPath);
-            return fullLongPath;
+            return EnsureLongPathPrefix(fullPath);
         }
 
         private static string EnsureLongPathPrefix(string fullPath)

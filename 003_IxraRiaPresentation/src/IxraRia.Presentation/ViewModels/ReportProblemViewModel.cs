@@ -89,7 +89,6 @@ public class ReportProblemViewModel : ViewModelBase
 
     private IObservable<bool> CanSendProblemReport()
     {
-        var canSend = this.WhenAnyValue(x => x.ReportText, (x) => !string.IsNullOrWhiteSpace(x));
-        return canSend;
+        return this.WhenAnyValue(x => x.ReportText, (x) => !string.IsNullOrWhiteSpace(x));
     }
 }

@@ -38,7 +38,7 @@ public sealed class SteppedExponentialRepeatPolicy : IRepeatPolicy
         TimeSpan maxDelay)
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(stepSize, 1);
-        ArgumentOutOfRangeException.ThrowIfLessThan((double)factor, 1.0);
+        ArgumentOutOfRangeException.ThrowIfLessThan(factor, 1.0);
 
         this._maxRepeatCount = maxRepeatCount;
         this._initialDelay = initialDelay;

@@ -30,8 +30,7 @@ public class Cache<TEntity>(CacheConfig cacheConfig)
         {
             if (this.Cache.Entities == null) return default;
 
-            var result = this.Cache.Entities.GetValueOrDefault(id);
-            return result;
+            return this.Cache.Entities.GetValueOrDefault(id);
         }
     }
 

@@ -121,8 +121,7 @@ internal class DocumentClient : ClientBase, IDocumentClient
                     return document;
                 }
             case RequestOptions.Cloud:
-                var doc = await GetDocumentFromApi(accountId, parentId, id);
-                return doc;
+                return await GetDocumentFromApi(accountId, parentId, id);
             default:
                 throw new ArgumentOutOfRangeException(nameof(options), options, null);
         }
@@ -167,7 +166,7 @@ internal class DocumentClient : ClientBase, IDocumentClient
             _cache.RemoveById(accountId, id);
         }
 
-        var document = await GetDocumentFromApiWithRetry((long)(newAccountId ?? accountId), newParentId, id);
+        var document = await GetDocumentFromApiWithRetry(newAccountId ?? accountId, newParentId, id);
         return document ?? throw new Exception($"Cannot find moved document with id '{id}',"
                                                + $" account: {newAccountId ?? accountId}.");
     }

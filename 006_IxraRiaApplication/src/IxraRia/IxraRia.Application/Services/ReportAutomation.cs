@@ -40,22 +40,20 @@ public class ReportAutomation
 		try
 		{
 			_networkStatusService.WaitConnection(Timeout.InfiniteTimeSpan);
-			string text = "Diagnostic report";
 			using Process process = Process.GetCurrentProcess();
 			TimeSpan lifeTime = DateTime.Now - process.StartTime;
 			_logger.Info("Sending diagnostics report...", lifeTime);
-			_reportService.SendFeedback(text, FeedbackType.AutoReport);
+			_reportService.SendFeedback("Diagnostic report", FeedbackType.AutoReport);
 			_timer.Change(Period, Timeout.InfiniteTimeSpan);
 		}
 		catch (IOException ex)
 		{
-			TimeSpan val2 = TimeSpan.FromMinutes(1.0);
 			_logger.Error(ex);
-			_timer.Change(val2, Timeout.InfiniteTimeSpan);
+			_timer.Change(TimeSpan.FromMinutes(1.0), Timeout.InfiniteTimeSpan);
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
-			_logger.Error(ex2);
+			_logger.Error(ex);
 			_timer.Change(OnErrorDelay, Timeout.InfiniteTimeSpan);
 		}
 	}

@@ -295,8 +295,7 @@ public class FileTree : IFileTree, IDisposable
         if (!_childrenByParent.TryGetValue(directoryPath.AddSlash(), out var children))
             return Array.Empty<IFileNode>();
 
-        var list = children.Values.ToList();
-        return list;
+        return children.Values.ToList();
     }
 
     /// <summary>

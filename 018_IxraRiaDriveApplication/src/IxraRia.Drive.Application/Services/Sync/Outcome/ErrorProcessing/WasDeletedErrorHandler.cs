@@ -316,7 +316,6 @@ internal sealed partial class WasDeletedErrorHandler {
         string currentVersionPathLocal;
         {
             IFileNode? node;
-            DocumentNode reacquiredDocLocal2;
             using (_fileLocker.WriteLock(data.Change.LocalId)) {
                 if (!TryGetLocalNode(data, out node) || node is not DocumentNode reacquired) {
                     _logger.Warn("WasDeleted/Moved: local document is no longer present (likely Income sync " +
@@ -332,9 +331,8 @@ internal sealed partial class WasDeletedErrorHandler {
                     return null;
                 }
 
-                reacquiredDocLocal2 = reacquired;
-                string? currentVersionId = _versionStore.GetCurrentVersionId(reacquiredDocLocal2.LocalId);
-                string? currentVersionPath = _versionStore.GetCurrentVersionPath(reacquiredDocLocal2.LocalId);
+                string? currentVersionId = _versionStore.GetCurrentVersionId(reacquired.LocalId);
+                string? currentVersionPath = _versionStore.GetCurrentVersionPath(reacquired.LocalId);
                 if (currentVersionId is null || currentVersionPath is null || !File.Exists(currentVersionPath)) {
                     _logger.Error("WasDeleted/Moved: rescue impossible — no local content version and BlobId unknown; " +
                                   "file will be lost.",
@@ -349,7 +347,7 @@ internal sealed partial class WasDeletedErrorHandler {
                     return null;
                 }
 
-                bool addedRef = _versionStore.TryAddOutcomeReference(reacquiredDocLocal2.LocalId, currentVersionId, data.Change.ChangeId);
+                bool addedRef = _versionStore.TryAddOutcomeReference(reacquired.LocalId, currentVersionId, data.Change.ChangeId);
                 if (!addedRef) {
                     _logger.Error("WasDeleted/Moved: current version vanished under the write lock; aborting rescue.",
                         data.Change.NodePath, currentVersionId);
@@ -358,9 +356,9 @@ internal sealed partial class WasDeletedErrorHandler {
 
                 currentVersionIdLocal = currentVersionId;
                 currentVersionPathLocal = currentVersionPath;
-                _fileTree.SetCloudId(reacquiredDocLocal2, null);
-                reacquiredDocLocal2.LocalChanges &= ~ChangeTypes.Deleted;
-                reacquiredDocLocal2.LocalChanges |= ChangeTypes.Content;
+                _fileTree.SetCloudId(reacquired, null);
+                reacquired.LocalChanges &= ~ChangeTypes.Deleted;
+                reacquired.LocalChanges |= ChangeTypes.Content;
             }
         }
         PersistTreeMutations(document.Path);
