@@ -175,7 +175,7 @@ internal class DocumentClient : ClientBase, IDocumentClient
     {
         var response = await ApiCallWrapper.ExecuteApiCall(x => x.RenameDocument(accountId, id, newName));
 
-        // xdocs-4531: Sometimes API (by mistake) renames a deleted document while receiving a valid document id
+        // Sometimes API (by mistake) renames a deleted document while receiving a valid document id
         if (response.DeletedAt != null)
         {
             throw new EntityWasDeletedException(

@@ -61,7 +61,7 @@ public sealed class AvaloniaUiAutomationService : IUiAutomationService
         PlatformInputProp != null && RawPointerEventArgsCtor != null && SharedMouseDevice != null;
 
     /// <summary>
-    /// Test seam for UIA-3-009: forces the raw-pointer path even when the headless
+    /// Test seam: forces the raw-pointer path even when the headless
     /// mouse-move injection is available.
     /// </summary>
     internal static bool ForceRawPointerInjection { get; set; }
@@ -185,7 +185,7 @@ public sealed class AvaloniaUiAutomationService : IUiAutomationService
         var type = item.GetType();
         var text = item.ToString();
 
-        // RTEL-13-001: generic records/objects ToString() to their type name (e.g. "CountryDto"),
+        // Generic records/objects ToString() to their type name (e.g. "CountryDto"),
         // which the test then sees as the item's Text with IsSelected=false. Try the common
         // display properties first so the user-facing label always surfaces.
         if (string.IsNullOrEmpty(text) || text == type.FullName || text == type.ToString())
@@ -246,7 +246,7 @@ public sealed class AvaloniaUiAutomationService : IUiAutomationService
         return false;
     }
 
-    // RTEL-12-001: the command-bar pattern (Run|FontIcon|Run, InlineUIContainer|Run) reads its
+    // The command-bar pattern (Run|FontIcon|Run, InlineUIContainer|Run) reads its
     // text from Inlines, not Text, and wraps some runs in a TextBlock child inside an
     // InlineUIContainer. Recursive inline walk handles all those shapes.
     private static string ExtractInlineText(InlineCollection? inlines)
@@ -410,7 +410,7 @@ public sealed class AvaloniaUiAutomationService : IUiAutomationService
 
     /// <summary>
     /// Peer-reported offscreen/disabled → a single classification, mirroring
-    /// tap() without invoking anything (spec UIA-2-015).
+    /// tap() without invoking anything.
     /// </summary>
     private static Result? CheckPeerReady(AutomationPeer peer, string automationId, [CallerMemberName] string? op = null)
     {
@@ -422,7 +422,7 @@ public sealed class AvaloniaUiAutomationService : IUiAutomationService
     }
 
     /// <summary>
-    /// Stable result order independent of tree insertion order (UIA-1-008/009):
+    /// Stable result order independent of tree insertion order:
     /// reading order by top-left position within the visual root (stable sort,
     /// so fully-tied entries keep tree order; controls without a position go last).
     /// Used by the logical-tree and visual-descendant result paths.
@@ -510,7 +510,7 @@ public sealed class AvaloniaUiAutomationService : IUiAutomationService
     }
 
     /// <summary>
-    /// RTEL-04-007: matching candidates under <paramref name="root"/>, preferring
+    /// Matching candidates under <paramref name="root"/>, preferring
     /// the in-window search, then the first open Popup host whose content
     /// yields matches (the popup fallback applies only when the in-window search
     /// found nothing).
@@ -623,8 +623,8 @@ public sealed class AvaloniaUiAutomationService : IUiAutomationService
                 return Result.Ok;
             }
 
-            // MenuItem parent items are the one documented exception (requirements.md
-            // "Tap on menu items"): Avalonia's MenuItemAutomationPeer exposes neither
+            // MenuItem parent items are the one documented exception for tapping menu
+            // items: Avalonia's MenuItemAutomationPeer exposes neither
             // InvokeProvider nor TogglePeer. The only user-equivalent of a left click on a
             // parent item is opening its submenu, so tap toggles it after the ordinary
             // peer checks above.
@@ -686,7 +686,7 @@ public sealed class AvaloniaUiAutomationService : IUiAutomationService
                 return Result.Fail(UiActionResult.NotFound, message);
             }
 
-            // RTEL-10-013 (minor): route the injected key-down through the KeyBindings of
+            // Route the injected key-down through the KeyBindings of
             // the target and its visual ancestors (bubbling up to the visual root) before
             // raising the routed event — otherwise no bound ICommand ever fires.
             var keyDown = BuildKeyEventArgs(InputElement.KeyDownEvent, target, physicalKey, MapModifiers(modifiers));
@@ -842,7 +842,7 @@ public sealed class AvaloniaUiAutomationService : IUiAutomationService
             if (match == null)
                 return FailNotFoundOrAmbiguous(automationId, ambiguous);
 
-            // RTEL-02-010 (minor): a hidden list reports NotVisible rather than
+            // A hidden list reports NotVisible rather than
             // attempting a selection.
             if (!match.IsEffectivelyVisible)
             {
@@ -910,7 +910,7 @@ public sealed class AvaloniaUiAutomationService : IUiAutomationService
                 return Result<IReadOnlyList<UiListItem>>.Ok(GetListBoxItems(listBox));
             }
 
-            // RTEL-13-005: AutoCompleteBox and TreeView are ItemsControl but not
+            // AutoCompleteBox and TreeView are ItemsControl but not
             // SelectingItemsControl — route them through their own ItemsSource model,
             // mirroring SelectListItem, rather than failing NotInteractable.
             if (match is AutoCompleteBox autoComplete)
@@ -973,8 +973,8 @@ public sealed class AvaloniaUiAutomationService : IUiAutomationService
             if (point == null)
                 return Result.Fail(UiActionResult.NotInteractable, $"Hover target '{automationId}' has no valid transform to its window.");
 
-            // Prefer Avalonia's own headless injection when it is available —
-            // requirements.md UIA-3-009, RTEL-09-004. Reflective: the headless
+            // Prefer Avalonia's own headless injection when it is available.
+            // Reflective: the headless
             // package is not referenced directly; ForceRawPointerInjection forces
             // the raw path instead.
             if (!ForceRawPointerInjection && HeadlessMouseMove != null)
@@ -993,7 +993,7 @@ public sealed class AvaloniaUiAutomationService : IUiAutomationService
                 return Result.Fail(UiActionResult.AppNotReady, "Hover: the window has no platform implementation (window not initialized).");
             }
 
-            // RTEL-15-002: resolve ITopLevelImpl.Input via the cached reflection
+            // Resolve ITopLevelImpl.Input via the cached reflection
             // accessor and feed it a raw move event from the shared
             // process-lifetime MouseDevice.
             var inputDispatcher = PlatformInputProp?.GetValue(window.PlatformImpl) as Action<RawInputEventArgs>;
@@ -1036,7 +1036,7 @@ public sealed class AvaloniaUiAutomationService : IUiAutomationService
 
             // Window.Position is expressed in device pixels, while ClientSize is in
             // DIPs; convert the position with the render scaling so both are
-            // reported in DIPs (RTEL-17-002).
+            // reported in DIPs.
             var dipPosition = window.Position.ToPoint(window.RenderScaling);
 
             return Result<UiWindowInfo>.Ok(new UiWindowInfo(
@@ -1060,14 +1060,14 @@ public sealed class AvaloniaUiAutomationService : IUiAutomationService
                 return Result.Fail(UiActionResult.AppNotReady, "ShowMainWindow: the desktop application lifetime has no main window.");
             }
 
-            // Reveal without activation (RTEL-12-002).
+            // Reveal without activation.
             if (!window.IsVisible)
             {
                 window.ShowActivated = false;
                 window.Show();
             }
 
-            // UIA-3-008, and RTEL-12-004: restore only from Minimized; any other
+            // Restore only from Minimized; any other
             // window state is left as it is.
             if (window.WindowState == WindowState.Minimized)
             {

@@ -19,8 +19,8 @@ public interface IFileTree
 
     /// <summary>
     /// Binds or clears a node's cloud identity through the cloud-aliasing
-    /// correctness point rather than as a naked cloud_id field write (ADR-0011 §4.5;
-    /// ADR-0007). Entering a binding retires every sibling that held the
+    /// correctness point rather than as a naked cloud_id field write.
+    /// Entering a binding retires every sibling that held the
     /// identity, leaving the one alive node; leaving one clears the node without
     /// creating any identity and keeps its ordinal.
     /// </summary>

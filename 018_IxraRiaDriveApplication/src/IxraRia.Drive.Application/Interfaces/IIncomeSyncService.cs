@@ -7,12 +7,12 @@ namespace IxraRia.Drive.Application.Interfaces;
 
 /// <summary>
 /// Pulls remote state into the local file tree: enumerates directory contents on demand,
-/// materializes file content from the cloud (ADR-0006: an absent-base document's bytes are
-/// attached eagerly as durable cache content; bounded ADR-0010 ranged pulls are reserved for
+/// materializes file content from the cloud (an absent-base document's bytes are
+/// attached eagerly as durable cache content; bounded ranged pulls are reserved for
 /// document-opening, which rides <see cref="ISyncWorker.IsSyncing"/> and waits for this sync),
 /// and reconciles it against the local model. Observable as an
 /// <see cref="ISyncWorker"/> — the synchronization indicator binds to it alongside
-/// <see cref="IOutcomeSyncService"/> (details in IxraRia.md).
+/// <see cref="IOutcomeSyncService"/>.
 /// </summary>
 public interface IIncomeSyncService : ISyncWorker, IStateObservable<ISyncWorker>, ISyncPausable
 {
@@ -21,9 +21,9 @@ public interface IIncomeSyncService : ISyncWorker, IStateObservable<ISyncWorker>
     /// <summary>
     /// Raised once a directory's synced children have been reconciled into the file
     /// tree and persisted, so a listing consumer may emit same-path mutations. The
-    /// identified differences travel with the signal (ADR-0011 Decision 11) so the
+    /// identified differences travel with the signal so the
     /// drive listing can refresh its visible identity view in place instead of
-    /// pulse-tearing the whole directory (issue #823).
+    /// pulse-tearing the whole directory.
     /// </summary>
     event EventHandler<DirectoryContentsChangedEventArgs>? DirectoryContentsChanged;
 
@@ -32,8 +32,8 @@ public interface IIncomeSyncService : ISyncWorker, IStateObservable<ISyncWorker>
     /// <summary>
     /// Reconciles a directory's children with the cloud. Runs whenever the
     /// directory is expanded in the explorer — including when an ancestor
-    /// appears under a watchdog expand-all (see ITreeState.ExpandAll and
-    /// IxraRia.md) — and from SyncParents when a path lookup misses the
+    /// appears under a watchdog expand-all (see ITreeState.ExpandAll)
+    /// — and from SyncParents when a path lookup misses the
     /// local model.
     /// </summary>
     Task SyncChildren(DirectoryNode directory);
@@ -55,7 +55,7 @@ public interface IIncomeSyncService : ISyncWorker, IStateObservable<ISyncWorker>
     /// Throws when an ancestor directory is unknown at its recorded path
     /// and could not be found by its server identity — a directory that
     /// was emptied and deleted when this client was offline. The caller
-    /// owns the recovery decision; see IxraRia.md.
+    /// owns the recovery decision.
     /// </summary>
     /// <exception cref="DirectoryAncestorMissingException" />
     Task SyncParents(string path);
@@ -66,8 +66,8 @@ public interface IIncomeSyncService : ISyncWorker, IStateObservable<ISyncWorker>
     /// local model. Resolves the directory by value (checking every alias
     /// sibling) before exhausting the ancestor walk — the exhaustive,
     /// value-keyed counterpart of <see cref="SyncParents(string)"/> for the
-    /// background worker, the ancestor-known gate, and conflict surfacing
-    /// (issue #755). Returns without throwing when the identity is gone on
+    /// background worker, the ancestor-known gate, and conflict surfacing.
+    /// Returns without throwing when the identity is gone on
     /// the server or locally — a normal stale-reference outcome distinct
     /// from the genuine-fault shape <see cref="SyncParents(string)"/> raises.
     /// </summary>

@@ -26,7 +26,7 @@ public interface ILocalChangeRepository
 
     /// <summary>
     /// Returns all local changes affecting the node with the given cloud id for the given node kind.
-    /// Identity is kind-scoped (ADR-0004, epic #992): a document and a directory may share a numeric
+    /// Identity is kind-scoped: a document and a directory may share a numeric
     /// cloud id once entity identities would share one key space, but an intent against one must never
     /// gate or serve the other.
     /// </summary>

@@ -9,9 +9,9 @@ namespace IxraRia.Drive.Application.Interfaces;
 /// drains it in dependency order — parents before children, per
 /// parent-then-item push steps, with inline-then-retry strategy for
 /// cross-parent move payloads against the cloud's synchronous move-body
-/// limit (see IxraRia.md) — and records outcomes. Observable as an
+/// limit — and records outcomes. Observable as an
 /// <see cref="ISyncWorker"/> — the synchronization indicator binds to it
-/// alongside <see cref="IIncomeSyncService"/> (details in IxraRia.md).
+/// alongside <see cref="IIncomeSyncService"/>.
 /// </summary>
 public interface IOutcomeSyncService : ISyncWorker, IStateObservable<ISyncWorker>, ISyncPausable
 {

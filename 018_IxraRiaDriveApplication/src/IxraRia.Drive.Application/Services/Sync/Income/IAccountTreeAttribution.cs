@@ -20,8 +20,6 @@ namespace IxraRia.Drive.Application.Services.Sync.Income;
 /// whether any directory registered, reaching the empty-delta advances that
 /// dominate steady polling. A directory is explained when the watermark moved
 /// with no foreign bit in any overlap and this device also changed it.
-///
-/// See IxraRia.md and issue #1203/#914.
 /// </summary>
 public interface IAccountTreeAttribution
 {

@@ -3,10 +3,9 @@ using IxraRia.Drive.Application.FileSystem.FileTree;
 namespace IxraRia.Drive.Application.Services.Sync.Income;
 
 /// <summary>
-/// Per-directory, account-agnostic sync backoff (see IxraRia.md and
-/// ADR-0010 Decisions 13-17). A directory is held back because the
-/// server refused it — a rate-limit response now (Decision 17), the
-/// in-memory foreign-magnet hold of ADR-0010 Decision 13 until slice 8 replaces it with
+/// Per-directory, account-agnostic sync backoff. A directory is held back because the
+/// server refused it — a rate-limit response now, the in-memory
+/// foreign-magnet hold until it is replaced with
 /// durable cache hints — and the shared enumeration decision gate must not
 /// spend probes on it inside the hold's lifetime.
 ///
@@ -29,13 +28,13 @@ public interface IDirectorySyncBackoff
 
     /// <summary>
     /// Records an ordinary server refusal — the 429/5xx response —
-    /// extending the wait (ADR-0010 Decision 17).
+    /// extending the wait.
     /// </summary>
     void HoldBack(DirectoryNode directory);
 
     /// <summary>
     /// Records a refusal at the short window with no ramp — the
-    /// content-fetch case. Leaves a credit-derived hold (Decision 15)
+    /// content-fetch case. Leaves a credit-derived hold
     /// in place; credit and its reset own that timer.
     /// </summary>
     void Refuse(DirectoryNode directory);
@@ -50,7 +49,7 @@ public interface IDirectorySyncBackoff
     /// Holds the directory back for the push submission's observation span
     /// — called with the demand admitted, before the push's first command,
     /// indefinitely, covering the synchronous step lists and the write-busy
-    /// backoffs with no estimate — see ADR-0010 Decision 16. Combines with a
+    /// backoffs with no estimate. Combines with a
     /// credit
     /// hold (the later phase) and with an observer-seed hold by stacking.
     /// </summary>

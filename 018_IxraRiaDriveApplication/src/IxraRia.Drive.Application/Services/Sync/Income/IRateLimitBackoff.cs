@@ -2,7 +2,7 @@ namespace IxraRia.Drive.Application.Services.Sync.Income;
 
 /// <summary>
 /// The tree's shared back-off after the server answers a request with
-/// 429 (Too Many Requests) — see IxraRia.md and ADR-0010 Decision 17.
+/// 429 (Too Many Requests).
 /// A 429 names all-caller pressure: every enumeration and content
 /// request pauses until the retry instant, and missed-magnet re-enumeration suspends with
 /// the pause, resuming afterwards. The

@@ -1,8 +1,8 @@
 namespace IxraRia.Drive.Application.Services.Sync.Income;
 
 /// <summary>
-/// Which credit lane a directory enumeration counts down (see ADR-0010
-/// Decision 18): the self-interested one drives its attributed changes
+/// Which credit lane a directory enumeration counts down:
+/// the self-interested one drives its attributed changes
 /// and is the last to degrade, the other one heals strictly single.
 /// </summary>
 internal enum RefreshLane

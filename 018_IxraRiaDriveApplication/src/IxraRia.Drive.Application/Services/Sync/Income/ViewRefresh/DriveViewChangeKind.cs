@@ -2,7 +2,7 @@ namespace IxraRia.Drive.Application.Services.Sync.Income.ViewRefresh;
 
 /// <summary>
 /// The semantic a drive-tree listing applies when a directory's children
-/// are reconciled (ADR-0011 Decision 11).
+/// are reconciled.
 /// </summary>
 public enum DriveViewChangeKind
 {

@@ -48,7 +48,7 @@ public enum SolveErrorAction
     /// <summary>
     /// Hold the change without consuming its retry budget, to be retried on
     /// the next queue pass after the identified prerequisite is handled.
-    /// Reserved for prerequisite waits (ADR-0004, epic #992) — the change's
+    /// Reserved for prerequisite waits — the change's
     /// target parent is absent but an earlier change in the queue creates it
     /// this run; completed creations are removed, so the retry resolves. Like
     /// <see cref="Repeat"/>, the return to the queue is mechanical here.
