@@ -85,8 +85,7 @@ class SelectFirmViewModel : GlobalPageViewModel
 
     private IObservable<bool> CanApply()
     {
-        var result = this.WhenAnyValue(x => x.SelectedFirm, x => x.SelectedFirm, (firm, firm1) => firm is not null);
-        return result;
+        return this.WhenAnyValue(x => x.SelectedFirm, x => x.SelectedFirm, (firm, _) => firm is not null);
     }
 
     private async Task ApplySelection()

@@ -444,7 +444,7 @@ public class TwoFactorViewModel : GlobalPageViewModel
         this.WhenAnyValue(
             x => x.AlternateTwoFaType,
             x => x.TwoFABlockedReason,
-            (alternameType, blockedReadon) =>
+            (alternateType, blockedReason) =>
                 AlternateTwoFaType != AlternateTwoFaType.None &&
-                blockedReadon != TwoFABlockedReason.AllOtpExhausted);
+                blockedReason != TwoFABlockedReason.AllOtpExhausted);
 }
