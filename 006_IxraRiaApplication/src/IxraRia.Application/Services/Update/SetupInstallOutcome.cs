@@ -1,0 +1,8 @@
+namespace IxraRia.Application.Services.Update;
+
+public enum SetupInstallOutcome
+{
+    HandedOff,
+    RevealedToUser,
+    Failed
+}

@@ -1,0 +1,10 @@
+namespace IxraRia.Integrity;
+
+public enum AppIntegrityFailureReason
+{
+    Unknown,
+    AssemblyLoad,
+    Missing,
+    Modified,
+    Unreadable,
+}
