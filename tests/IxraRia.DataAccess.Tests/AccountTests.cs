@@ -1,5 +1,9 @@
+using System.Security.Cryptography;
+using IxraRia.Common.Crypto;
+using IxraRia.Core.Domain.Entities;
 using IxraRia.Core.Domain.Exceptions;
 using IxraRia.Core.Domain.ValueObjects;
+using IxraRia.DataAccess.Caches;
 using IxraRia.DataAccess.Messaging;
 using IxraRia.Domain.ApiArgs;
 using IxraRia.Domain.ApiArgs.Dto;
@@ -23,6 +27,16 @@ public class AccountTests(StandInFixture fixture) : IAsyncLifetime
         Assert.Equal(accounts.Count, accounts.Select(a => a.Id).Distinct().Count());
         Assert.Contains(accounts, a => a.Id == 5001 && a.Policy.CanCreateDocument);
         Assert.Contains(accounts, a => a.Id == 5030 && a.IsArchived);
+    }
+
+    [Fact]
+    public void The_account_cache_file_opens_for_this_account_and_not_by_its_cache_name()
+    {
+        var config = new CacheConfig(fixture.Folder, Guid.NewGuid().ToString("N"), 1, "Account", 6, TimeSpan.Zero);
+        new Cache<Account>(config).AddOrUpdate(new Account { Id = 5001, Code = "HTP-0001", FullName = "Alder Holdings LLC" });
+
+        Assert.Equal("Alder Holdings LLC", new Cache<Account>(config).Get(5001)?.FullName);
+        Assert.ThrowsAny<CryptographicException>(() => TextFileEncryptor.DecryptFromFile(config.CachePath, nameof(Account)));
     }
 
     [Fact]

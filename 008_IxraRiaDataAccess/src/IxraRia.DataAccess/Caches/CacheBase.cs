@@ -47,7 +47,7 @@ public abstract class CacheBase<TEntityCollection> : ICacheBase
             var password = GetPassword();
             var serialized = JsonConvert.SerializeObject(this.Cache);
             filePath.GetParent().CreateIfMissing();
-            TextFileEncryptor.EncryptToFile(filePath, serialized, password);
+            UserBoundTextFileEncryptor.Default.EncryptToFile(filePath, serialized, password);
         }
     }
 
@@ -67,7 +67,7 @@ public abstract class CacheBase<TEntityCollection> : ICacheBase
                 if (!File.Exists(filePath))
                     return cache; // first load after cache creation
 
-                var json = TextFileEncryptor.DecryptFromFile(filePath, password);
+                var json = UserBoundTextFileEncryptor.Default.DecryptFromFile(filePath, password);
 
                 var cached = JsonConvert.DeserializeObject<CachedEntities<TEntityCollection>>(json);
                 if (cached?.Version == this.CacheConfig.CurrentVersion)
