@@ -109,9 +109,9 @@ public sealed class DriveFixture() : StandInAppFixture("drive")
         using (Get<FileLocker>().WriteLock(node))
         {
             if (node.IsDocument)
-                Tree.RemoveDocument(node.Path, TrashReason.CloudDeleted);
+                Tree.RemoveDocument(node.Path, TrashReason.DeletedLocally);
             else
-                Tree.RemoveDirectory(node.Path, TrashReason.CloudDeleted);
+                Tree.RemoveDirectory(node.Path, TrashReason.DeletedLocally);
             node.LocalChanges |= ChangeTypes.Deleted;
             Get<IOutcomeSyncService>().SendToSync(node, ChangeTypes.Deleted);
         }

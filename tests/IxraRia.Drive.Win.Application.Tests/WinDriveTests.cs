@@ -128,6 +128,7 @@ public class WinDriveTests(WinDriveFixture fixture)
         Driver.CloseFile(filePath, deleteInfo);
 
         Assert.False(Tree.Exists(filePath));
+        Assert.Equal(TrashReason.DeletedLocally, Get<IDocumentTrash>().Find(document.LocalId)?.Reason);
         await Until(() => serverDocument.DeletedAt != null);
     }
 

@@ -17,7 +17,7 @@ public enum TrashReason
     /// <summary>Another document took its place on this machine.</summary>
     OverwrittenLocally,
 
-    /// <summary>It was deleted through the drive and the deletion goes to the server.</summary>
+    /// <summary>It was deleted in the cloud.</summary>
     CloudDeleted,
 
     /// <summary>A document of the server replaced it.</summary>

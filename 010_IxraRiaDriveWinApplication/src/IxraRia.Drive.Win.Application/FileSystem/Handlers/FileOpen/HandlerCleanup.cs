@@ -66,7 +66,7 @@ public class HandlerCleanup(
                 {
                     if (info.DeletePending && isLastHandle)
                     {
-                        FileTree.RemoveDocument(documentNode.Path, TrashReason.CloudDeleted);
+                        FileTree.RemoveDocument(documentNode.Path, TrashReason.DeletedLocally);
                         documentNode.LocalChanges |= ChangeTypes.Deleted;
                         OutcomeSync.SendToSync(documentNode, ChangeTypes.Deleted);
                         return;

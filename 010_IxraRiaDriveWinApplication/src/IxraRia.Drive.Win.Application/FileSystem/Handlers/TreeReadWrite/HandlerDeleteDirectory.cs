@@ -46,7 +46,7 @@ public class HandlerDeleteDirectory(
             node.LocalChanges |= ChangeTypes.Deleted;
             outcomeSync.SendToSync(node, ChangeTypes.Deleted);
             
-            FileTree.RemoveDirectory(normalizedPath, TrashReason.CloudDeleted);
+            FileTree.RemoveDirectory(normalizedPath, TrashReason.DeletedLocally);
             return NtStatus.Success;
         }
         catch (Exception ex)

@@ -56,7 +56,7 @@ public class HandlerDeleteDocument(
                 outcomeSync.SendToSync(node, ChangeTypes.Deleted);
             }
             
-            FileTree.RemoveDocument(normalizedPath, TrashReason.CloudDeleted);
+            FileTree.RemoveDocument(normalizedPath, TrashReason.DeletedLocally);
             
             Logger.Info("File deleted", normalizedPath);
             return NtStatus.Success;
