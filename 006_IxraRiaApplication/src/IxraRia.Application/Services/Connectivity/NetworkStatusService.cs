@@ -54,19 +54,19 @@ internal sealed class NetworkStatusService : INetworkStatusService, IDisposable
             {
                 _connected.Reset();
             }
-        }
 
-        switch (state)
-        {
-            case NetworkState.Offline:
-                _appStateController.SwitchToOffline();
-                break;
-            case NetworkState.WaitingConnection:
-                _appStateController.SwitchToWaitingConnection();
-                break;
-            default:
-                _appStateController.SwitchToOnline();
-                break;
+            switch (state)
+            {
+                case NetworkState.Offline:
+                    _appStateController.SwitchToOffline();
+                    break;
+                case NetworkState.WaitingConnection:
+                    _appStateController.SwitchToWaitingConnection();
+                    break;
+                default:
+                    _appStateController.SwitchToOnline();
+                    break;
+            }
         }
 
         var isConnected = state == NetworkState.Online;
